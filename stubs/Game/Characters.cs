@@ -1,0 +1,265 @@
+// Stand-in for the game (Valheim): hits, characters, the player and its controller, building
+// pieces, wards, no-build locations and area-of-effect damage.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class HitData
+{
+    [Serializable]
+    public struct DamageTypes
+    {
+        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+
+        // Chop and pickaxe only work on trees and rocks, so they are left out.
+        public float GetTotal() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+
+        public void Modify(float f)
+        {
+            m_damage *= f; m_blunt *= f; m_slash *= f; m_pierce *= f; m_chop *= f; m_pickaxe *= f;
+            m_fire *= f; m_frost *= f; m_lightning *= f; m_poison *= f; m_spirit *= f;
+        }
+    }
+
+    public DamageTypes m_damage;
+    public Vector3 m_point, m_dir;
+    public float m_pushForce;
+    public bool m_ranged, m_dodgeable = true, m_blockable = true;
+    public int m_toolTier;
+
+    public float GetTotalDamage() => m_damage.GetTotal();
+}
+
+public class Character : MonoBehaviour
+{
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss }
+
+    private static readonly List<Character> s_characters = new List<Character>();
+    public string m_name = "";
+    public Faction m_faction = Faction.ForestMonsters;
+    public float m_health = 100f, m_maxHealth = 100f;
+    public bool m_tamed;
+
+    protected virtual void Awake() => s_characters.Add(this);
+    protected virtual void OnDestroy() => s_characters.Remove(this);
+
+    public static List<Character> GetAllCharacters() => s_characters;
+    public virtual bool IsPlayer() => false;
+    public bool IsDead() => m_health <= 0f;
+    public bool IsTamed() => m_tamed;
+    public Faction GetFaction() => m_faction;
+    public float GetHealth() => m_health;
+    public float GetMaxHealth() => m_maxHealth;
+    public Vector3 GetCenterPoint() => transform.position + Vector3.up * 1f;
+
+    public ZDOID GetZDOID()
+    {
+        var nv = GetComponent<ZNetView>();
+        return nv ? nv.m_zdoid : ZDOID.None;
+    }
+
+    public void Damage(HitData hit)
+    {
+        if (IsDead()) return;
+        m_health = Mathf.Max(0f, m_health - hit.GetTotalDamage());
+        if (IsDead()) System.Console.WriteLine("[Game] " + m_name + " died");
+    }
+}
+
+public class Humanoid : Character
+{
+    public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
+
+    // Vanilla: food and potions are used up; other items do nothing here.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool UseItem(ItemDrop.ItemData item, bool fromInventoryGui)
+    {
+        if (item == null) return false;
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable) m_inventory.Remove(item);
+        return true;
+    }
+}
+
+public class Player : Humanoid
+{
+    public static Player m_localPlayer;
+    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+    public string m_playerName = "";
+    public bool m_inInterior, m_placeMode, m_teleporting;
+    public int m_attacks;   // attacks that got through SetControls
+
+    public override bool IsPlayer() => true;
+    public bool InInterior() => m_inInterior;
+    public bool InPlaceMode() => m_placeMode;
+    public bool IsTeleporting() => m_teleporting;
+    public string GetPlayerName() => m_playerName;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnSpawned() => System.Console.WriteLine("[Game] " + m_playerName + " spawned");
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack,
+        bool secondaryAttackHold, bool block, bool blockHold)
+    {
+        if (attack) m_attacks++;
+    }
+
+    protected override void OnDestroy()
+    {
+        base.OnDestroy();
+        if (m_localPlayer == this) m_localPlayer = null;
+    }
+}
+
+// Feeds the local player's controls each frame: left mouse attacks, right mouse blocks,
+// the keys 1-8 use the inventory's items.
+public class PlayerController : MonoBehaviour
+{
+    private void Update()
+    {
+        var p = GetComponent<Player>();
+        if (!p || p != Player.m_localPlayer || p.IsDead()) return;
+        p.SetControls(Vector3.zero, ZInput.GetMouseButtonDown(0), ZInput.GetMouseButton(0),
+            ZInput.GetMouseButtonDown(2), ZInput.GetMouseButton(2), ZInput.GetMouseButtonDown(1), ZInput.GetMouseButton(1));
+        for (int i = 0; i < 8 && i < p.m_inventory.Count; i++)
+            if (ZInput.GetKeyDown(KeyCode.Alpha1 + i, false)) p.UseItem(p.m_inventory[i], false);
+    }
+}
+
+public class WearNTear : MonoBehaviour
+{
+    public float m_health = 100f;
+
+    public void Damage(HitData hit)
+    {
+        if (m_health <= 0f) return;
+        m_health -= hit.GetTotalDamage();
+        if (m_health > 0f) return;
+        System.Console.WriteLine("[Game] " + Utils.GetPrefabName(gameObject) + " destroyed");
+        Destroy(gameObject);
+    }
+}
+
+public class PrivateArea : MonoBehaviour
+{
+    public static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
+    public float m_radius = 10f;
+    public bool m_enabled = true;
+
+    private void Awake() => m_allAreas.Add(this);
+    private void OnDestroy() => m_allAreas.Remove(this);
+    public bool IsEnabled() => m_enabled;
+}
+
+public class Location : MonoBehaviour
+{
+    private static readonly List<Location> s_locations = new List<Location>();
+    public bool m_noBuild = true;
+    public float m_exteriorRadius = 20f;
+
+    private void Awake() => s_locations.Add(this);
+    private void OnDestroy() => s_locations.Remove(this);
+
+    public static bool IsInsideNoBuildLocation(Vector3 point)
+    {
+        foreach (var l in s_locations)
+        {
+            var d = l.transform.position - point;
+            d.y = 0f;
+            if (l.m_noBuild && d.magnitude < l.m_exteriorRadius) return true;
+        }
+        return false;
+    }
+}
+
+public class Projectile : MonoBehaviour
+{
+    // The object a collider belongs to: its nearest ancestor with a ZNetView.
+    public static GameObject FindHitObject(Collider collider)
+    {
+        if (!collider) return null;
+        for (var t = collider.transform; t; t = t.parent)
+            if (t.GetComponent<ZNetView>()) return t.gameObject;
+        return null;
+    }
+}
+
+// Damages what lies within m_radius: once at the start when m_hitInterval is 0, else every
+// m_hitInterval, while m_ttl lasts; each object at most once per round.
+public class Aoe : MonoBehaviour
+{
+    public static int s_hitAoes, s_hits;  // Aoe that ever hit something, hits in all
+
+    public HitData.DamageTypes m_damage;
+    public float m_radius = 4f, m_hitInterval, m_ttl = 1f, m_ttlMax, m_attackForce, m_hitNoise;
+    public bool m_useAttackSettings = true, m_hitTerrain, m_hitOwner, m_hitSame, m_hitFriendly = true, m_hitEnemy = true;
+    public bool m_hitCharacters = true, m_hitProps = true, m_dodgeable, m_blockable, m_hitAfterTtl;
+    public bool m_scaleDamageByDistance, m_launchCharacters;
+    public AnimationCurve m_distanceScaleCurve;
+    public Vector2 m_launchForceMinMax;
+    public float m_launchForceUpFactor;
+    public int m_toolTier;
+    public GameObject m_spawnOnHitTerrain;
+    public int m_hitCount;
+    private float m_age, m_hitTimer;
+
+    private void Start()
+    {
+        if (m_ttlMax > m_ttl) m_ttl = UnityEngine.Random.Range(m_ttl, m_ttlMax);
+        if (m_hitInterval <= 0f) CheckHits();
+    }
+
+    private void Update()
+    {
+        float dt = Time.deltaTime;
+        m_age += dt;
+        if (m_hitInterval > 0f && (m_hitTimer += dt) >= m_hitInterval)
+        {
+            m_hitTimer -= m_hitInterval;
+            CheckHits();
+        }
+        if (m_ttl > 0f && m_age >= m_ttl)
+        {
+            if (m_hitAfterTtl) CheckHits();
+            Destroy(gameObject);
+        }
+    }
+
+    private void CheckHits()
+    {
+        var center = transform.position;
+        var mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "character");
+        var done = new HashSet<GameObject>();
+        foreach (var col in Physics.OverlapSphere(center, m_radius, mask))
+        {
+            var go = Projectile.FindHitObject(col);
+            if (!go || done.Contains(go) || !ShouldHit(col)) continue;
+            done.Add(go);
+            var point = col.bounds.ClosestPoint(center);
+            var hit = new HitData
+            {
+                m_damage = m_damage, m_point = point, m_dir = (point - center).normalized, m_pushForce = m_attackForce,
+                m_dodgeable = m_dodgeable, m_blockable = m_blockable, m_toolTier = m_toolTier,
+            };
+            if (m_scaleDamageByDistance && m_distanceScaleCurve != null)
+                hit.m_damage.Modify(m_distanceScaleCurve.Evaluate(Vector3.Distance(point, center) / m_radius));
+            var ch = go.GetComponent<Character>();
+            if (ch) ch.Damage(hit);
+            var piece = go.GetComponent<WearNTear>();
+            if (!ch && piece) piece.Damage(hit);
+            if (m_hitCount++ == 0) s_hitAoes++;
+            s_hits++;
+        }
+    }
+
+    // Vanilla: a character when characters are hit, a building piece when props are.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool ShouldHit(Collider collider)
+    {
+        var go = Projectile.FindHitObject(collider);
+        if (!go) return false;
+        if (go.GetComponent<Character>()) return m_hitCharacters;
+        return go.GetComponent<WearNTear>() && m_hitProps;
+    }
+}

@@ -1,0 +1,223 @@
+// Stand-in for the game (Valheim): the game object, input, screens, HUD, camera, music and sound,
+// localization, preferences and small helpers.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Text;
+using UnityEngine;
+using UnityEngine.Audio;
+
+public static class StringExtensionMethods
+{
+    // FNV-1a: the same number for the same name in every process.
+    public static int GetStableHashCode(this string str)
+    {
+        unchecked
+        {
+            uint h = 2166136261;
+            foreach (var c in str) h = (h ^ c) * 16777619;
+            return (int)h;
+        }
+    }
+}
+
+public static class Utils
+{
+    // "Fire(Clone)" and "Fire (1)" are both "Fire".
+    public static string GetPrefabName(GameObject go)
+    {
+        var name = go.name;
+        int cut = name.IndexOf("(Clone)");
+        if (cut >= 0) name = name.Substring(0, cut);
+        cut = name.IndexOf(" (");
+        return cut >= 0 ? name.Substring(0, cut) : name;
+    }
+}
+
+public static class PlatformPrefs
+{
+    private static readonly Dictionary<string, string> s_values = new Dictionary<string, string>();
+    public static string GetString(string key, string defaultValue = "") => s_values.TryGetValue(key, out var v) ? v : defaultValue;
+    public static void SetString(string key, string value) => s_values[key] = value;
+}
+
+public class Localization
+{
+    public static Localization instance { get; private set; }
+    private readonly Dictionary<string, string> m_words = new Dictionary<string, string>();  // keys without the $
+    private string m_language = "English";
+
+    // The game's own few words.
+    private static readonly Dictionary<string, string[]> s_gameWords = new Dictionary<string, string[]>
+    {
+        ["English"] = new[] { "piece_forge", "Forge", "item_bronze", "Bronze", "item_hardantler", "Hard antler" },
+        ["Russian"] = new[] { "piece_forge", "Кузница", "item_bronze", "Бронза", "item_hardantler", "Твёрдый рог" },
+    };
+
+    internal static void Initialize()
+    {
+        if (instance != null) return;
+        instance = new Localization();
+        instance.SetupLanguage(PlatformPrefs.GetString("language", "English"));
+    }
+
+    public string GetSelectedLanguage() => m_language;
+
+    public void SetLanguage(string language)
+    {
+        PlatformPrefs.SetString("language", language);
+        SetupLanguage(language);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool SetupLanguage(string language)
+    {
+        m_language = language;
+        m_words.Clear();
+        if (!s_gameWords.TryGetValue(language, out var words)) words = s_gameWords["English"];
+        for (int i = 0; i + 1 < words.Length; i += 2) AddWord(words[i], words[i + 1]);
+        return true;
+    }
+
+    private void AddWord(string key, string value) => m_words[key] = value;
+
+    // Known $tokens become their words (unknown ones stay), then $1, $2 ... become the given words.
+    public string Localize(string text, params string[] words)
+    {
+        if (string.IsNullOrEmpty(text)) return text;
+        var sb = new StringBuilder();
+        for (int i = 0; i < text.Length;)
+        {
+            int end = i + 1;
+            if (text[i] == '$')
+                while (end < text.Length && (char.IsLetterOrDigit(text[end]) || text[end] == '_')) end++;
+            var token = text.Substring(i, end - i);
+            sb.Append(token.Length > 1 && m_words.TryGetValue(token.Substring(1), out var word) ? word : token);
+            i = end;
+        }
+        var result = sb.ToString();
+        for (int n = words?.Length ?? 0; n > 0; n--) result = result.Replace("$" + n, words[n - 1]);
+        return result;
+    }
+}
+
+public class Game : MonoBehaviour
+{
+    public static Game instance;
+    internal string m_spawnName;   // the local player to spawn, once started
+
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Start() => System.Console.WriteLine("[Game] started");
+
+    private void Update()
+    {
+        if (m_spawnName == null) return;
+        var name = m_spawnName;
+        m_spawnName = null;
+        World.SpawnLocalPlayer(name);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Shutdown() => System.Console.WriteLine("[Game] shutdown");
+}
+
+// Frame-based input: a pressed key or a click counts during the next frame only.
+public static class ZInput
+{
+    private static readonly Dictionary<KeyCode, int> s_keys = new Dictionary<KeyCode, int>();
+    private static readonly Dictionary<int, int> s_buttons = new Dictionary<int, int>();
+
+    public static void PressKey(KeyCode key) => s_keys[key] = Time.frameCount + 1;
+    public static void Click(int button) => s_buttons[button] = Time.frameCount + 1;
+
+    public static bool GetKeyDown(KeyCode key, bool logWarning = true) => s_keys.TryGetValue(key, out var f) && f == Time.frameCount;
+    public static bool GetMouseButtonDown(int button) => s_buttons.TryGetValue(button, out var f) && f == Time.frameCount;
+    public static bool GetMouseButton(int button) => GetMouseButtonDown(button);
+}
+
+public class InventoryGui : MonoBehaviour
+{
+    public static InventoryGui instance;
+    public static bool s_visible;
+    private void Awake() => instance = this;
+    public static bool IsVisible() => s_visible;
+    public void Show() => s_visible = true;
+    public void Hide() => s_visible = false;
+}
+
+public static class Menu { public static bool s_visible; public static bool IsVisible() => s_visible; }
+public static class TextInput { public static bool s_visible; public static bool IsVisible() => s_visible; }
+public static class Minimap { public static bool s_open; public static bool IsOpen() => s_open; }
+public static class Console { public static bool s_visible; public static bool IsVisible() => s_visible; }
+
+public class MessageHud : MonoBehaviour
+{
+    public enum MessageType { TopLeft = 1, Center = 2 }
+
+    public static MessageHud instance;
+    public string m_lastMessage;
+    public readonly List<string> m_messages = new List<string>();  // this session's, oldest first
+
+    private void Awake() => instance = this;
+
+    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool insertFront = false, bool localize = true)
+    {
+        if (localize && Localization.instance != null) text = Localization.instance.Localize(text);
+        if (amount > 0) text += " x" + amount;
+        m_lastMessage = text;
+        if (insertFront) m_messages.Insert(0, text);
+        else m_messages.Add(text);
+        System.Console.WriteLine("[HUD] " + text);
+    }
+}
+
+public class GameCamera : MonoBehaviour
+{
+    public static GameCamera instance;
+    public int m_shakes;
+    private void Awake() => instance = this;
+
+    public void AddShake(Vector3 point, float range, float strength, bool continous)
+    {
+        if (Vector3.Distance(point, transform.position) <= range) m_shakes++;
+    }
+}
+
+// Plays the game's music at m_musicVolume.
+public class MusicMan : MonoBehaviour
+{
+    public static MusicMan instance;
+    public AudioMixerGroup m_musicMixer;
+    public float m_musicVolume = 0.6f;
+    private AudioSource m_musicSource;
+
+    private void Awake()
+    {
+        instance = this;
+        m_musicSource = gameObject.AddComponent<AudioSource>();
+        m_musicSource.clip = AudioClip.Create("meadows", 44100, 1, 44100, false);
+        m_musicSource.loop = true;
+        m_musicSource.outputAudioMixerGroup = m_musicMixer;
+        m_musicSource.Play();
+    }
+
+    private void Update() => UpdateMusic(Time.deltaTime);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateMusic(float dt)
+    {
+        if (m_musicSource) m_musicSource.volume = m_musicVolume;
+    }
+
+    // For the host's part: the volume the game music plays at now.
+    public float GetCurrentVolume() => m_musicSource ? m_musicSource.volume : 0f;
+}
+
+public class AudioMan : MonoBehaviour
+{
+    public static AudioMan instance;
+    public AudioMixerGroup m_sfxMixer;
+    private void Awake() => instance = this;
+}

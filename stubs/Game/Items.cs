@@ -1,0 +1,270 @@
+// Stand-in for the game (Valheim): items, recipes, the prefab databases (ObjectDB, ZNetScene),
+// terrain ops, fire and cinders, timed effects, the ground and liquids.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class ItemDrop : MonoBehaviour
+{
+    [Serializable]
+    public class ItemData
+    {
+        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Trophy, Misc, Tool }
+
+        [Serializable]
+        public class SharedData
+        {
+            public string m_name = "", m_description = "";
+            public ItemType m_itemType = ItemType.Material;
+            public int m_maxStackSize = 1, m_value;
+            public float m_weight = 1f;
+            public bool m_teleportable = true, m_questItem;
+            public Sprite[] m_icons = new Sprite[0];
+        }
+
+        public SharedData m_shared = new SharedData();
+        public int m_stack = 1;
+        public GameObject m_dropPrefab;
+
+        // A new stack of the same item; the shared data stays shared, as in the game.
+        public ItemData Clone() => (ItemData)MemberwiseClone();
+    }
+
+    public ItemData m_itemData = new ItemData();
+}
+
+public class CraftingStation : MonoBehaviour
+{
+    public string m_name = "";
+}
+
+public class Piece : MonoBehaviour
+{
+    [Serializable]
+    public class Requirement
+    {
+        public ItemDrop m_resItem;
+        public int m_amount = 1;
+        public bool m_recover = true;
+    }
+}
+
+public class Recipe : ScriptableObject
+{
+    public ItemDrop m_item;
+    public int m_amount = 1;
+    public bool m_enabled = true;
+    public CraftingStation m_craftingStation;
+    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
+}
+
+public class ObjectDB : MonoBehaviour
+{
+    public static ObjectDB instance;
+    public List<GameObject> m_items = new List<GameObject>();
+    public List<Recipe> m_recipes = new List<Recipe>();
+    public List<TerrainOp> m_terrainOps = new List<TerrainOp>();
+    private Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
+    private Dictionary<int, TerrainOp> m_terrainOpsByHash = new Dictionary<int, TerrainOp>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Awake()
+    {
+        instance = this;
+        UpdateRegisters();
+    }
+
+    // The main menu fills an empty database from the game's prefab.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CopyOtherDB(ObjectDB other)
+    {
+        m_items = new List<GameObject>(other.m_items);
+        m_recipes = new List<Recipe>(other.m_recipes);
+        m_terrainOps = new List<TerrainOp>(other.m_terrainOps);
+        UpdateRegisters();
+    }
+
+    private void UpdateRegisters()
+    {
+        // New tables: a copy made by Instantiate would share the prefab's.
+        m_itemByHash = new Dictionary<int, GameObject>();
+        foreach (var go in m_items) if (go) m_itemByHash[go.name.GetStableHashCode()] = go;
+        m_terrainOpsByHash = new Dictionary<int, TerrainOp>();
+        foreach (var op in m_terrainOps) if (op) m_terrainOpsByHash[op.name.GetStableHashCode()] = op;
+    }
+
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    public GameObject GetItemPrefab(string name) => m_itemByHash.TryGetValue(name.GetStableHashCode(), out var go) ? go : null;
+    public bool TryGetTerrainOp(string name, out TerrainOp op) => m_terrainOpsByHash.TryGetValue(name.GetStableHashCode(), out op) && op;
+}
+
+public class ZNetScene : MonoBehaviour
+{
+    public static ZNetScene instance;
+    public List<GameObject> m_prefabs = new List<GameObject>();
+    private Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Awake()
+    {
+        instance = this;
+        m_namedPrefabs = new Dictionary<int, GameObject>();
+        foreach (var go in m_prefabs) if (go) m_namedPrefabs[go.name.GetStableHashCode()] = go;
+    }
+
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    public GameObject GetPrefab(string name) => m_namedPrefabs.TryGetValue(name.GetStableHashCode(), out var go) ? go : null;
+
+    public GameObject FindInstance(ZDOID id)
+    {
+        var nv = ZNetView.Find(id);
+        return nv ? nv.gameObject : null;
+    }
+}
+
+public class TerrainModifier : MonoBehaviour
+{
+    public enum PaintType { Dirt, Cultivate, Paved, Reset }
+}
+
+// Digs, levels and paints the ground where it is placed. The ground collider stays flat; each
+// applied op is recorded in s_applied.
+public class TerrainOp : MonoBehaviour
+{
+    public static readonly List<(Vector3 position, float radius, float depth)> s_applied = new List<(Vector3, float, float)>();
+
+    [Serializable]
+    public class Settings
+    {
+        public bool m_raise, m_level, m_smooth, m_paintCleared, m_square;
+        public float m_raiseRadius = 2f, m_raisePower = 1f, m_raiseDelta, m_paintRadius = 2f, m_paintStrength = 1f;
+        public TerrainModifier.PaintType m_paintType;
+    }
+
+    public Settings m_settings = new Settings();
+    public EffectList m_onPlacedEffect = new EffectList();
+    public GameObject m_spawnOnPlaced;
+
+    private void Start()
+    {
+        var pos = transform.position;
+        if (m_settings.m_raise) s_applied.Add((pos, m_settings.m_raiseRadius, -m_settings.m_raiseDelta));
+        m_onPlacedEffect?.Create(pos, transform.rotation);
+        if (m_spawnOnPlaced) Instantiate(m_spawnOnPlaced, pos, Quaternion.identity);
+        Destroy(gameObject);
+    }
+}
+
+[Serializable]
+public class EffectList
+{
+    public GameObject[] m_effectPrefabs = new GameObject[0];
+
+    public void Create(Vector3 pos, Quaternion rot)
+    {
+        foreach (var fx in m_effectPrefabs) if (fx) UnityEngine.Object.Instantiate(fx, pos, rot);
+    }
+}
+
+public class TimedDestruction : MonoBehaviour
+{
+    public float m_timeout = 1f;
+    private float m_age;
+
+    private void Update()
+    {
+        if ((m_age += Time.deltaTime) >= m_timeout) Destroy(gameObject);
+    }
+}
+
+// Every m_spawnInterval asks CanSpawnCinder and, when allowed, throws a cinder that lands
+// within m_spread; Cinder.CanBurn says whether what it lands on catches fire.
+public class CinderSpawner : MonoBehaviour
+{
+    public static int s_totalSpawned;
+    public float m_spawnInterval = 1f, m_spread = 3f;
+    public int m_spawned, m_maxSpawns;   // m_maxSpawns 0: no limit
+    public GameObject m_fuel;
+    private float m_timer;
+
+    public void Setup(int maxSpawns, GameObject fuel)
+    {
+        m_maxSpawns = maxSpawns;
+        m_fuel = fuel;
+    }
+
+    private void Update()
+    {
+        if ((m_timer += Time.deltaTime) < m_spawnInterval) return;
+        m_timer -= m_spawnInterval;
+        if (m_maxSpawns > 0 && m_spawned >= m_maxSpawns) return;
+        var biome = WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(transform.position) : Heightmap.Biome.None;
+        if (!CanSpawnCinder(transform, ref biome)) return;
+        m_spawned++;
+        s_totalSpawned++;
+        var d = UnityEngine.Random.insideUnitCircle * m_spread;
+        var from = transform.position + new Vector3(d.x, 5f, d.y);
+        var mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
+        if (Physics.Raycast(from, Vector3.down, out var hit, 20f, mask) && Cinder.CanBurn(hit.collider, hit.point, out var terrain))
+        {
+            if (terrain) Cinder.s_landedOnGround++;
+            else Cinder.s_landedOnPieces++;
+        }
+    }
+
+    // Vanilla: cinders only fly in the Ashlands.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool CanSpawnCinder(Transform transform, ref Heightmap.Biome biome) => biome == Heightmap.Biome.AshLands;
+}
+
+public class Cinder : MonoBehaviour
+{
+    public static int s_landedOnGround, s_landedOnPieces;  // cinders that landed on something that burns
+
+    // Vanilla: a building piece burns, and so does dry terrain; nothing burns under liquid.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static bool CanBurn(Collider collider, Vector3 point, out bool isTerrain)
+    {
+        isTerrain = false;
+        if (!collider || Floating.GetLiquidLevel(point, 1f, LiquidType.All) > point.y) return false;
+        if (collider.GetComponent<Heightmap>()) return isTerrain = true;
+        var go = Projectile.FindHitObject(collider);
+        return go && go.GetComponent<WearNTear>();
+    }
+}
+
+public class Heightmap : MonoBehaviour
+{
+    public enum Biome { None, Meadows, Swamp, Mountain, BlackForest, Plains, AshLands, DeepNorth, Ocean, Mistlands }
+}
+
+public enum LiquidType { Water, Tar, All }
+
+public class Floating : MonoBehaviour
+{
+    public static float s_liquidLevel = -10000f;  // the host's part sets it; -10000 means no liquid
+
+    public static float GetLiquidLevel(Vector3 point, float waveFactor = 1f, LiquidType type = LiquidType.All) => s_liquidLevel;
+}
+
+public class ZoneSystem : MonoBehaviour
+{
+    public static ZoneSystem instance;
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    public float GetGroundHeight(Vector3 p) => WorldGenerator.instance?.GetHeight(p.x, p.z) ?? 0f;
+}
+
+// The flat world: height 0 everywhere, one biome.
+public class WorldGenerator
+{
+    public static WorldGenerator instance;
+    public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
+
+    public float GetHeight(float x, float z) => 0f;
+    public Heightmap.Biome GetBiome(Vector3 point) => m_biome;
+}

@@ -1,0 +1,62 @@
+// Stand-in for the Unity engine (UnityEngine): immediate-mode GUI that records its labels, Screen, KeyCode.
+using System.Collections.Generic;
+
+namespace UnityEngine;
+
+public static class GUI
+{
+    // The texts drawn with GUI.Label in the current frame (cleared before each OnGUI pass)
+    public static readonly List<string> Labels = new();
+    public static GUISkin skin { get; } = new();
+    public static void Label(Rect position, string text, GUIStyle style) => Labels.Add(text);
+}
+
+public sealed class GUISkin
+{
+    public GUIStyle label = new();
+}
+
+public class GUIStyle
+{
+    public TextAnchor alignment;
+    public FontStyle fontStyle;
+    public int fontSize;
+    public GUIStyleState normal = new();
+
+    public GUIStyle() { }
+    public GUIStyle(GUIStyle other)
+    {
+        alignment = other.alignment;
+        fontStyle = other.fontStyle;
+        fontSize = other.fontSize;
+        normal = new GUIStyleState { textColor = other.normal.textColor };
+    }
+}
+
+public class GUIStyleState
+{
+    public Color textColor = Color.black;
+}
+
+public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+
+public static class Screen
+{
+    // 1920 x 1080 unless the host sets another size
+    public static int width { get; set; } = 1920;
+    public static int height { get; set; } = 1080;
+}
+
+// Unity's key codes (numeric values as in Unity)
+public enum KeyCode
+{
+    None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
+    Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+    A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+    Delete = 127,
+    UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
+    F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+    RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
+    Mouse0 = 323, Mouse1, Mouse2,
+}

@@ -1,0 +1,389 @@
+// Stand-in for the Unity engine (UnityEngine): Object with Unity's null rules, GameObject, Component, Transform,
+// Behaviour, MonoBehaviour, ScriptableObject, and Instantiate's deep copy of a hierarchy.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+
+namespace UnityEngine;
+
+public enum Space { World, Self }
+
+public class Object
+{
+    static int s_ids;
+    int m_id;
+    internal int m_state;       // 0 alive, 1 being destroyed (OnDestroy running), 2 destroyed
+    internal string m_name = "";
+
+    public string name
+    {
+        get => this is Component c ? c.m_go?.m_name : m_name;
+        set { if (this is Component c) c.m_go.m_name = value; else m_name = value; }
+    }
+    public int GetInstanceID() => m_id != 0 ? m_id : m_id = ++s_ids;
+    public override string ToString() => $"{name} ({GetType().FullName})";
+
+    // A destroyed object equals null, as in Unity
+    static bool Alive(Object o) => (object)o != null && o.m_state < 2;
+    public static implicit operator bool(Object o) => Alive(o);
+    public static bool operator ==(Object a, Object b) =>
+        (object)a == null ? !Alive(b) : (object)b == null ? !Alive(a) : ReferenceEquals(a, b);
+    public static bool operator !=(Object a, Object b) => !(a == b);
+    public override bool Equals(object o) => o is Object x ? this == x : o == null && !Alive(this);
+    public override int GetHashCode() => GetInstanceID();
+
+    // Destroy happens at the end of the frame (or later, after t seconds); DestroyImmediate at once
+    public static void Destroy(Object obj, float t = 0f) { if (obj) Engine.QueueDestroy(obj, Time.time + t); }
+    public static void DestroyImmediate(Object obj) { if (obj) Kill(obj); }
+
+    public static void DontDestroyOnLoad(Object target)
+    {
+        var go = target as GameObject ?? (target as Component)?.gameObject;
+        if (go && go.transform.m_parent == null) go.m_keep = true;
+    }
+
+    public static T[] FindObjectsOfType<T>() where T : Object => Engine.Scene().OfType<T>().ToArray();
+    public static T FindObjectOfType<T>() where T : Object => Engine.Scene().OfType<T>().FirstOrDefault();
+
+    internal static void Kill(Object o)
+    {
+        if (o.m_state != 0) return;
+        o.m_state = 1;
+        if (o is GameObject go)
+        {
+            // OnDestroy runs while the object is still alive, then the children go
+            foreach (var c in go.m_comps.ToArray()) CallOnDestroy(c);
+            foreach (var ch in go.transform.m_children.ToArray()) Kill(ch.gameObject);
+            go.transform.m_parent?.m_children.Remove(go.transform);
+            foreach (var c in go.m_comps) c.m_state = 2;
+            GameObject.All.Remove(go);
+        }
+        else if (o is Transform) { o.m_state = 0; return; }     // Unity refuses to destroy a Transform
+        else if (o is Component c)
+        {
+            CallOnDestroy(c);
+            c.m_go.m_comps.Remove(c);
+        }
+        o.m_state = 2;
+    }
+
+    static void CallOnDestroy(Component c)
+    {
+        if (c is MonoBehaviour && c.m_awoken) Engine.Send(c, "OnDestroy");
+    }
+
+    public static T Instantiate<T>(T original) where T : Object => Clone(original, null, false, null);
+    public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, false, null);
+    public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
+        Clone(original, parent, worldPositionStays, null);
+    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
+        Clone(original, null, false, (position, rotation));
+    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
+        Clone(original, parent, false, (position, rotation));
+
+    // Copies the whole GameObject hierarchy of `original`: components get deep copies of their fields, and
+    // references into the copied hierarchy are pointed at the copy.
+    static T Clone<T>(T original, Transform parent, bool stays, (Vector3 pos, Quaternion rot)? pose) where T : Object
+    {
+        if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
+        var src = original as GameObject ?? (original as Component)?.gameObject
+            ?? throw new NotSupportedException("Instantiate of " + original.GetType().Name);
+        var map = new Dictionary<object, object>(new RefEq());
+        MapTree(src, map);
+        foreach (var pair in map.ToArray())
+            if (pair.Key is Component c) CopyFields(c, pair.Value, map);
+
+        var root = (GameObject)map[src];
+        root.m_name = src.m_name + "(Clone)";
+        var t = root.transform;
+        t.m_parent = null;      // the copied field still names the original's parent
+        t.Attach(parent);
+        if (pose is { } p) t.SetPositionAndRotation(p.pos, p.rot);
+        else if (parent == null || stays)
+        {
+            t.SetPositionAndRotation(src.transform.position, src.transform.rotation);
+            if (parent != null) t.m_scale = Transform.Div(src.transform.lossyScale, parent.lossyScale);
+        }
+        if (root.activeInHierarchy) Engine.AwakeTree(root);
+        return original is GameObject ? (T)(Object)root : (T)map[original];
+    }
+
+    static void MapTree(GameObject src, Dictionary<object, object> map)
+    {
+        var go = new GameObject(src.m_name) { m_active = src.m_active, layer = src.layer };
+        map[src] = go;
+        foreach (var c in src.m_comps)
+        {
+            if (c is Transform) { map[c] = go.transform; continue; }
+            var copy = (Component)RuntimeHelpers.GetUninitializedObject(c.GetType());
+            copy.m_go = go;
+            go.m_comps.Add(copy);
+            map[c] = copy;
+        }
+        foreach (var ch in src.transform.m_children) MapTree(ch.gameObject, map);
+    }
+
+    const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+
+    // Every instance field up the type chain, stopping at Component's own bookkeeping
+    static void CopyFields(object src, object dst, Dictionary<object, object> map)
+    {
+        for (var t = src.GetType(); t != typeof(Component) && t != typeof(Object) && t != typeof(object) && t != null; t = t.BaseType)
+            foreach (var f in t.GetFields(Fields))
+                f.SetValue(dst, Copy(f.GetValue(src), map));
+    }
+
+    // Arrays, List<T>, structs and [Serializable] classes are copied deeply; Unity objects are mapped into the
+    // copy when they belong to it; everything else (strings, delegates, other System types...) is shared.
+    static object Copy(object v, Dictionary<object, object> map)
+    {
+        if (v == null) return null;
+        var t = v.GetType();
+        if (t.IsPrimitive || t.IsEnum || v is string || v is Delegate) return v;
+        if (v is Object) return map.TryGetValue(v, out var mapped) ? mapped : v;
+        if (!t.IsValueType && map.TryGetValue(v, out var done)) return done;
+        if (v is Array a)
+        {
+            var copy = (Array)a.Clone();
+            map[v] = copy;
+            var e = t.GetElementType();
+            if (a.Rank == 1 && !e.IsPrimitive && !e.IsEnum)
+                for (var i = 0; i < a.Length; i++) copy.SetValue(Copy(a.GetValue(i), map), i);
+            return copy;
+        }
+        if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))
+        {
+            var list = (IList)Activator.CreateInstance(t);
+            map[v] = list;
+            foreach (var e in (IList)v) list.Add(Copy(e, map));
+            return list;
+        }
+        if (t.Namespace != null && t.Namespace.StartsWith("System")) return v;
+        if (t.IsValueType)
+        {
+            // v is a fresh box of the field's value: fix its fields in place
+            for (var b = t; b != null && b != typeof(ValueType); b = b.BaseType)
+                foreach (var f in b.GetFields(Fields)) f.SetValue(v, Copy(f.GetValue(v), map));
+            return v;
+        }
+        if (!t.IsSerializable) return v;
+        var obj = RuntimeHelpers.GetUninitializedObject(t);
+        map[v] = obj;
+        for (var b = t; b != null && b != typeof(object); b = b.BaseType)
+            foreach (var f in b.GetFields(Fields)) f.SetValue(obj, Copy(f.GetValue(v), map));
+        return obj;
+    }
+
+    sealed class RefEq : IEqualityComparer<object>
+    {
+        public new bool Equals(object a, object b) => ReferenceEquals(a, b);
+        public int GetHashCode(object o) => RuntimeHelpers.GetHashCode(o);
+    }
+}
+
+public sealed class GameObject : Object
+{
+    internal static readonly List<GameObject> All = new();
+    internal readonly List<Component> m_comps = new();
+    internal bool m_active = true, m_keep;
+    public int layer;
+    public Transform transform { get; }
+
+    public GameObject() : this("New Game Object") { }
+    public GameObject(string name)
+    {
+        m_name = name;
+        transform = new Transform { m_go = this, m_awoken = true };
+        m_comps.Add(transform);
+        All.Add(this);
+    }
+    public GameObject(string name, params Type[] components) : this(name)
+    {
+        foreach (var t in components) AddComponent(t);
+    }
+
+    public bool activeSelf => m_active;
+    public bool activeInHierarchy => m_active && m_state < 2 && (transform.m_parent == null || transform.m_parent.gameObject.activeInHierarchy);
+
+    public void SetActive(bool value)
+    {
+        if (m_active == value) return;
+        m_active = value;
+        if (activeInHierarchy) Engine.AwakeTree(this);      // pending Awakes below run now
+    }
+
+    public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+    public Component AddComponent(Type type)
+    {
+        var c = (Component)Activator.CreateInstance(type, true);
+        c.m_go = this;
+        m_comps.Add(c);
+        if (activeInHierarchy) Engine.Awake(c);
+        return c;
+    }
+
+    public T GetComponent<T>()
+    {
+        foreach (var c in m_comps) if (c is T t) return t;
+        return default;
+    }
+    public Component GetComponent(Type type) => m_comps.FirstOrDefault(type.IsInstanceOfType);
+    public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
+    public T[] GetComponents<T>() => m_comps.OfType<T>().ToArray();
+
+    public T[] GetComponentsInChildren<T>(bool includeInactive = false)
+    {
+        var list = new List<T>();
+        Collect(list, includeInactive);
+        return list.ToArray();
+    }
+    void Collect<T>(List<T> list, bool all)
+    {
+        if (!all && !activeInHierarchy) return;
+        list.AddRange(m_comps.OfType<T>());
+        foreach (var ch in transform.m_children) ch.gameObject.Collect(list, all);
+    }
+    public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+    public T GetComponentInParent<T>(bool includeInactive = false)
+    {
+        for (var t = transform; t != null; t = t.m_parent)
+            if (includeInactive || t.gameObject.activeInHierarchy)
+                foreach (var c in t.gameObject.m_comps) if (c is T found) return found;
+        return default;
+    }
+}
+
+public class Component : Object
+{
+    // Engine bookkeeping; Instantiate does not copy these
+    internal GameObject m_go;
+    internal bool m_awoken, m_started;
+
+    public GameObject gameObject => m_go;
+    public Transform transform => m_go.transform;
+    public T GetComponent<T>() => m_go.GetComponent<T>();
+    public Component GetComponent(Type type) => m_go.GetComponent(type);
+    public bool TryGetComponent<T>(out T component) => m_go.TryGetComponent(out component);
+    public T[] GetComponents<T>() => m_go.GetComponents<T>();
+    public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_go.GetComponentsInChildren<T>(includeInactive);
+    public T GetComponentInChildren<T>(bool includeInactive = false) => m_go.GetComponentInChildren<T>(includeInactive);
+    public T GetComponentInParent<T>(bool includeInactive = false) => m_go.GetComponentInParent<T>(includeInactive);
+}
+
+public class Behaviour : Component
+{
+    bool m_enabled = true;
+    public bool enabled { get => m_enabled; set => m_enabled = value; }
+    public bool isActiveAndEnabled => m_enabled && m_go != null && m_go.activeInHierarchy;
+}
+
+public class MonoBehaviour : Behaviour
+{
+    public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
+    public void StopAllCoroutines() => Engine.StopCoroutines(this);
+}
+
+public class ScriptableObject : Object
+{
+    public static T CreateInstance<T>() where T : ScriptableObject
+    {
+        var so = (T)Activator.CreateInstance(typeof(T), true);
+        Engine.Send(so, "Awake");
+        return so;
+    }
+}
+
+// Local position/rotation/scale; world values are the parent's world transform applied to the local ones
+public class Transform : Component, IEnumerable
+{
+    internal Transform m_parent;
+    internal List<Transform> m_children = new();
+    internal Vector3 m_pos;
+    internal Quaternion m_rot = Quaternion.identity;
+    internal Vector3 m_scale = Vector3.one;
+
+    internal Transform() { }
+
+    public Vector3 localPosition { get => m_pos; set => m_pos = value; }
+    public Quaternion localRotation { get => m_rot; set => m_rot = value; }
+    public Vector3 localScale { get => m_scale; set => m_scale = value; }
+    public Vector3 position
+    {
+        get => m_parent != null ? m_parent.TransformPoint(m_pos) : m_pos;
+        set => m_pos = m_parent != null ? m_parent.InverseTransformPoint(value) : value;
+    }
+    public Quaternion rotation
+    {
+        get => m_parent != null ? m_parent.rotation * m_rot : m_rot;
+        set => m_rot = m_parent != null ? Quaternion.Inverse(m_parent.rotation) * value : value;
+    }
+    public Vector3 lossyScale => m_parent != null ? Vector3.Scale(m_parent.lossyScale, m_scale) : m_scale;
+    public Vector3 right => rotation * Vector3.right;
+    public Vector3 up => rotation * Vector3.up;
+    public Vector3 forward => rotation * Vector3.forward;
+
+    public Transform parent { get => m_parent; set => SetParent(value); }
+    public Transform root => m_parent != null ? m_parent.root : this;
+    public int childCount => m_children.Count;
+    public Transform GetChild(int index) => m_children[index];
+    public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
+
+    // A direct child by name ("a/b" walks down)
+    public Transform Find(string n)
+    {
+        var t = this;
+        foreach (var part in n.Split('/'))
+            if ((t = t.m_children.FirstOrDefault(c => c.m_go.m_name == part)) == null) return null;
+        return t;
+    }
+
+    public Vector3 TransformPoint(Vector3 p)
+    {
+        var v = m_pos + m_rot * Vector3.Scale(m_scale, p);
+        return m_parent != null ? m_parent.TransformPoint(v) : v;
+    }
+    public Vector3 InverseTransformPoint(Vector3 p)
+    {
+        if (m_parent != null) p = m_parent.InverseTransformPoint(p);
+        return Div(Quaternion.Inverse(m_rot) * (p - m_pos), m_scale);
+    }
+    internal static Vector3 Div(Vector3 a, Vector3 b) => new(a.x / b.x, a.y / b.y, a.z / b.z);
+
+    public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
+    {
+        this.position = position;
+        this.rotation = rotation;
+    }
+
+    public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
+    {
+        var q = Quaternion.AngleAxis(angle, axis);
+        if (relativeTo == Space.Self) m_rot *= q;
+        else rotation = q * rotation;
+    }
+
+    public void SetParent(Transform p) => SetParent(p, true);
+    public void SetParent(Transform p, bool worldPositionStays)
+    {
+        Vector3 pos = position, scale = lossyScale;
+        var rot = rotation;
+        var wasActive = m_go.activeInHierarchy;
+        Attach(p);
+        if (worldPositionStays)
+        {
+            SetPositionAndRotation(pos, rot);
+            m_scale = p != null ? Div(scale, p.lossyScale) : scale;
+        }
+        if (!wasActive && m_go.activeInHierarchy) Engine.AwakeTree(m_go);
+    }
+
+    internal void Attach(Transform p)
+    {
+        m_parent?.m_children.Remove(this);
+        m_parent = p;
+        p?.m_children.Add(this);
+    }
+}

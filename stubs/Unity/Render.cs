@@ -1,0 +1,144 @@
+// Stand-in for the Unity engine (UnityEngine): textures and sprites that keep their pixels, Graphics.Blit,
+// LineRenderer, ParticleSystem and Light. Nothing is drawn; what is set can be read back.
+using System;
+
+namespace UnityEngine;
+
+public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+public enum RenderTextureFormat { ARGB32 = 0 }
+public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
+
+// Pixels row by row from the bottom-left corner, as in Unity
+public class Texture : Object
+{
+    internal Color[] m_pixels;
+    public int width { get; }
+    public int height { get; }
+
+    internal Texture(int width, int height)
+    {
+        this.width = width;
+        this.height = height;
+        m_pixels = new Color[width * height];
+    }
+}
+
+public sealed class Texture2D : Texture
+{
+    public Texture2D(int width, int height) : base(width, height) { }
+    public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : base(width, height) { }
+
+    public Color[] GetPixels() => (Color[])m_pixels.Clone();
+
+    // An 8-bit texture: each channel is kept within 0..1
+    public void SetPixels(Color[] colors)
+    {
+        if (colors.Length != m_pixels.Length) throw new ArgumentException("SetPixels: wrong number of pixels");
+        for (var i = 0; i < colors.Length; i++)
+        {
+            var c = colors[i];
+            m_pixels[i] = new Color(Mathf.Clamp01(c.r), Mathf.Clamp01(c.g), Mathf.Clamp01(c.b), Mathf.Clamp01(c.a));
+        }
+    }
+
+    public void Apply() { }
+
+    // Copies a rectangle of RenderTexture.active to (destX, destY)
+    public void ReadPixels(Rect source, int destX, int destY)
+    {
+        var src = RenderTexture.active ?? throw new InvalidOperationException("ReadPixels without an active RenderTexture");
+        for (var y = 0; y < (int)source.height; y++)
+            for (var x = 0; x < (int)source.width; x++)
+            {
+                int sx = (int)source.x + x, sy = (int)source.y + y, dx = destX + x, dy = destY + y;
+                if (sx >= 0 && sy >= 0 && sx < src.width && sy < src.height && dx >= 0 && dy >= 0 && dx < width && dy < height)
+                    m_pixels[dy * width + dx] = src.m_pixels[sy * src.width + sx];
+            }
+    }
+}
+
+public sealed class RenderTexture : Texture
+{
+    public static RenderTexture active { get; set; }
+
+    RenderTexture(int width, int height) : base(width, height) { }
+
+    public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format,
+        RenderTextureReadWrite readWrite) => new(width, height);
+
+    public static void ReleaseTemporary(RenderTexture temp) { }
+}
+
+public static class Graphics
+{
+    // Copies the source's pixels, scaled to the destination's size (nearest pixel)
+    public static void Blit(Texture source, RenderTexture dest)
+    {
+        for (var y = 0; y < dest.height; y++)
+            for (var x = 0; x < dest.width; x++)
+                dest.m_pixels[y * dest.width + x] =
+                    source.m_pixels[y * source.height / dest.height * source.width + x * source.width / dest.width];
+    }
+}
+
+public sealed class Sprite : Object
+{
+    public Texture2D texture { get; private set; }
+    public Rect rect { get; private set; }
+    public Rect textureRect => rect;
+    public Vector2 pivot { get; private set; }      // in pixels, as Unity reports it
+    public float pixelsPerUnit { get; private set; }
+
+    Sprite() { }
+
+    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) => new()
+    {
+        texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit,
+        pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
+    };
+}
+
+public sealed class LineRenderer : Component
+{
+    Vector3[] m_positions = { Vector3.zero, Vector3.forward };
+    public bool enabled = true, useWorldSpace = true;
+    public Color startColor = Color.white, endColor = Color.white;
+    public float startWidth = 1f, endWidth = 1f;
+
+    public int positionCount
+    {
+        get => m_positions.Length;
+        set => Array.Resize(ref m_positions, Math.Max(0, value));
+    }
+    public void SetPositions(Vector3[] positions) =>
+        Array.Copy(positions, m_positions, Math.Min(positions.Length, m_positions.Length));
+    public void SetPosition(int index, Vector3 position) => m_positions[index] = position;
+    public Vector3 GetPosition(int index) => m_positions[index];
+}
+
+public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
+
+public sealed class ParticleSystem : Component
+{
+    ParticleSystemScalingMode m_scalingMode = ParticleSystemScalingMode.Local;
+
+    public MainModule main => new(this);
+
+    // A view on the system: setting a property writes through to it
+    public struct MainModule
+    {
+        readonly ParticleSystem m_system;
+        internal MainModule(ParticleSystem system) => m_system = system;
+        public ParticleSystemScalingMode scalingMode
+        {
+            get => m_system.m_scalingMode;
+            set => m_system.m_scalingMode = value;
+        }
+    }
+}
+
+public sealed class Light : Behaviour
+{
+    public Color color = Color.white;
+    public float range = 10f, intensity = 1f;
+}
