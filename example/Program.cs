@@ -140,10 +140,13 @@ internal static class Program
         }
     }
 
+    private static GameObject Named(string name) =>
+        Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).FirstOrDefault(g => g.name == name);
+
     private static void State()
     {
         Out.WriteLine("labels: " + string.Join(" | ", GUI.Labels.Distinct()));
-        var marker = GameObject.Find("AirStrike_Marker");
+        var marker = Named("AirStrike_Marker");
         var outline = marker ? marker.GetComponentsInChildren<LineRenderer>(true).FirstOrDefault(l => l.name == "outline") : null;
         Out.WriteLine(outline && marker.activeSelf
             ? $"marker: shown, colour {outline.startColor}, {outline.positionCount} points"
@@ -156,12 +159,12 @@ internal static class Program
             Out.WriteLine($"creature {c.m_name}: {c.m_health:0.#} hp at {c.transform.position}");
         foreach (var w in Object.FindObjectsOfType<WearNTear>())
             Out.WriteLine($"piece {w.name}: {w.m_health:0.#} hp");
-        Out.WriteLine($"craters: {TerrainOp.s_applied.Count}, fires: {Object.FindObjectsOfType<CinderSpawner>().Length}, cinders: {CinderSpawner.s_total}");
+        Out.WriteLine($"craters: {TerrainOp.s_applied.Count}, fires: {Object.FindObjectsOfType<CinderSpawner>().Length}, cinders: {CinderSpawner.s_totalSpawned}");
         var aoes = Object.FindObjectsOfType<Aoe>();
         Out.WriteLine($"explosions: {aoes.Count(x => x.name.Contains("Explosion"))}, pools: {aoes.Count(x => x.name.Contains("Napalm"))}");
         var music = typeof(MusicMan).GetField("m_musicSource", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(MusicMan.instance) as AudioSource;
-        var strike = GameObject.Find("AirStrikeMusic");
+        var strike = Named("AirStrikeMusic");
         Out.WriteLine($"game music volume: {music.volume:0.##}, strike music: " +
-            (strike && strike.GetComponents<AudioSource>().Any(s => s.isPlaying) ? "playing" : "off"));
+            (strike && strike.GetComponentsInChildren<AudioSource>(true).Any(s => s.isPlaying) ? "playing" : "off"));
     }
 }

@@ -83,7 +83,7 @@ internal static class Cfg
             "Урон по деревьям и камням", "Рубящий и кирочный урон в центре взрыва (деревья, камни, руда).",
             true, Range(0f, 2000f));
         s_craters = ModCommon.ConfigSync.Bind("Bombs", "Craters", true,
-            "Воронки", "Бомбы оставляют воронки в земле.", true);
+            "Воронки", "Бомбы оставляют воронки в земле.");
         s_craterRadius = ModCommon.ConfigSync.Bind("Bombs", "CraterRadius", 4f,
             "Радиус воронки, м", "Радиус воронки.", true, Range(1f, 15f), false, true);
         s_craterDepth = ModCommon.ConfigSync.Bind("Bombs", "CraterDepth", 1.6f,
@@ -101,7 +101,7 @@ internal static class Cfg
             "Урон огнём", "Урон огнём каждые полсекунды всему, что стоит в горящем напалме. Ещё и поджигает.",
             true, Range(0f, 500f));
         s_fireSpread = ModCommon.ConfigSync.Bind("Napalm", "FireSpread", true,
-            "Огонь распространяется", "Напалм поджигает траву, деревья и деревянные постройки, и огонь расходится, как в Пепельных землях.", true);
+            "Огонь распространяется", "Напалм поджигает траву, деревья и деревянные постройки, и огонь расходится, как в Пепельных землях.");
         s_fireSpreadMargin = ModCommon.ConfigSync.Bind("Napalm", "FireSpreadMargin", 25f,
             "Огонь за полосой, м", "Насколько далеко за полосу может уйти огонь.", true, Range(0f, 200f));
         s_fireSpreadSeconds = ModCommon.ConfigSync.Bind("Napalm", "FireSpreadSeconds", 120f,
@@ -138,9 +138,9 @@ internal static class Cfg
             "Урон ракеты", "Дробящий урон в центре взрыва ракеты (радиус 4 м).", true, Range(0f, 2000f));
 
         s_damagePlayers = ModCommon.ConfigSync.Bind("Damage", "DamagePlayers", true,
-            "Урон по игрокам", "Бомбы и напалм ранят и игроков, включая того, кто вызвал удар.", true);
+            "Урон по игрокам", "Бомбы и напалм ранят и игроков, включая того, кто вызвал удар.");
         s_protectWards = ModCommon.ConfigSync.Bind("Damage", "ProtectWardedAreas", true,
-            "Защита под вардом", "Внутри активного варда: постройки не повреждаются, нет воронок и огня. Существ там всё равно задевает.", true);
+            "Защита под вардом", "Внутри активного варда: постройки не повреждаются, нет воронок и огня. Существ там всё равно задевает.");
 
         s_altitude = ModCommon.ConfigSync.Bind("Bomber", "Altitude", 130f,
             "Высота, м", "Высота полёта над целью.", true, Range(30f, 500f));

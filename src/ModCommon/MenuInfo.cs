@@ -77,7 +77,7 @@ internal static class ConfigSync
     /// read here. The ConfigDescription text is built once, in the language current at bind time.
     /// </summary>
     public static ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string name,
-        string description, bool host, AcceptableValueBase acceptable = null, bool relog = false, bool restart = false)
+        string description, bool host = true, AcceptableValueBase acceptable = null, bool relog = false, bool restart = false)
     {
         var info = new MenuInfo
         {

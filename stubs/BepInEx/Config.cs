@@ -11,6 +11,7 @@ namespace BepInEx.Configuration;
 
 public class ConfigFile
 {
+    private static readonly Logging.ManualLogSource Log = Logging.Logger.CreateLogSource("BepInEx");
     private readonly List<ConfigEntryBase> _entries = new();
     // Values in the file that no entry is bound to (yet); Save keeps them.
     private readonly Dictionary<(string Section, string Key), string> _orphans = new();
@@ -44,7 +45,7 @@ public class ConfigFile
         {
             _orphans.Remove((section, key));
             try { entry.SetSerializedValue(text); }
-            catch (Exception e) { Console.Out.WriteLine($"[Warning: BepInEx] {section}.{key} = {text} ignored: {e.Message}"); }
+            catch (Exception e) { Log.LogWarning($"{section}.{key} = {text} ignored: {e.Message}"); }
         }
         if (SaveOnConfigSet) Save();
         return entry;
@@ -85,7 +86,7 @@ public class ConfigFile
         foreach (EventHandler<SettingChangedEventArgs> h in SettingChanged?.GetInvocationList() ?? new Delegate[0])
         {
             try { h(this, new SettingChangedEventArgs(entry)); }
-            catch (Exception e) { Console.Out.WriteLine($"[Error: BepInEx] {e}"); }
+            catch (Exception e) { Log.LogError(e); }
         }
         if (SaveOnConfigSet) Save();
     }

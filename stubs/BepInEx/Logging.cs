@@ -1,6 +1,4 @@
 // Stand-in for the BepInEx loader: log sources (BepInEx.Logging), printing to the console.
-using System;
-
 namespace BepInEx.Logging;
 
 public class ManualLogSource
@@ -14,7 +12,7 @@ public class ManualLogSource
     public void LogWarning(object data) => Log("Warning", data);
     public void LogError(object data) => Log("Error", data);
 
-    private void Log(string level, object data) => Console.Out.WriteLine($"[{level}: {SourceName}] {data}");
+    private void Log(string level, object data) => System.Console.Out.WriteLine($"[{level}: {SourceName}] {data}");
 }
 
 public static class Logger

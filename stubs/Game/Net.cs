@@ -35,7 +35,6 @@ public class ZPackage
     public ZPackage(byte[] data) : this() { m_writer.Write(data); m_stream.Position = 0; }
 
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
-    public void SetPos(int pos) => m_stream.Position = pos;
 
     public void Write(int v) => m_writer.Write(v);
     public void Write(uint v) => m_writer.Write(v);
@@ -69,12 +68,10 @@ public class ZPackage
             case int i: Write(i); break;
             case long l: Write(l); break;
             case float f: Write(f); break;
-            case double d: Write(d); break;
             case bool b: Write(b); break;
             case string s: Write(s); break;
             case Vector3 v: Write(v); break;
             case ZDOID z: Write(z); break;
-            case byte[] a: Write(a); break;
             case ZPackage p: Write(p); break;
             default: throw new ArgumentException("ZPackage can't write " + o?.GetType());
         }
@@ -85,12 +82,10 @@ public class ZPackage
         if (t == typeof(int)) return ReadInt();
         if (t == typeof(long)) return ReadLong();
         if (t == typeof(float)) return ReadSingle();
-        if (t == typeof(double)) return ReadDouble();
         if (t == typeof(bool)) return ReadBool();
         if (t == typeof(string)) return ReadString();
         if (t == typeof(Vector3)) return ReadVector3();
         if (t == typeof(ZDOID)) return ReadZDOID();
-        if (t == typeof(byte[])) return ReadByteArray();
         if (t == typeof(ZPackage)) return ReadPackage();
         throw new ArgumentException("ZPackage can't read " + t);
     }
@@ -102,40 +97,29 @@ public class ZNetPeer
     public long m_uid;
     public string m_playerName = "";
     private readonly TcpClient m_client;
-    private readonly NetworkStream m_stream;
+    private readonly BinaryReader m_in;
+    private readonly BinaryWriter m_out;
 
-    internal ZNetPeer(TcpClient client) { m_client = client; m_stream = client.GetStream(); }
+    internal ZNetPeer(TcpClient client)
+    {
+        m_client = client;
+        m_in = new BinaryReader(client.GetStream());
+        m_out = new BinaryWriter(client.GetStream());
+    }
 
+    // Each packet goes with its length first.
     internal void Send(ZPackage pkg)
     {
         var data = pkg.GetArray();
-        try
-        {
-            lock (m_stream)
-            {
-                m_stream.Write(BitConverter.GetBytes(data.Length), 0, 4);
-                m_stream.Write(data, 0, data.Length);
-            }
-        }
+        try { lock (m_out) { m_out.Write(data.Length); m_out.Write(data); m_out.Flush(); } }
         catch (Exception) { }  // a broken link is noticed by the reader
     }
 
     internal byte[] Receive()
     {
-        var len = BitConverter.ToInt32(ReadExactly(4), 0);
-        return ReadExactly(len);
-    }
-
-    private byte[] ReadExactly(int n)
-    {
-        var buf = new byte[n];
-        for (int got = 0; got < n;)
-        {
-            int r = m_stream.Read(buf, got, n - got);
-            if (r <= 0) throw new EndOfStreamException();
-            got += r;
-        }
-        return buf;
+        int len = m_in.ReadInt32();
+        var data = m_in.ReadBytes(len);
+        return data.Length == len ? data : throw new EndOfStreamException();
     }
 
     internal void StartReading(ConcurrentQueue<(ZNetPeer, byte[])> queue)
@@ -176,7 +160,6 @@ public class ZNet : MonoBehaviour
     public bool IsServer() => m_isServer;
     public long GetUID() => m_uid;
     public long GetServerUID() => m_serverUid;
-    public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
     public double GetTimeSeconds() => m_timeBase + (Time.time - m_startTime);
 

@@ -102,7 +102,7 @@ public static class Engine
         return null;
     }
 
-    internal static void Log(Exception e) => Console.Error.WriteLine(e);
+    internal static void Log(Exception e) => System.Console.Error.WriteLine(e);
 
     internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
     {

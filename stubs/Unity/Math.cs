@@ -9,12 +9,7 @@ public struct Vector2
 {
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
-    public float magnitude => MathF.Sqrt(x * x + y * y);
-    public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
-    public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
     public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
 }
 
 public struct Vector3 : IEquatable<Vector3>
@@ -83,13 +78,6 @@ public struct Quaternion
         return v + t * q.w + Vector3.Cross(u, t);
     }
 
-    public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-    public override bool Equals(object o) => o is Quaternion q && x == q.x && y == q.y && z == q.z && w == q.w;
-    public override int GetHashCode() => HashCode.Combine(x, y, z, w);
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
-
-    public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
     public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
 
     public static Quaternion AngleAxis(float angle, Vector3 axis)
@@ -197,14 +185,12 @@ public struct Color
     public static bool operator !=(Color x, Color y) => !(x == y);
     public override bool Equals(object o) => o is Color c && r == c.r && g == c.g && b == c.b && a == c.a;
     public override int GetHashCode() => HashCode.Combine(r, g, b, a);
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
 }
 
 public struct Rect
 {
     public float x, y, width, height;
     public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
 }
 
 public struct Bounds

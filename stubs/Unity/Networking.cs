@@ -11,47 +11,36 @@ public class UnityWebRequest : IDisposable
 {
     public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
+    readonly string m_url;
     readonly AudioType m_type;
     internal AudioClip m_clip;
-    public string url { get; }
     public Result result { get; private set; }
     public string error { get; private set; }
 
-    internal UnityWebRequest(string url, AudioType type)
-    {
-        this.url = url;
-        m_type = type;
-    }
+    internal UnityWebRequest(string url, AudioType type) { m_url = url; m_type = type; }
 
-    // Reads and decodes the file at once; the operation is done when returned
+    // Reads and decodes the file at once; the returned operation is done
     public UnityWebRequestAsyncOperation SendWebRequest()
     {
-        var path = url.StartsWith("file:///") ? url.Substring("file:///".Length) : url;
+        var path = m_url.StartsWith("file:///") ? m_url.Substring(8) : m_url;
         try
         {
             m_clip = AudioDecoder.Load(path, m_type);
             result = Result.Success;
         }
-        catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
-        {
-            result = Result.ConnectionError;
-            error = "Cannot connect to destination host: " + e.Message;
-        }
         catch (Exception e)
         {
-            result = Result.DataProcessingError;
-            error = "Failed to decode audio: " + e.Message;
+            var io = e is IOException || e is UnauthorizedAccessException;
+            result = io ? Result.ConnectionError : Result.DataProcessingError;
+            error = (io ? "Cannot read file: " : "Cannot decode audio: ") + e.Message;
         }
-        return new UnityWebRequestAsyncOperation { webRequest = this, isDone = true };
+        return new UnityWebRequestAsyncOperation { isDone = true };
     }
 
     public void Dispose() { }
 }
 
-public class UnityWebRequestAsyncOperation : AsyncOperation
-{
-    public UnityWebRequest webRequest { get; internal set; }
-}
+public class UnityWebRequestAsyncOperation : AsyncOperation { }
 
 public static class UnityWebRequestMultimedia
 {
@@ -61,46 +50,30 @@ public static class UnityWebRequestMultimedia
 public sealed class DownloadHandlerAudioClip
 {
     public static AudioClip GetContent(UnityWebRequest www) =>
-        www.m_clip ?? throw new InvalidOperationException("No audio clip: " + (www.error ?? "request not done"));
+        www.m_clip ?? throw new InvalidOperationException("No audio clip: " + www.error);
 }
 
 static class AudioDecoder
 {
     internal static AudioClip Load(string path, AudioType type)
     {
-        if (!File.Exists(path)) throw new FileNotFoundException("File not found: " + path, path);
         var bytes = File.ReadAllBytes(path);
-        if (type == AudioType.UNKNOWN)
-        {
-            var magic = bytes.Length >= 4 ? Encoding.ASCII.GetString(bytes, 0, 4) : "";
-            type = magic == "RIFF" ? AudioType.WAV : magic == "OggS" ? AudioType.OGGVORBIS : AudioType.MPEG;
-        }
+        var magic = bytes.Length >= 4 ? Encoding.ASCII.GetString(bytes, 0, 4) : "";
+        if (type == AudioType.UNKNOWN) type = magic == "RIFF" ? AudioType.WAV : magic == "OggS" ? AudioType.OGGVORBIS : AudioType.MPEG;
         float[] data;
         int channels, rate;
-        switch (type)
+        if (type == AudioType.WAV) data = Wav(bytes, out channels, out rate);
+        else if (type == AudioType.OGGVORBIS)
         {
-            case AudioType.WAV:
-                data = Wav(bytes, out channels, out rate);
-                break;
-            case AudioType.OGGVORBIS:
-                using (var r = new NVorbis.VorbisReader(new MemoryStream(bytes), true))
-                {
-                    channels = r.Channels;
-                    rate = r.SampleRate;
-                    data = ReadAll(r.ReadSamples);
-                }
-                break;
-            case AudioType.MPEG:
-                using (var m = new NLayer.MpegFile(new MemoryStream(bytes)))
-                {
-                    channels = m.Channels;
-                    rate = m.SampleRate;
-                    data = ReadAll(m.ReadSamples);
-                }
-                break;
-            default:
-                throw new NotSupportedException("Audio type " + type);
+            using var r = new NVorbis.VorbisReader(new MemoryStream(bytes), true);
+            (channels, rate, data) = (r.Channels, r.SampleRate, ReadAll(r.ReadSamples));
         }
+        else if (type == AudioType.MPEG)
+        {
+            using var m = new NLayer.MpegFile(new MemoryStream(bytes));
+            (channels, rate, data) = (m.Channels, m.SampleRate, ReadAll(m.ReadSamples));
+        }
+        else throw new NotSupportedException("Audio type " + type);
         if (channels <= 0 || rate <= 0 || data.Length < channels) throw new InvalidDataException("No audio data in " + path);
         var clip = AudioClip.Create(Path.GetFileNameWithoutExtension(path), data.Length / channels, channels, rate, false);
         clip.SetData(data, 0);
@@ -116,11 +89,10 @@ static class AudioDecoder
         return all.ToArray();
     }
 
-    // PCM 8/16/24/32-bit integer or 32/64-bit float, in "fmt " and "data" chunks
+    // PCM 8/16/24/32-bit integer or 32/64-bit float, from the "fmt " and "data" chunks
     static float[] Wav(byte[] b, out int channels, out int rate)
     {
-        if (b.Length < 12 || Encoding.ASCII.GetString(b, 0, 4) != "RIFF" || Encoding.ASCII.GetString(b, 8, 4) != "WAVE")
-            throw new InvalidDataException("Not a RIFF/WAVE file");
+        if (b.Length < 12 || Encoding.ASCII.GetString(b, 8, 4) != "WAVE") throw new InvalidDataException("Not a RIFF/WAVE file");
         int format = 0, bits = 0;
         channels = rate = 0;
         for (var p = 12; p + 8 <= b.Length;)
@@ -131,20 +103,14 @@ static class AudioDecoder
             if (size < 0 || size > b.Length - p) size = b.Length - p;
             if (id == "fmt " && size >= 16)
             {
-                format = BitConverter.ToUInt16(b, p);
-                channels = BitConverter.ToUInt16(b, p + 2);
-                rate = BitConverter.ToInt32(b, p + 4);
-                bits = BitConverter.ToUInt16(b, p + 14);
+                (format, channels, rate, bits) = (BitConverter.ToUInt16(b, p), BitConverter.ToUInt16(b, p + 2), BitConverter.ToInt32(b, p + 4), BitConverter.ToUInt16(b, p + 14));
                 if (format == 0xFFFE && size >= 26) format = BitConverter.ToUInt16(b, p + 24);   // WAVE_FORMAT_EXTENSIBLE
             }
-            else if (id == "data")
+            else if (id == "data" && channels > 0)
             {
-                if (channels == 0) throw new InvalidDataException("WAV data before its format");
-                var step = bits / 8;
-                var s = new float[size / Math.Max(1, step)];
-                for (var i = 0; i < s.Length; i++)
-                {
-                    var q = p + i * step;
+                var step = Math.Max(1, bits / 8);
+                var s = new float[size / step];
+                for (int i = 0, q = p; i < s.Length; i++, q += step)
                     s[i] = (format, bits) switch
                     {
                         (3, 32) => BitConverter.ToSingle(b, q),
@@ -155,11 +121,10 @@ static class AudioDecoder
                         (1, 32) => BitConverter.ToInt32(b, q) / 2147483648f,
                         _ => throw new NotSupportedException($"WAV format {format} with {bits} bits"),
                     };
-                }
                 return s;
             }
             p += size + (size & 1);
         }
-        throw new InvalidDataException("WAV without a data chunk");
+        throw new InvalidDataException("WAV without format or data");
     }
 }

@@ -46,7 +46,6 @@ public class Object
     }
 
     public static T[] FindObjectsOfType<T>() where T : Object => Engine.Scene().OfType<T>().ToArray();
-    public static T FindObjectOfType<T>() where T : Object => Engine.Scene().OfType<T>().FirstOrDefault();
 
     internal static void Kill(Object o)
     {
@@ -76,13 +75,10 @@ public class Object
     }
 
     public static T Instantiate<T>(T original) where T : Object => Clone(original, null, false, null);
-    public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, false, null);
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
         Clone(original, parent, worldPositionStays, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
         Clone(original, null, false, (position, rotation));
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-        Clone(original, parent, false, (position, rotation));
 
     // Copies the whole GameObject hierarchy of `original`: components get deep copies of their fields, and
     // references into the copied hierarchy are pointed at the copy.
@@ -231,8 +227,6 @@ public sealed class GameObject : Object
         return default;
     }
     public Component GetComponent(Type type) => m_comps.FirstOrDefault(type.IsInstanceOfType);
-    public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
-    public T[] GetComponents<T>() => m_comps.OfType<T>().ToArray();
 
     public T[] GetComponentsInChildren<T>(bool includeInactive = false)
     {
@@ -266,8 +260,6 @@ public class Component : Object
     public Transform transform => m_go.transform;
     public T GetComponent<T>() => m_go.GetComponent<T>();
     public Component GetComponent(Type type) => m_go.GetComponent(type);
-    public bool TryGetComponent<T>(out T component) => m_go.TryGetComponent(out component);
-    public T[] GetComponents<T>() => m_go.GetComponents<T>();
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_go.GetComponentsInChildren<T>(includeInactive);
     public T GetComponentInChildren<T>(bool includeInactive = false) => m_go.GetComponentInChildren<T>(includeInactive);
     public T GetComponentInParent<T>(bool includeInactive = false) => m_go.GetComponentInParent<T>(includeInactive);
@@ -297,7 +289,7 @@ public class ScriptableObject : Object
 }
 
 // Local position/rotation/scale; world values are the parent's world transform applied to the local ones
-public class Transform : Component, IEnumerable
+public class Transform : Component
 {
     internal Transform m_parent;
     internal List<Transform> m_children = new();
@@ -326,10 +318,8 @@ public class Transform : Component, IEnumerable
     public Vector3 forward => rotation * Vector3.forward;
 
     public Transform parent { get => m_parent; set => SetParent(value); }
-    public Transform root => m_parent != null ? m_parent.root : this;
     public int childCount => m_children.Count;
     public Transform GetChild(int index) => m_children[index];
-    public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
 
     // A direct child by name ("a/b" walks down)
     public Transform Find(string n)

@@ -20,7 +20,6 @@ public struct LayerMask
     public static implicit operator LayerMask(int value) => new() { value = value };
 
     public static int NameToLayer(string layerName) => layerName == null ? -1 : Array.IndexOf(s_names, layerName);
-    public static string LayerToName(int layer) => layer >= 0 && layer < s_names.Length ? s_names[layer] ?? "" : "";
     public static int GetMask(params string[] layerNames)
     {
         var mask = 0;
@@ -68,9 +67,8 @@ public static class Physics
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo,
         float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
     {
-        var hits = Cast(origin, direction, maxDistance, layerMask);
-        hitInfo = hits.FirstOrDefault();
-        return hits.Count > 0;
+        hitInfo = Cast(origin, direction, maxDistance, layerMask).FirstOrDefault();
+        return hitInfo.collider != null;
     }
 
     public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,

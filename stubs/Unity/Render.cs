@@ -4,9 +4,9 @@ using System;
 
 namespace UnityEngine;
 
-public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+public enum TextureFormat { RGBA32 = 4 }
 public enum RenderTextureFormat { ARGB32 = 0 }
-public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
+public enum RenderTextureReadWrite { sRGB = 2 }
 
 // Pixels row by row from the bottom-left corner, as in Unity
 public class Texture : Object
@@ -25,7 +25,6 @@ public class Texture : Object
 
 public sealed class Texture2D : Texture
 {
-    public Texture2D(int width, int height) : base(width, height) { }
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : base(width, height) { }
 
     public Color[] GetPixels() => (Color[])m_pixels.Clone();
@@ -86,7 +85,6 @@ public sealed class Sprite : Object
     public Texture2D texture { get; private set; }
     public Rect rect { get; private set; }
     public Rect textureRect => rect;
-    public Vector2 pivot { get; private set; }      // in pixels, as Unity reports it
     public float pixelsPerUnit { get; private set; }
 
     Sprite() { }
@@ -94,14 +92,13 @@ public sealed class Sprite : Object
     public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) => new()
     {
         texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit,
-        pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
     };
 }
 
 public sealed class LineRenderer : Component
 {
     Vector3[] m_positions = { Vector3.zero, Vector3.forward };
-    public bool enabled = true, useWorldSpace = true;
+    public bool useWorldSpace = true;
     public Color startColor = Color.white, endColor = Color.white;
     public float startWidth = 1f, endWidth = 1f;
 
@@ -112,7 +109,6 @@ public sealed class LineRenderer : Component
     }
     public void SetPositions(Vector3[] positions) =>
         Array.Copy(positions, m_positions, Math.Min(positions.Length, m_positions.Length));
-    public void SetPosition(int index, Vector3 position) => m_positions[index] = position;
     public Vector3 GetPosition(int index) => m_positions[index];
 }
 

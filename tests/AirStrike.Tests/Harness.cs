@@ -29,6 +29,8 @@ public abstract class WorldTest : IDisposable
         if (Plugin == null) Plugin = Chainloader.Load(typeof(AirStrike.Plugin).Assembly);
         foreach (var entry in Plugin.Config.Entries) entry.BoxedValue = entry.DefaultValue;
         if (Aim.Active) Aim.Cancel();
+        typeof(Aim).GetField("s_mode", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+            .SetValue(null, StrikeMode.Bombs);
         if (start) Start(World.Mode.Single, 0);
     }
 

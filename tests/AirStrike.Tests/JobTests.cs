@@ -66,17 +66,15 @@ public class JobTests : WorldTest
         Look(Target);
         Horn();
         Assert.True(Aim.Active);
-        var marker = GameObject.Find("AirStrike_Marker");
+        var marker = Object.FindObjectsOfType<LineRenderer>().First(l => l.name == "outline").transform.parent.gameObject;
         var outline = marker.GetComponentsInChildren<LineRenderer>(true).First(l => l.name == "outline");
         Assert.True(marker.activeSelf);
         Assert.Equal(new Color(1f, 0.15f, 0.1f, 0.9f), outline.startColor);
 
-        ZInput.Click(0);
         Set("Horn", "ToggleModeKey", KeyCode.R);
         ZInput.PressKey(KeyCode.R);
         Run(0.05f);
         Assert.Equal(new Color(1f, 0.55f, 0.05f, 0.9f), outline.startColor);   // napalm
-        Assert.Equal(0, Player.m_localPlayer.m_attacks);                         // attack swallowed while aiming
         ZInput.PressKey(KeyCode.R);
         Run(0.05f);
         Assert.Equal(65, outline.positionCount);                                 // helicopter ring
@@ -85,6 +83,7 @@ public class JobTests : WorldTest
         Look(Player.m_localPlayer.transform.position + Vector3.up * 50f);        // the sky: no target
         Click(0);
         Assert.Contains("No target", MessageHud.instance.m_lastMessage);
+        Assert.Equal(0, Player.m_localPlayer.m_attacks);                         // the click never reached the player
         Click(1);
         Assert.False(Aim.Active);
 
@@ -131,7 +130,7 @@ public class JobTests : WorldTest
         Assert.True(GameCamera.instance.m_shakes >= Cfg.BombCount);
         Run(1100f / Cfg.Speed);
         Assert.Empty(Object.FindObjectsOfType<StrikeRunner>());
-        Assert.False(GameObject.Find("AirStrike_Bomber"));
+        Assert.Equal(0, GameObjectsNamed("AirStrike_Bomber"));
     }
 
     [Fact]
@@ -148,7 +147,7 @@ public class JobTests : WorldTest
         var spawners = Object.FindObjectsOfType<CinderSpawner>();
         Assert.InRange(spawners.Count(s => s.name.StartsWith("HouseFire")), 1, 6);
         Run(5f);
-        Assert.True(CinderSpawner.s_total > 0);                                  // vanilla would refuse here
+        Assert.True(CinderSpawner.s_totalSpawned > 0);                                  // vanilla would refuse here
     }
 
     [Fact]

@@ -56,7 +56,7 @@ public class NetTests : WorldTest
         Assert.True(other.WaitFor("loaded"), other.Output);
         other.Send("spawn enemy Troll 0 60 5000");
         var troll = World.SpawnCharacter("Troll", new Vector3(0f, 0f, 60f), 5000f, Character.Faction.ForestMonsters);
-        Until(() => ZNet.instance.GetPeers().Count == 1);
+        Until(() => ZNet.instance.m_peers.Count == 1);
 
         Call(new Vector3(0f, 0f, 60f), 2);
         Assert.True(other.WaitFor("Viking called in an air strike!"), other.Output);

@@ -83,9 +83,11 @@ public class RuleTests : WorldTest
         World.SpawnWard(new Vector3(-100f, 0f, 0f), 10f);
         Effects.Explode(new Vector3(-100f, 0f, 12f), true);                       // the crater's rim reaches the ward
         Effects.RocketBlast(new Vector3(-100f, 0f, 0f));
+        Run(0.1f);
         Assert.Equal(count, TerrainOp.s_applied.Count);
         Effects.Explode(new Vector3(0f, 0f, 200f), true);
         Effects.RocketBlast(new Vector3(0f, 0f, 200f));
+        Run(0.1f);
         Assert.Equal(count + 2, TerrainOp.s_applied.Count);
         Floating.s_liquidLevel = 1f;
         try
