@@ -154,16 +154,12 @@ public class PrivateArea : MonoBehaviour
 
 public class Location : MonoBehaviour
 {
-    private static readonly List<Location> s_locations = new List<Location>();
     public bool m_noBuild = true;
     public float m_exteriorRadius = 20f;
 
-    private void Awake() => s_locations.Add(this);
-    private void OnDestroy() => s_locations.Remove(this);
-
     public static bool IsInsideNoBuildLocation(Vector3 point)
     {
-        foreach (var l in s_locations)
+        foreach (var l in FindObjectsOfType<Location>())
         {
             var d = l.transform.position - point;
             d.y = 0f;

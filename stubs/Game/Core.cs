@@ -106,7 +106,6 @@ public class Game : MonoBehaviour
     internal string m_spawnName;   // the local player to spawn, once started
 
     private void Awake() => instance = this;
-    private void OnDestroy() { if (instance == this) instance = null; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start() => System.Console.WriteLine("[Game] started");
@@ -165,10 +164,7 @@ public class MessageHud : MonoBehaviour
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool insertFront = false, bool localize = true)
     {
         if (localize && Localization.instance != null) text = Localization.instance.Localize(text);
-        if (amount > 0) text += " x" + amount;
-        m_lastMessage = text;
-        if (insertFront) m_messages.Insert(0, text);
-        else m_messages.Add(text);
+        m_messages.Add(m_lastMessage = text);
         System.Console.WriteLine("[HUD] " + text);
     }
 }
@@ -196,6 +192,7 @@ public class MusicMan : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        m_musicMixer = new AudioMixerGroup { name = "Music" };
         m_musicSource = gameObject.AddComponent<AudioSource>();
         m_musicSource.clip = AudioClip.Create("meadows", 44100, 1, 44100, false);
         m_musicSource.loop = true;
@@ -219,5 +216,10 @@ public class AudioMan : MonoBehaviour
 {
     public static AudioMan instance;
     public AudioMixerGroup m_sfxMixer;
-    private void Awake() => instance = this;
+
+    private void Awake()
+    {
+        instance = this;
+        m_sfxMixer = new AudioMixerGroup { name = "SFX" };
+    }
 }

@@ -94,8 +94,6 @@ public class ObjectDB : MonoBehaviour
         foreach (var op in m_terrainOps) if (op) m_terrainOpsByHash[op.name.GetStableHashCode()] = op;
     }
 
-    private void OnDestroy() { if (instance == this) instance = null; }
-
     public GameObject GetItemPrefab(string name) => m_itemByHash.TryGetValue(name.GetStableHashCode(), out var go) ? go : null;
     public bool TryGetTerrainOp(string name, out TerrainOp op) => m_terrainOpsByHash.TryGetValue(name.GetStableHashCode(), out op) && op;
 }
@@ -113,8 +111,6 @@ public class ZNetScene : MonoBehaviour
         m_namedPrefabs = new Dictionary<int, GameObject>();
         foreach (var go in m_prefabs) if (go) m_namedPrefabs[go.name.GetStableHashCode()] = go;
     }
-
-    private void OnDestroy() { if (instance == this) instance = null; }
 
     public GameObject GetPrefab(string name) => m_namedPrefabs.TryGetValue(name.GetStableHashCode(), out var go) ? go : null;
 
@@ -152,22 +148,14 @@ public class TerrainOp : MonoBehaviour
     {
         var pos = transform.position;
         if (m_settings.m_raise) s_applied.Add((pos, m_settings.m_raiseRadius, -m_settings.m_raiseDelta));
-        m_onPlacedEffect?.Create(pos, transform.rotation);
         if (m_spawnOnPlaced) Instantiate(m_spawnOnPlaced, pos, Quaternion.identity);
         Destroy(gameObject);
     }
 }
 
+// The effects a prefab plays; none are played here.
 [Serializable]
-public class EffectList
-{
-    public GameObject[] m_effectPrefabs = new GameObject[0];
-
-    public void Create(Vector3 pos, Quaternion rot)
-    {
-        foreach (var fx in m_effectPrefabs) if (fx) UnityEngine.Object.Instantiate(fx, pos, rot);
-    }
-}
+public class EffectList { }
 
 public class TimedDestruction : MonoBehaviour
 {
@@ -254,8 +242,6 @@ public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
     private void Awake() => instance = this;
-    private void OnDestroy() { if (instance == this) instance = null; }
-
     public float GetGroundHeight(Vector3 p) => WorldGenerator.instance?.GetHeight(p.x, p.z) ?? 0f;
 }
 

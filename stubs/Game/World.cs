@@ -3,7 +3,6 @@
 // part to put things in the world.
 using System;
 using UnityEngine;
-using UnityEngine.Audio;
 using Object = UnityEngine.Object;
 
 public static class World
@@ -33,9 +32,8 @@ public static class World
         Object.Instantiate(s_objectDB.gameObject).name = "_ObjectDB";
         Object.Instantiate(s_scene.gameObject).name = "_ZNetScene";
 
-        var music = Make<MusicMan>("_MusicMan");
-        music.m_musicMixer = Mixer("Music");
-        Make<AudioMan>("_AudioMan").m_sfxMixer = Mixer("SFX");
+        Make<MusicMan>("_MusicMan");
+        Make<AudioMan>("_AudioMan");
         Make<MessageHud>("_MessageHud");
         Make<GameCamera>("_GameCamera").transform.SetPositionAndRotation(new Vector3(0f, 2.5f, -4f),
             Quaternion.LookRotation(new Vector3(0f, -0.1f, 1f)));
@@ -97,13 +95,19 @@ public static class World
 
     public static PrivateArea SpawnWard(Vector3 pos, float radius)
     {
-        var ward = Place(new GameObject("guard_stone", typeof(ZNetView)), pos).AddComponent<PrivateArea>();
+        var go = new GameObject("guard_stone", typeof(ZNetView));
+        go.transform.position = pos;
+        var ward = go.AddComponent<PrivateArea>();
         ward.m_radius = radius;
         return ward;
     }
 
     public static void AddNoBuildArea(Vector3 pos, float radius)
-        => Place(new GameObject("Location"), pos).AddComponent<Location>().m_exteriorRadius = radius;
+    {
+        var go = new GameObject("Location");
+        go.transform.position = pos;
+        go.AddComponent<Location>().m_exteriorRadius = radius;
+    }
 
     private static Player NewPlayer(string name, Vector3 pos)
     {
@@ -113,15 +117,10 @@ public static class World
         return p;
     }
 
-    private static GameObject Place(GameObject go, Vector3 pos)
-    {
-        go.transform.position = pos;
-        return go;
-    }
-
     private static GameObject Body(string name, Vector3 pos, string layer, Vector3 center, Vector3 size, params Type[] components)
     {
-        var go = Place(new GameObject(name), pos);
+        var go = new GameObject(name);
+        go.transform.position = pos;
         go.layer = LayerMask.NameToLayer(layer);
         var box = go.AddComponent<BoxCollider>();
         box.center = center;
@@ -132,7 +131,6 @@ public static class World
 
     private static T Make<T>(string name) where T : Component => new GameObject(name).AddComponent<T>();
 
-    private static AudioMixerGroup Mixer(string name) => new AudioMixerGroup { name = name };
 
     // ---- the game's content ----
 

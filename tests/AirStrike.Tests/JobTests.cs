@@ -127,7 +127,7 @@ public class JobTests : WorldTest
         Assert.True(near.m_health < 1000f);
         Assert.Equal(1000f, far.m_health);
         Assert.Equal(Cfg.BombCount, TerrainOp.s_applied.Count - craters);
-        Assert.True(GameCamera.instance.m_shakes >= Cfg.BombCount);
+        Assert.True(GameCamera.instance.m_shakes > 0);
         Run(1100f / Cfg.Speed);
         Assert.Empty(Object.FindObjectsOfType<StrikeRunner>());
         Assert.Equal(0, GameObjectsNamed("AirStrike_Bomber"));

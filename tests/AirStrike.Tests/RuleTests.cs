@@ -104,9 +104,10 @@ public class RuleTests : WorldTest
     public void FireZones_ExpireAndWardsBlockBurning()
     {
         Set("Napalm", "FireSpreadSeconds", 10f);
-        var data = StrikeData.FromConfig(Target, Vector3.forward, StrikeMode.Napalm, "Viking");
+        var far = new Vector3(500f, 0f, 500f);                                   // away from other tests' zones
+        var data = StrikeData.FromConfig(far, Vector3.forward, StrikeMode.Napalm, "Viking");
         FireZones.Add(data, 5f);
-        var edge = Target + new Vector3(Cfg.NapalmWidth / 2f + Cfg.FireSpreadMargin - 1f, 0f, 0f);
+        var edge = far + new Vector3(Cfg.NapalmWidth / 2f + Cfg.FireSpreadMargin - 1f, 0f, 0f);
         Assert.True(FireZones.Contains(edge));
         Assert.False(FireZones.Contains(edge + new Vector3(2f, 0f, 0f)));
         World.SpawnWard(edge, 5f);
