@@ -112,11 +112,11 @@ public class Player : Humanoid
     }
 }
 
-// Feeds the local player's controls each frame: left mouse attacks, right mouse blocks,
-// the keys 1-8 use the inventory's items.
+// Feeds the local player's controls each physics step (before Update): left mouse attacks,
+// right mouse blocks, the keys 1-8 use the inventory's items.
 public class PlayerController : MonoBehaviour
 {
-    private void Update()
+    private void FixedUpdate()
     {
         var p = GetComponent<Player>();
         if (!p || p != Player.m_localPlayer || p.IsDead()) return;

@@ -12,7 +12,6 @@ public static class Time
     public static float time { get; internal set; }
     public static float deltaTime { get; internal set; }
     public static float unscaledTime { get; internal set; }
-    public static float unscaledDeltaTime { get; internal set; }
     public static int frameCount { get; internal set; }
 }
 
@@ -25,7 +24,7 @@ public static class Engine
 
     public static void Step(float dt)
     {
-        Time.deltaTime = Time.unscaledDeltaTime = dt;
+        Time.deltaTime = dt;
         Time.time += dt;
         Time.unscaledTime += dt;
         Time.frameCount++;
@@ -36,6 +35,8 @@ public static class Engine
                 b.m_started = true;
                 if (Send(b, "Start") is IEnumerator e) b.StartCoroutine(e);
             }
+        // One physics step a frame: FixedUpdate runs before Update, as in Unity
+        foreach (var b in live) if (b.m_started && Runs(b)) Send(b, "FixedUpdate");
         foreach (var b in live) if (b.m_started && Runs(b)) Send(b, "Update");
         foreach (var c in s_routines.ToArray()) c.Tick();
         s_routines.RemoveAll(c => c.m_done);

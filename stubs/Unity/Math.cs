@@ -12,7 +12,7 @@ public struct Vector2
     public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
 }
 
-public struct Vector3 : IEquatable<Vector3>
+public struct Vector3
 {
     public float x, y, z;
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
@@ -39,8 +39,7 @@ public struct Vector3 : IEquatable<Vector3>
     // Unity compares with a tolerance of 1e-5 on the distance
     public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
     public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
-    public bool Equals(Vector3 o) => x == o.x && y == o.y && z == o.z;
-    public override bool Equals(object o) => o is Vector3 v && Equals(v);
+    public override bool Equals(object o) => o is Vector3 v && x == v.x && y == v.y && z == v.z;
     public override int GetHashCode() => HashCode.Combine(x, y, z);
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
 
@@ -174,7 +173,7 @@ public struct Color
     public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public static Color white => new(1, 1, 1);
     public static Color black => new(0, 0, 0);
-    public static Color clear => new(0, 0, 0, 0);
+    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     public static Color Lerp(Color x, Color y, float t)
     {
         t = Mathf.Clamp01(t);

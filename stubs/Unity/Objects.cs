@@ -13,8 +13,6 @@ public enum Space { World, Self }
 
 public class Object
 {
-    static int s_ids;
-    int m_id;
     internal int m_state;       // 0 alive, 1 being destroyed (OnDestroy running), 2 destroyed
     internal string m_name = "";
 
@@ -23,7 +21,6 @@ public class Object
         get => this is Component c ? c.m_go?.m_name : m_name;
         set { if (this is Component c) c.m_go.m_name = value; else m_name = value; }
     }
-    public int GetInstanceID() => m_id != 0 ? m_id : m_id = ++s_ids;
     public override string ToString() => $"{name} ({GetType().FullName})";
 
     // A destroyed object equals null, as in Unity
@@ -33,7 +30,7 @@ public class Object
         (object)a == null ? !Alive(b) : (object)b == null ? !Alive(a) : ReferenceEquals(a, b);
     public static bool operator !=(Object a, Object b) => !(a == b);
     public override bool Equals(object o) => o is Object x ? this == x : o == null && !Alive(this);
-    public override int GetHashCode() => GetInstanceID();
+    public override int GetHashCode() => RuntimeHelpers.GetHashCode(this);
 
     // Destroy happens at the end of the frame (or later, after t seconds); DestroyImmediate at once
     public static void Destroy(Object obj, float t = 0f) { if (obj) Engine.QueueDestroy(obj, Time.time + t); }
@@ -90,7 +87,7 @@ public class Object
         var map = new Dictionary<object, object>(new RefEq());
         MapTree(src, map);
         foreach (var pair in map.ToArray())
-            if (pair.Key is Component c) CopyFields(c, pair.Value, map);
+            if (pair.Key is Component c) CopyInto(c, pair.Value, typeof(Component), map);
 
         var root = (GameObject)map[src];
         root.m_name = src.m_name + "(Clone)";
@@ -124,12 +121,11 @@ public class Object
 
     const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
-    // Every instance field up the type chain, stopping at Component's own bookkeeping
-    static void CopyFields(object src, object dst, Dictionary<object, object> map)
+    // Every instance field up the type chain until `stop` (for components: Component's own bookkeeping)
+    static void CopyInto(object src, object dst, Type stop, Dictionary<object, object> map)
     {
-        for (var t = src.GetType(); t != typeof(Component) && t != typeof(Object) && t != typeof(object) && t != null; t = t.BaseType)
-            foreach (var f in t.GetFields(Fields))
-                f.SetValue(dst, Copy(f.GetValue(src), map));
+        for (var t = src.GetType(); t != stop && t != null; t = t.BaseType)
+            foreach (var f in t.GetFields(Fields)) f.SetValue(dst, Copy(f.GetValue(src), map));
     }
 
     // Arrays, List<T>, structs and [Serializable] classes are copied deeply; Unity objects are mapped into the
@@ -160,16 +156,13 @@ public class Object
         if (t.Namespace != null && t.Namespace.StartsWith("System")) return v;
         if (t.IsValueType)
         {
-            // v is a fresh box of the field's value: fix its fields in place
-            for (var b = t; b != null && b != typeof(ValueType); b = b.BaseType)
-                foreach (var f in b.GetFields(Fields)) f.SetValue(v, Copy(f.GetValue(v), map));
+            CopyInto(v, v, typeof(ValueType), map);     // v is a fresh box of the field's value
             return v;
         }
         if (!t.IsSerializable) return v;
         var obj = RuntimeHelpers.GetUninitializedObject(t);
         map[v] = obj;
-        for (var b = t; b != null && b != typeof(object); b = b.BaseType)
-            foreach (var f in b.GetFields(Fields)) f.SetValue(obj, Copy(f.GetValue(v), map));
+        CopyInto(v, obj, typeof(object), map);
         return obj;
     }
 
@@ -188,7 +181,6 @@ public sealed class GameObject : Object
     public int layer;
     public Transform transform { get; }
 
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name)
     {
         m_name = name;

@@ -62,7 +62,6 @@ public struct RaycastHit
 public static class Physics
 {
     public const int DefaultRaycastLayers = ~4;     // all but "Ignore Raycast"
-    public const int AllLayers = -1;
 
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo,
         float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
@@ -80,7 +79,7 @@ public static class Physics
     public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers) =>
         Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask);
 
-    public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers) =>
+    public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1) =>
         Colliders(layerMask).Where(c => (c.bounds.ClosestPoint(position) - position).sqrMagnitude <= radius * radius).ToArray();
 
     // Enabled colliders on active objects whose layer is in the mask
