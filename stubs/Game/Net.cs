@@ -16,7 +16,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public uint ID { get; private set; }
 
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
-    public bool IsNone() => UserID == 0 && ID == 0;
     public bool Equals(ZDOID o) => UserID == o.UserID && ID == o.ID;
     public override bool Equals(object o) => o is ZDOID z && Equals(z);
     public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID * 397;
