@@ -162,9 +162,8 @@ internal static class Program
         Out.WriteLine($"craters: {TerrainOp.s_applied.Count}, fires: {Object.FindObjectsOfType<CinderSpawner>().Length}, cinders: {CinderSpawner.s_totalSpawned}");
         var aoes = Object.FindObjectsOfType<Aoe>();
         Out.WriteLine($"explosions: {aoes.Count(x => x.name.Contains("Explosion"))}, pools: {aoes.Count(x => x.name.Contains("Napalm"))}");
-        var music = typeof(MusicMan).GetField("m_musicSource", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(MusicMan.instance) as AudioSource;
         var strike = Named("AirStrikeMusic");
-        Out.WriteLine($"game music volume: {music.volume:0.##}, strike music: " +
+        Out.WriteLine($"game music volume: {MusicMan.instance.GetCurrentVolume():0.##}, strike music: " +
             (strike && strike.GetComponentsInChildren<AudioSource>(true).Any(s => s.isPlaying) ? "playing" : "off"));
     }
 }

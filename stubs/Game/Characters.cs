@@ -49,7 +49,6 @@ public class Character : MonoBehaviour
     public bool IsDead() => m_health <= 0f;
     public bool IsTamed() => m_tamed;
     public Faction GetFaction() => m_faction;
-    public float GetHealth() => m_health;
     public float GetMaxHealth() => m_maxHealth;
     public Vector3 GetCenterPoint() => transform.position + Vector3.up * 1f;
 
@@ -113,7 +112,7 @@ public class Player : Humanoid
 }
 
 // Feeds the local player's controls each physics step (before Update): left mouse attacks,
-// right mouse blocks, the keys 1-8 use the inventory's items.
+// right mouse blocks.
 public class PlayerController : MonoBehaviour
 {
     private void FixedUpdate()
@@ -122,8 +121,6 @@ public class PlayerController : MonoBehaviour
         if (!p || p != Player.m_localPlayer || p.IsDead()) return;
         p.SetControls(Vector3.zero, ZInput.GetMouseButtonDown(0), ZInput.GetMouseButton(0),
             ZInput.GetMouseButtonDown(2), ZInput.GetMouseButton(2), ZInput.GetMouseButtonDown(1), ZInput.GetMouseButton(1));
-        for (int i = 0; i < 8 && i < p.m_inventory.Count; i++)
-            if (ZInput.GetKeyDown(KeyCode.Alpha1 + i, false)) p.UseItem(p.m_inventory[i], false);
     }
 }
 
@@ -185,8 +182,6 @@ public class Projectile : MonoBehaviour
 // m_hitInterval, while m_ttl lasts; each object at most once per round.
 public class Aoe : MonoBehaviour
 {
-    public static int s_hitAoes, s_hits;  // Aoe that ever hit something, hits in all
-
     public HitData.DamageTypes m_damage;
     public float m_radius = 4f, m_hitInterval, m_ttl = 1f, m_ttlMax, m_attackForce, m_hitNoise;
     public bool m_useAttackSettings = true, m_hitTerrain, m_hitOwner, m_hitSame, m_hitFriendly = true, m_hitEnemy = true;
@@ -197,7 +192,6 @@ public class Aoe : MonoBehaviour
     public float m_launchForceUpFactor;
     public int m_toolTier;
     public GameObject m_spawnOnHitTerrain;
-    public int m_hitCount;
     private float m_age, m_hitTimer;
 
     private void Start()
@@ -244,8 +238,6 @@ public class Aoe : MonoBehaviour
             if (ch) ch.Damage(hit);
             var piece = go.GetComponent<WearNTear>();
             if (!ch && piece) piece.Damage(hit);
-            if (m_hitCount++ == 0) s_hitAoes++;
-            s_hits++;
         }
     }
 

@@ -157,14 +157,13 @@ public class MessageHud : MonoBehaviour
 
     public static MessageHud instance;
     public string m_lastMessage;
-    public readonly List<string> m_messages = new List<string>();  // this session's, oldest first
 
     private void Awake() => instance = this;
 
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool insertFront = false, bool localize = true)
     {
         if (localize && Localization.instance != null) text = Localization.instance.Localize(text);
-        m_messages.Add(m_lastMessage = text);
+        m_lastMessage = text;
         System.Console.WriteLine("[HUD] " + text);
     }
 }

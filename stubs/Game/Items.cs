@@ -168,12 +168,11 @@ public class TimedDestruction : MonoBehaviour
     }
 }
 
-// Every m_spawnInterval asks CanSpawnCinder and, when allowed, throws a cinder that lands
-// within m_spread; Cinder.CanBurn says whether what it lands on catches fire.
+// Every m_spawnInterval asks CanSpawnCinder and, when allowed, counts a cinder thrown.
 public class CinderSpawner : MonoBehaviour
 {
     public static int s_totalSpawned;
-    public float m_spawnInterval = 1f, m_spread = 3f;
+    public float m_spawnInterval = 1f;
     public int m_spawned, m_maxSpawns;   // m_maxSpawns 0: no limit
     public GameObject m_fuel;
     private float m_timer;
@@ -193,14 +192,6 @@ public class CinderSpawner : MonoBehaviour
         if (!CanSpawnCinder(transform, ref biome)) return;
         m_spawned++;
         s_totalSpawned++;
-        var d = UnityEngine.Random.insideUnitCircle * m_spread;
-        var from = transform.position + new Vector3(d.x, 5f, d.y);
-        var mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
-        if (Physics.Raycast(from, Vector3.down, out var hit, 20f, mask) && Cinder.CanBurn(hit.collider, hit.point, out var terrain))
-        {
-            if (terrain) Cinder.s_landedOnGround++;
-            else Cinder.s_landedOnPieces++;
-        }
     }
 
     // Vanilla: cinders only fly in the Ashlands.
@@ -210,8 +201,6 @@ public class CinderSpawner : MonoBehaviour
 
 public class Cinder : MonoBehaviour
 {
-    public static int s_landedOnGround, s_landedOnPieces;  // cinders that landed on something that burns
-
     // Vanilla: a building piece burns, and so does dry terrain; nothing burns under liquid.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool CanBurn(Collider collider, Vector3 point, out bool isTerrain)
@@ -249,8 +238,7 @@ public class ZoneSystem : MonoBehaviour
 public class WorldGenerator
 {
     public static WorldGenerator instance;
-    public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
 
     public float GetHeight(float x, float z) => 0f;
-    public Heightmap.Biome GetBiome(Vector3 point) => m_biome;
+    public Heightmap.Biome GetBiome(Vector3 point) => Heightmap.Biome.Meadows;
 }

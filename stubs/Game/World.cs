@@ -18,7 +18,7 @@ public static class World
         Floating.s_liquidLevel = -10000f;
         InventoryGui.s_visible = Menu.s_visible = TextInput.s_visible = Minimap.s_open = Console.s_visible = false;
         TerrainOp.s_applied.Clear();
-        Aoe.s_hits = Aoe.s_hitAoes = CinderSpawner.s_totalSpawned = Cinder.s_landedOnGround = Cinder.s_landedOnPieces = 0;
+        CinderSpawner.s_totalSpawned = 0;
         if (!s_assets) BuildAssets();
 
         var net = Make<ZNet>("_NetworkManager");

@@ -204,17 +204,13 @@ public class JobTests : WorldTest
             Call(Target);
             Run(1f);
             Assert.True(Sounds.MusicPlaying);
-            Assert.Equal(0f, MusicSource().volume);
+            Assert.Equal(0f, MusicMan.instance.GetCurrentVolume());
             Run(Cfg.Arrival + 40f);
             Assert.False(Sounds.MusicPlaying);
-            Assert.True(MusicSource().volume > 0f);
+            Assert.True(MusicMan.instance.GetCurrentVolume() > 0f);
         }
         finally { Directory.Delete(dir, true); Sounds.RotorRecording = Sounds.Voice = Sounds.Music = null; }
     }
-
-    private static AudioSource MusicSource() => (AudioSource)typeof(MusicMan)
-        .GetField("m_musicSource", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-        .GetValue(MusicMan.instance);
 
     private static void Wav(string path, float seconds)
     {
