@@ -156,10 +156,12 @@ public class JobTests : WorldTest
         var enemy = World.SpawnCharacter("Troll", Target, 5000f, Character.Faction.ForestMonsters);
         var outside = World.SpawnCharacter("Greydwarf", Target + new Vector3(Cfg.HeliZone + 10f, 0f, 0f), 500f, Character.Faction.ForestMonsters);
         var deer = World.SpawnCharacter("Deer", Target + new Vector3(3f, 0f, 0f), 500f, Character.Faction.AnimalsVeg);
+        Set("Valkyries", "RocketDamage", 0f);                                    // what hurts is the guns
         Call(Target, 2);
         Assert.Equal(Cfg.HeliCount, GameObjectsNamed("AirStrike_Helicopter"));
         Run(Cfg.HeliArrival + Cfg.HeliOrbitSeconds + 25f);
-        Assert.True(enemy.m_health < 5000f - Cfg.RocketDamage);
+        Assert.True(enemy.m_health < 5000f);
+        Assert.Equal(Cfg.HeliCount * Cfg.Rockets, TerrainOp.s_applied.Count);  // every rocket burst by the enemy
         Assert.Equal(500f, outside.m_health);
         Assert.Equal(500f, deer.m_health);
         Assert.Equal(0, GameObjectsNamed("AirStrike_Helicopter"));
