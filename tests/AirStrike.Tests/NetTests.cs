@@ -60,7 +60,7 @@ public class NetTests : WorldTest
 
         Call(new Vector3(0f, 0f, 60f), 2);
         Assert.True(other.WaitFor("Viking called in an air strike!"), other.Output);
-        other.WaitFor("never", Cfg.HeliArrival + 10f);
+        other.WaitFor("never printed", Cfg.HeliArrival + 10f);                  // runs this game while the squadron fights
         Assert.True(troll.m_health < 5000f);
         other.Send("state");
         Assert.True(other.WaitFor("creature Troll: 5000 hp"), other.Output);
