@@ -42,15 +42,14 @@ internal static class Program
 
         var clock = System.Diagnostics.Stopwatch.StartNew();
         var next = 0.0;
-        while (true)
+        for (var quit = false; !quit && !(lines.IsCompleted && Time.time >= s_waitUntil);)
         {
-            while (Time.time >= s_waitUntil && lines.TryTake(out var line))
+            while (!quit && Time.time >= s_waitUntil && lines.TryTake(out var line))
             {
-                if (line.Trim() == "quit") { lines.CompleteAdding(); break; }
+                quit = line.Trim() == "quit";
                 try { Run(line.Trim().Split(' ', System.StringSplitOptions.RemoveEmptyEntries)); }
                 catch (System.Exception e) { Out.WriteLine("error: " + e.Message); }
             }
-            if (lines.IsCompleted && Time.time >= s_waitUntil) break;
             Engine.Step(Frame);
             next += Frame;
             var sleep = next - clock.Elapsed.TotalSeconds;
@@ -99,6 +98,7 @@ internal static class Program
             case "lang": Localization.instance.SetLanguage(a[1]); break;
             case "menu": Menu(); break;
             case "state": State(); break;
+            case "quit": break;
             default: Out.WriteLine("unknown command " + a[0]); break;
         }
     }
