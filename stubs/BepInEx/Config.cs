@@ -11,25 +11,20 @@ namespace BepInEx.Configuration;
 
 public class ConfigFile
 {
-    private static readonly Logging.ManualLogSource Log = Logging.Logger.CreateLogSource("BepInEx");
     private readonly List<ConfigEntryBase> _entries = new();
-    // Values in the file that no entry is bound to (yet); Save keeps them.
-    private readonly Dictionary<(string Section, string Key), string> _orphans = new();
+    private readonly Dictionary<(string, string), string> _fileValues = new();
 
-    public ConfigFile(string configPath, bool saveOnInit)
+    public ConfigFile(string configPath)
     {
         ConfigFilePath = configPath;
-        if (File.Exists(configPath))
+        if (!File.Exists(configPath)) return;
+        var section = "";
+        foreach (var line in File.ReadAllLines(configPath).Select(l => l.Trim()))
         {
-            var section = "";
-            foreach (var line in File.ReadAllLines(configPath).Select(l => l.Trim()))
-            {
-                if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2);
-                else if (!line.StartsWith("#") && line.IndexOf('=') is var eq and > 0)
-                    _orphans[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
-            }
+            var pair = line.Split('=', 2);
+            if (line.StartsWith("[")) section = line.Trim('[', ']');
+            else if (pair.Length == 2 && !line.StartsWith("#")) _fileValues[(section, pair[0].Trim())] = pair[1].Trim();
         }
-        else if (saveOnInit) Save();
     }
 
     public string ConfigFilePath { get; }
@@ -37,16 +32,11 @@ public class ConfigFile
     public IEnumerable<ConfigEntryBase> Entries => _entries;
     public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
-    public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description = null)
+    public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
     {
         var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, description);
         _entries.Add(entry);
-        if (_orphans.TryGetValue((section, key), out var text))
-        {
-            _orphans.Remove((section, key));
-            try { entry.SetSerializedValue(text); }
-            catch (Exception e) { Log.LogWarning($"{section}.{key} = {text} ignored: {e.Message}"); }
-        }
+        if (_fileValues.TryGetValue((section, key), out var text)) entry.SetSerializedValue(text);
         if (SaveOnConfigSet) Save();
         return entry;
     }
@@ -56,38 +46,29 @@ public class ConfigFile
     public void Save()
     {
         var sb = new StringBuilder();
-        foreach (var section in _entries.Select(e => e.Definition.Section).Concat(_orphans.Keys.Select(k => k.Section)).Distinct())
+        foreach (var section in _entries.GroupBy(e => e.Definition.Section))
         {
-            sb.Append($"[{section}]\n\n");
-            foreach (var e in _entries.Where(e => e.Definition.Section == section))
+            sb.Append($"[{section.Key}]\n\n");
+            foreach (var e in section)
             {
                 var d = e.Description;
-                if (!string.IsNullOrEmpty(d.Description)) sb.Append($"## {d.Description.Replace("\n", "\n## ")}\n");
+                sb.Append($"## {d.Description.Replace("\n", "\n## ")}\n");
                 sb.Append($"# Setting type: {TypeName(e.SettingType)}\n");
                 sb.Append($"# Default value: {TomlTypeConverter.ConvertToString(e.DefaultValue, e.SettingType)}\n");
                 if (d.AcceptableValues != null) sb.Append(d.AcceptableValues.ToDescriptionString() + "\n");
                 sb.Append($"{e.Definition.Key} = {e.GetSerializedValue()}\n\n");
             }
-            foreach (var o in _orphans.Where(o => o.Key.Section == section)) sb.Append($"{o.Key.Key} = {o.Value}\n\n");
         }
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ConfigFilePath)));
+        Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
         File.WriteAllText(ConfigFilePath, sb.ToString());
     }
 
-    private static string TypeName(Type t) => t.IsEnum ? t.Name : Type.GetTypeCode(t) switch
-    {
-        TypeCode.Single => "float", TypeCode.Double => "double", TypeCode.Int32 => "int",
-        TypeCode.Boolean => "bool", TypeCode.String => "string", _ => t.Name,
-    };
+    private static string TypeName(Type t) =>
+        t == typeof(float) ? "float" : t == typeof(int) ? "int" : t == typeof(bool) ? "bool" : t == typeof(string) ? "string" : t.Name;
 
     internal void OnSettingChanged(ConfigEntryBase entry)
     {
-        // As in BepInEx, a throwing handler is logged and the others still run.
-        foreach (EventHandler<SettingChangedEventArgs> h in SettingChanged?.GetInvocationList() ?? new Delegate[0])
-        {
-            try { h(this, new SettingChangedEventArgs(entry)); }
-            catch (Exception e) { Log.LogError(e); }
-        }
+        SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
         if (SaveOnConfigSet) Save();
     }
 }
@@ -101,8 +82,8 @@ public sealed class ConfigDefinition
 
 public class ConfigDescription
 {
-    public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags) =>
-        (Description, AcceptableValues, Tags) = (description, acceptableValues, tags ?? new object[0]);
+    public ConfigDescription(string description, AcceptableValueBase acceptableValues, params object[] tags) =>
+        (Description, AcceptableValues, Tags) = (description, acceptableValues, tags);
     public string Description { get; }
     public AcceptableValueBase AcceptableValues { get; }
     public object[] Tags { get; }
@@ -110,7 +91,6 @@ public class ConfigDescription
 
 public abstract class ConfigEntryBase
 {
-    public ConfigFile ConfigFile { get; private protected set; }
     public ConfigDefinition Definition { get; private protected set; }
     public ConfigDescription Description { get; private protected set; }
     public Type SettingType { get; private protected set; }
@@ -118,32 +98,31 @@ public abstract class ConfigEntryBase
     public abstract object BoxedValue { get; set; }
 
     public string GetSerializedValue() => TomlTypeConverter.ConvertToString(BoxedValue, SettingType);
-    // Throws on text that does not parse as SettingType.
     public void SetSerializedValue(string value) => BoxedValue = TomlTypeConverter.ConvertToValue(value, SettingType);
-
-    private protected object Clamp(object value) => Description.AcceptableValues?.Clamp(value) ?? value;
 }
 
 public sealed class ConfigEntry<T> : ConfigEntryBase
 {
+    private readonly ConfigFile _file;
     private T _typedValue;
 
     internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
     {
-        (ConfigFile, Definition, SettingType, DefaultValue) = (file, definition, typeof(T), defaultValue);
-        Description = description ?? new ConfigDescription("");
-        _typedValue = (T)Clamp(defaultValue);
+        (_file, Definition, Description, SettingType, DefaultValue) = (file, definition, description, typeof(T), defaultValue);
+        _typedValue = Clamp(defaultValue);
     }
+
+    private T Clamp(T value) => (T)(Description.AcceptableValues?.Clamp(value) ?? value);
 
     public T Value
     {
         get => _typedValue;
         set
         {
-            value = (T)Clamp(value);
+            value = Clamp(value);
             if (Equals(_typedValue, value)) return;
             _typedValue = value;
-            ConfigFile.OnSettingChanged(this);
+            _file.OnSettingChanged(this);
         }
     }
 
@@ -158,31 +137,27 @@ public sealed class SettingChangedEventArgs : EventArgs
 
 public abstract class AcceptableValueBase
 {
-    protected AcceptableValueBase(Type valueType) => ValueType = valueType;
-    public Type ValueType { get; }
     public abstract object Clamp(object value);
-    public abstract bool IsValid(object value);
     public abstract string ToDescriptionString();
 }
 
 public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
 {
-    public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T)) => (MinValue, MaxValue) = (minValue, maxValue);
+    public AcceptableValueRange(T minValue, T maxValue) => (MinValue, MaxValue) = (minValue, maxValue);
     public T MinValue { get; }
     public T MaxValue { get; }
 
     public override object Clamp(object value) =>
         MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-    public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-    public override string ToDescriptionString() => "# Acceptable value range: From " +
-        TomlTypeConverter.ConvertToString(MinValue, ValueType) + " to " + TomlTypeConverter.ConvertToString(MaxValue, ValueType);
+    public override string ToDescriptionString() =>
+        FormattableString.Invariant($"# Acceptable value range: From {MinValue} to {MaxValue}");
 }
 
-// string, numbers, bool ("true"/"false") and enums (by name), culture-invariant.
+// Culture-invariant; bool as "true"/"false", enums by name.
 public static class TomlTypeConverter
 {
     public static string ConvertToString(object value, Type valueType) =>
-        valueType == typeof(bool) ? ((bool)value ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
+        value is bool b ? (b ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
 
     public static object ConvertToValue(string value, Type valueType) =>
         valueType.IsEnum ? Enum.Parse(valueType, value, true) : Convert.ChangeType(value, valueType, CultureInfo.InvariantCulture);

@@ -3,19 +3,18 @@ namespace BepInEx.Logging;
 
 public class ManualLogSource
 {
-    public ManualLogSource(string sourceName) => SourceName = sourceName;
+    private readonly string _sourceName;
 
-    public string SourceName { get; }
+    public ManualLogSource(string sourceName) => _sourceName = sourceName;
 
     public void LogInfo(object data) => Log("Info", data);
-    public void LogMessage(object data) => Log("Message", data);
     public void LogWarning(object data) => Log("Warning", data);
     public void LogError(object data) => Log("Error", data);
 
-    private void Log(string level, object data) => System.Console.Out.WriteLine($"[{level}: {SourceName}] {data}");
+    private void Log(string level, object data) => System.Console.WriteLine($"[{level}: {_sourceName}] {data}");
 }
 
 public static class Logger
 {
-    public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
+    public static ManualLogSource CreateLogSource(string sourceName) => new(sourceName);
 }

@@ -1,4 +1,4 @@
-// Stand-in for the BepInEx loader: the plug-in attribute, PluginInfo, Paths and BaseUnityPlugin.
+// Stand-in for the BepInEx loader: the plug-in attribute, PluginInfo and BaseUnityPlugin.
 using System;
 using System.IO;
 using System.Reflection;
@@ -8,7 +8,6 @@ using UnityEngine;
 
 namespace BepInEx;
 
-[AttributeUsage(AttributeTargets.Class)]
 public class BepInPlugin : Attribute
 {
     public BepInPlugin(string GUID, string Name, string Version) =>
@@ -22,25 +21,17 @@ public class PluginInfo
 {
     public BepInPlugin Metadata { get; internal set; }
     public string Location { get; internal set; }
-    public BaseUnityPlugin Instance { get; internal set; }
-}
-
-public static class Paths
-{
-    // BepInEx/config under the working directory (read on each use).
-    public static string ConfigPath => Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
 }
 
 public abstract class BaseUnityPlugin : MonoBehaviour
 {
-    // Set up in the constructor, as BepInEx does, so everything is ready before Awake.
+    // Set up in the constructor, ready before Awake.
     protected BaseUnityPlugin()
     {
-        var meta = GetType().GetCustomAttribute<BepInPlugin>()
-            ?? throw new InvalidOperationException(GetType() + " has no [BepInPlugin]");
-        Info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location, Instance = this };
+        var meta = GetType().GetCustomAttribute<BepInPlugin>();
+        Info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location };
         Logger = Logging.Logger.CreateLogSource(meta.Name);
-        Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true);
+        Config = new ConfigFile(Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config", meta.GUID + ".cfg"));
     }
 
     public PluginInfo Info { get; }

@@ -1,5 +1,4 @@
-// Stand-in for the game (Valheim): hits, characters, the player and its controller, building
-// pieces, wards, no-build locations and area-of-effect damage.
+// Stand-in for the game (Valheim): hits, characters, players, pieces, wards, no-build areas, Aoe.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -10,34 +9,32 @@ public class HitData
     [Serializable]
     public struct DamageTypes
     {
-        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+        public float m_blunt, m_pierce, m_chop, m_pickaxe, m_fire;
 
-        // Chop and pickaxe only work on trees and rocks, so they are left out.
-        public float GetTotal() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+        // Chop and pickaxe only hurt trees and rocks.
+        public float GetTotal() => m_blunt + m_pierce + m_fire;
 
         public void Modify(float f)
         {
-            m_damage *= f; m_blunt *= f; m_slash *= f; m_pierce *= f; m_chop *= f; m_pickaxe *= f;
-            m_fire *= f; m_frost *= f; m_lightning *= f; m_poison *= f; m_spirit *= f;
+            m_blunt *= f; m_pierce *= f; m_chop *= f; m_pickaxe *= f; m_fire *= f;
         }
     }
 
     public DamageTypes m_damage;
     public Vector3 m_point, m_dir;
     public float m_pushForce;
-    public bool m_ranged, m_dodgeable = true, m_blockable = true;
-    public int m_toolTier;
+    public bool m_ranged, m_dodgeable, m_blockable;
 
     public float GetTotalDamage() => m_damage.GetTotal();
 }
 
 public class Character : MonoBehaviour
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss }
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, MountainMonsters }
 
-    private static readonly List<Character> s_characters = new List<Character>();
+    private static readonly List<Character> s_characters = new();
     public string m_name = "";
-    public Faction m_faction = Faction.ForestMonsters;
+    public Faction m_faction;
     public float m_health = 100f, m_maxHealth = 100f;
     public bool m_tamed;
 
@@ -50,12 +47,12 @@ public class Character : MonoBehaviour
     public bool IsTamed() => m_tamed;
     public Faction GetFaction() => m_faction;
     public float GetMaxHealth() => m_maxHealth;
-    public Vector3 GetCenterPoint() => transform.position + Vector3.up * 1f;
+    public Vector3 GetCenterPoint() => transform.position + Vector3.up;
 
     public ZDOID GetZDOID()
     {
         var nv = GetComponent<ZNetView>();
-        return nv ? nv.m_zdoid : ZDOID.None;
+        return nv ? nv.m_zdoid : default;
     }
 
     public void Damage(HitData hit)
@@ -68,34 +65,28 @@ public class Character : MonoBehaviour
 
 public class Humanoid : Character
 {
-    public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
+    public List<ItemDrop.ItemData> m_inventory = new();
 
-    // Vanilla: food and potions are used up; other items do nothing here.
+    // Vanilla: the items here have no use.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool UseItem(ItemDrop.ItemData item, bool fromInventoryGui)
-    {
-        if (item == null) return false;
-        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable) m_inventory.Remove(item);
-        return true;
-    }
+    public bool UseItem(ItemDrop.ItemData item, bool fromInventoryGui) => item != null;
 }
 
 public class Player : Humanoid
 {
     public static Player m_localPlayer;
-    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
-    public string m_playerName = "";
+    public Dictionary<string, string> m_customData = new();
     public bool m_inInterior, m_placeMode, m_teleporting;
-    public int m_attacks;   // attacks that got through SetControls
+    public int m_attacks;
 
     public override bool IsPlayer() => true;
     public bool InInterior() => m_inInterior;
     public bool InPlaceMode() => m_placeMode;
     public bool IsTeleporting() => m_teleporting;
-    public string GetPlayerName() => m_playerName;
+    public string GetPlayerName() => m_name;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnSpawned() => System.Console.WriteLine("[Game] " + m_playerName + " spawned");
+    public void OnSpawned() => System.Console.WriteLine("[Game] " + m_name + " spawned");
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack,
@@ -111,16 +102,14 @@ public class Player : Humanoid
     }
 }
 
-// Feeds the local player's controls each physics step (before Update): left mouse attacks,
-// right mouse blocks.
 public class PlayerController : MonoBehaviour
 {
     private void FixedUpdate()
     {
         var p = GetComponent<Player>();
         if (!p || p != Player.m_localPlayer || p.IsDead()) return;
-        p.SetControls(Vector3.zero, ZInput.GetMouseButtonDown(0), ZInput.GetMouseButton(0),
-            ZInput.GetMouseButtonDown(2), ZInput.GetMouseButton(2), ZInput.GetMouseButtonDown(1), ZInput.GetMouseButton(1));
+        bool attack = ZInput.GetMouseButtonDown(0), block = ZInput.GetMouseButtonDown(1);
+        p.SetControls(Vector3.zero, attack, attack, false, false, block, block);
     }
 }
 
@@ -140,7 +129,7 @@ public class WearNTear : MonoBehaviour
 
 public class PrivateArea : MonoBehaviour
 {
-    public static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
+    public static readonly List<PrivateArea> m_allAreas = new();
     public float m_radius = 10f;
     public bool m_enabled = true;
 
@@ -151,8 +140,7 @@ public class PrivateArea : MonoBehaviour
 
 public class Location : MonoBehaviour
 {
-    public bool m_noBuild = true;
-    public float m_exteriorRadius = 20f;
+    public float m_exteriorRadius;
 
     public static bool IsInsideNoBuildLocation(Vector3 point)
     {
@@ -160,7 +148,7 @@ public class Location : MonoBehaviour
         {
             var d = l.transform.position - point;
             d.y = 0f;
-            if (l.m_noBuild && d.magnitude < l.m_exteriorRadius) return true;
+            if (d.magnitude < l.m_exteriorRadius) return true;
         }
         return false;
     }
@@ -178,13 +166,12 @@ public class Projectile : MonoBehaviour
     }
 }
 
-// Damages what lies within m_radius: once at the start when m_hitInterval is 0, else every
-// m_hitInterval, while m_ttl lasts; each object at most once per round.
+// Hits what lies within m_radius every m_hitInterval (once when 0) while m_ttl lasts.
 public class Aoe : MonoBehaviour
 {
     public HitData.DamageTypes m_damage;
     public float m_radius = 4f, m_hitInterval, m_ttl = 1f, m_ttlMax, m_attackForce, m_hitNoise;
-    public bool m_useAttackSettings = true, m_hitTerrain, m_hitOwner, m_hitSame, m_hitFriendly = true, m_hitEnemy = true;
+    public bool m_useAttackSettings, m_hitTerrain, m_hitOwner, m_hitSame, m_hitFriendly, m_hitEnemy;
     public bool m_hitCharacters = true, m_hitProps = true, m_dodgeable, m_blockable, m_hitAfterTtl;
     public bool m_scaleDamageByDistance, m_launchCharacters;
     public AnimationCurve m_distanceScaleCurve;
@@ -209,11 +196,7 @@ public class Aoe : MonoBehaviour
             m_hitTimer -= m_hitInterval;
             CheckHits();
         }
-        if (m_ttl > 0f && m_age >= m_ttl)
-        {
-            if (m_hitAfterTtl) CheckHits();
-            Destroy(gameObject);
-        }
+        if (m_ttl > 0f && m_age >= m_ttl) Destroy(gameObject);
     }
 
     private void CheckHits()
@@ -224,15 +207,10 @@ public class Aoe : MonoBehaviour
         foreach (var col in Physics.OverlapSphere(center, m_radius, mask))
         {
             var go = Projectile.FindHitObject(col);
-            if (!go || done.Contains(go) || !ShouldHit(col)) continue;
-            done.Add(go);
+            if (!go || !ShouldHit(col) || !done.Add(go)) continue;
             var point = col.bounds.ClosestPoint(center);
-            var hit = new HitData
-            {
-                m_damage = m_damage, m_point = point, m_dir = (point - center).normalized, m_pushForce = m_attackForce,
-                m_dodgeable = m_dodgeable, m_blockable = m_blockable, m_toolTier = m_toolTier,
-            };
-            if (m_scaleDamageByDistance && m_distanceScaleCurve != null)
+            var hit = new HitData { m_damage = m_damage, m_point = point };
+            if (m_scaleDamageByDistance)
                 hit.m_damage.Modify(m_distanceScaleCurve.Evaluate(Vector3.Distance(point, center) / m_radius));
             var ch = go.GetComponent<Character>();
             if (ch) ch.Damage(hit);

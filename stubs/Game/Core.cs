@@ -1,8 +1,7 @@
-// Stand-in for the game (Valheim): the game object, input, screens, HUD, camera, music and sound,
-// localization, preferences and small helpers.
+// Stand-in for the game (Valheim): Game, input, screens, HUD, camera, music, sound, localization.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using System.Text;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.Audio;
 
@@ -22,36 +21,21 @@ public static class StringExtensionMethods
 
 public static class Utils
 {
-    // "Fire(Clone)" and "Fire (1)" are both "Fire".
-    public static string GetPrefabName(GameObject go)
-    {
-        var name = go.name;
-        int cut = name.IndexOf("(Clone)");
-        if (cut >= 0) name = name.Substring(0, cut);
-        cut = name.IndexOf(" (");
-        return cut >= 0 ? name.Substring(0, cut) : name;
-    }
+    public static string GetPrefabName(GameObject go) => go.name.Replace("(Clone)", "");
 }
 
 public static class PlatformPrefs
 {
-    private static readonly Dictionary<string, string> s_values = new Dictionary<string, string>();
-    public static string GetString(string key, string defaultValue = "") => s_values.TryGetValue(key, out var v) ? v : defaultValue;
+    private static readonly Dictionary<string, string> s_values = new();
+    public static string GetString(string key, string defaultValue) => s_values.TryGetValue(key, out var v) ? v : defaultValue;
     public static void SetString(string key, string value) => s_values[key] = value;
 }
 
 public class Localization
 {
-    public static Localization instance { get; private set; }
-    private readonly Dictionary<string, string> m_words = new Dictionary<string, string>();  // keys without the $
-    private string m_language = "English";
-
-    // The game's own few words.
-    private static readonly Dictionary<string, string[]> s_gameWords = new Dictionary<string, string[]>
-    {
-        ["English"] = new[] { "piece_forge", "Forge", "item_bronze", "Bronze", "item_hardantler", "Hard antler" },
-        ["Russian"] = new[] { "piece_forge", "Кузница", "item_bronze", "Бронза", "item_hardantler", "Твёрдый рог" },
-    };
+    public static Localization instance;
+    private readonly Dictionary<string, string> m_words = new();  // keys without the $
+    private string m_language;
 
     internal static void Initialize()
     {
@@ -73,28 +57,16 @@ public class Localization
     {
         m_language = language;
         m_words.Clear();
-        if (!s_gameWords.TryGetValue(language, out var words)) words = s_gameWords["English"];
-        for (int i = 0; i + 1 < words.Length; i += 2) AddWord(words[i], words[i + 1]);
         return true;
     }
 
     private void AddWord(string key, string value) => m_words[key] = value;
 
-    // Known $tokens become their words (unknown ones stay), then $1, $2 ... become the given words.
+    // Known $tokens become their words, then $1, $2 ... the given words.
     public string Localize(string text, params string[] words)
     {
         if (string.IsNullOrEmpty(text)) return text;
-        var sb = new StringBuilder();
-        for (int i = 0; i < text.Length;)
-        {
-            int end = i + 1;
-            if (text[i] == '$')
-                while (end < text.Length && (char.IsLetterOrDigit(text[end]) || text[end] == '_')) end++;
-            var token = text.Substring(i, end - i);
-            sb.Append(token.Length > 1 && m_words.TryGetValue(token.Substring(1), out var word) ? word : token);
-            i = end;
-        }
-        var result = sb.ToString();
+        var result = Regex.Replace(text, @"\$\w+", m => m_words.TryGetValue(m.Value.Substring(1), out var word) ? word : m.Value);
         for (int n = words?.Length ?? 0; n > 0; n--) result = result.Replace("$" + n, words[n - 1]);
         return result;
     }
@@ -122,18 +94,17 @@ public class Game : MonoBehaviour
     public void Shutdown() => System.Console.WriteLine("[Game] shutdown");
 }
 
-// Frame-based input: a pressed key or a click counts during the next frame only.
+// A pressed key or a click counts during the next frame only.
 public static class ZInput
 {
-    private static readonly Dictionary<KeyCode, int> s_keys = new Dictionary<KeyCode, int>();
-    private static readonly Dictionary<int, int> s_buttons = new Dictionary<int, int>();
+    private static readonly Dictionary<KeyCode, int> s_keys = new();
+    private static readonly Dictionary<int, int> s_buttons = new();
 
     public static void PressKey(KeyCode key) => s_keys[key] = Time.frameCount + 1;
     public static void Click(int button) => s_buttons[button] = Time.frameCount + 1;
 
-    public static bool GetKeyDown(KeyCode key, bool logWarning = true) => s_keys.TryGetValue(key, out var f) && f == Time.frameCount;
+    public static bool GetKeyDown(KeyCode key, bool logWarning) => s_keys.TryGetValue(key, out var f) && f == Time.frameCount;
     public static bool GetMouseButtonDown(int button) => s_buttons.TryGetValue(button, out var f) && f == Time.frameCount;
-    public static bool GetMouseButton(int button) => GetMouseButtonDown(button);
 }
 
 public class InventoryGui : MonoBehaviour
@@ -153,7 +124,7 @@ public static class Console { public static bool s_visible; public static bool I
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
 
     public static MessageHud instance;
     public string m_lastMessage;
@@ -180,7 +151,6 @@ public class GameCamera : MonoBehaviour
     }
 }
 
-// Plays the game's music at m_musicVolume.
 public class MusicMan : MonoBehaviour
 {
     public static MusicMan instance;
@@ -207,7 +177,6 @@ public class MusicMan : MonoBehaviour
         if (m_musicSource) m_musicSource.volume = m_musicVolume;
     }
 
-    // For the host's part: the volume the game music plays at now.
     public float GetCurrentVolume() => m_musicSource ? m_musicSource.volume : 0f;
 }
 

@@ -1,5 +1,4 @@
-// Stand-in for the game (Valheim): items, recipes, the prefab databases (ObjectDB, ZNetScene),
-// terrain ops, fire and cinders, timed effects, the ground and liquids.
+// Stand-in for the game (Valheim): items, recipes, prefab databases, terrain, fire, ground, liquids.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -10,28 +9,27 @@ public class ItemDrop : MonoBehaviour
     [Serializable]
     public class ItemData
     {
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Trophy, Misc, Tool }
+        public enum ItemType { Material, Trophy, Misc }
 
         [Serializable]
         public class SharedData
         {
-            public string m_name = "", m_description = "";
-            public ItemType m_itemType = ItemType.Material;
-            public int m_maxStackSize = 1, m_value;
-            public float m_weight = 1f;
-            public bool m_teleportable = true, m_questItem;
+            public string m_name = "", m_description;
+            public ItemType m_itemType;
+            public int m_maxStackSize, m_value;
+            public float m_weight;
+            public bool m_teleportable, m_questItem;
             public Sprite[] m_icons = new Sprite[0];
         }
 
-        public SharedData m_shared = new SharedData();
-        public int m_stack = 1;
+        public SharedData m_shared = new();
         public GameObject m_dropPrefab;
 
-        // A new stack of the same item; the shared data stays shared, as in the game.
+        // The shared data stays shared, as in the game.
         public ItemData Clone() => (ItemData)MemberwiseClone();
     }
 
-    public ItemData m_itemData = new ItemData();
+    public ItemData m_itemData = new();
 }
 
 public class CraftingStation : MonoBehaviour
@@ -45,8 +43,8 @@ public class Piece : MonoBehaviour
     public class Requirement
     {
         public ItemDrop m_resItem;
-        public int m_amount = 1;
-        public bool m_recover = true;
+        public int m_amount;
+        public bool m_recover;
     }
 }
 
@@ -62,11 +60,11 @@ public class Recipe : ScriptableObject
 public class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
-    public List<GameObject> m_items = new List<GameObject>();
-    public List<Recipe> m_recipes = new List<Recipe>();
-    public List<TerrainOp> m_terrainOps = new List<TerrainOp>();
-    private Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
-    private Dictionary<int, TerrainOp> m_terrainOpsByHash = new Dictionary<int, TerrainOp>();
+    public List<GameObject> m_items = new();
+    public List<Recipe> m_recipes = new();
+    public List<TerrainOp> m_terrainOps = new();
+    private Dictionary<int, GameObject> m_itemByHash;
+    private Dictionary<int, TerrainOp> m_terrainOpsByHash;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
@@ -75,22 +73,21 @@ public class ObjectDB : MonoBehaviour
         UpdateRegisters();
     }
 
-    // The main menu fills an empty database from the game's prefab.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CopyOtherDB(ObjectDB other)
     {
-        m_items = new List<GameObject>(other.m_items);
-        m_recipes = new List<Recipe>(other.m_recipes);
-        m_terrainOps = new List<TerrainOp>(other.m_terrainOps);
+        m_items = new(other.m_items);
+        m_recipes = new(other.m_recipes);
+        m_terrainOps = new(other.m_terrainOps);
         UpdateRegisters();
     }
 
     private void UpdateRegisters()
     {
         // New tables: a copy made by Instantiate would share the prefab's.
-        m_itemByHash = new Dictionary<int, GameObject>();
+        m_itemByHash = new();
         foreach (var go in m_items) if (go) m_itemByHash[go.name.GetStableHashCode()] = go;
-        m_terrainOpsByHash = new Dictionary<int, TerrainOp>();
+        m_terrainOpsByHash = new();
         foreach (var op in m_terrainOps) if (op) m_terrainOpsByHash[op.name.GetStableHashCode()] = op;
     }
 
@@ -101,59 +98,51 @@ public class ObjectDB : MonoBehaviour
 public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
-    public List<GameObject> m_prefabs = new List<GameObject>();
-    private Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
+    public List<GameObject> m_prefabs = new();
+    private Dictionary<int, GameObject> m_namedPrefabs;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
         instance = this;
-        m_namedPrefabs = new Dictionary<int, GameObject>();
+        m_namedPrefabs = new();
         foreach (var go in m_prefabs) if (go) m_namedPrefabs[go.name.GetStableHashCode()] = go;
     }
 
     public GameObject GetPrefab(string name) => m_namedPrefabs.TryGetValue(name.GetStableHashCode(), out var go) ? go : null;
 
-    public GameObject FindInstance(ZDOID id)
-    {
-        var nv = ZNetView.Find(id);
-        return nv ? nv.gameObject : null;
-    }
+    public GameObject FindInstance(ZDOID id) => ZNetView.s_views.TryGetValue(id, out var nv) && nv ? nv.gameObject : null;
 }
 
 public class TerrainModifier : MonoBehaviour
 {
-    public enum PaintType { Dirt, Cultivate, Paved, Reset }
+    public enum PaintType { Dirt }
 }
 
-// Digs, levels and paints the ground where it is placed. The ground collider stays flat; each
-// applied op is recorded in s_applied.
+// The ground collider stays flat; each applied op is recorded in s_applied.
 public class TerrainOp : MonoBehaviour
 {
-    public static readonly List<(Vector3 position, float radius, float depth)> s_applied = new List<(Vector3, float, float)>();
+    public static readonly List<(Vector3 position, float radius, float depth)> s_applied = new();
 
     [Serializable]
     public class Settings
     {
         public bool m_raise, m_level, m_smooth, m_paintCleared, m_square;
-        public float m_raiseRadius = 2f, m_raisePower = 1f, m_raiseDelta, m_paintRadius = 2f, m_paintStrength = 1f;
+        public float m_raiseRadius, m_raisePower, m_raiseDelta, m_paintRadius, m_paintStrength;
         public TerrainModifier.PaintType m_paintType;
     }
 
-    public Settings m_settings = new Settings();
-    public EffectList m_onPlacedEffect = new EffectList();
+    public Settings m_settings = new();
+    public EffectList m_onPlacedEffect;
     public GameObject m_spawnOnPlaced;
 
     private void Start()
     {
-        var pos = transform.position;
-        if (m_settings.m_raise) s_applied.Add((pos, m_settings.m_raiseRadius, -m_settings.m_raiseDelta));
-        if (m_spawnOnPlaced) Instantiate(m_spawnOnPlaced, pos, Quaternion.identity);
+        if (m_settings.m_raise) s_applied.Add((transform.position, m_settings.m_raiseRadius, -m_settings.m_raiseDelta));
         Destroy(gameObject);
     }
 }
 
-// The effects a prefab plays; none are played here.
 [Serializable]
 public class EffectList { }
 
@@ -168,20 +157,14 @@ public class TimedDestruction : MonoBehaviour
     }
 }
 
-// Every m_spawnInterval asks CanSpawnCinder and, when allowed, counts a cinder thrown.
 public class CinderSpawner : MonoBehaviour
 {
     public static int s_totalSpawned;
     public float m_spawnInterval = 1f;
     public int m_spawned, m_maxSpawns;   // m_maxSpawns 0: no limit
-    public GameObject m_fuel;
     private float m_timer;
 
-    public void Setup(int maxSpawns, GameObject fuel)
-    {
-        m_maxSpawns = maxSpawns;
-        m_fuel = fuel;
-    }
+    public void Setup(int maxSpawns, GameObject fuel) => m_maxSpawns = maxSpawns;
 
     private void Update()
     {
@@ -215,16 +198,16 @@ public class Cinder : MonoBehaviour
 
 public class Heightmap : MonoBehaviour
 {
-    public enum Biome { None, Meadows, Swamp, Mountain, BlackForest, Plains, AshLands, DeepNorth, Ocean, Mistlands }
+    public enum Biome { None, Meadows, AshLands }
 }
 
-public enum LiquidType { Water, Tar, All }
+public enum LiquidType { All }
 
 public class Floating : MonoBehaviour
 {
-    public static float s_liquidLevel = -10000f;  // the host's part sets it; -10000 means no liquid
+    public static float s_liquidLevel = -10000f;  // -10000: no liquid
 
-    public static float GetLiquidLevel(Vector3 point, float waveFactor = 1f, LiquidType type = LiquidType.All) => s_liquidLevel;
+    public static float GetLiquidLevel(Vector3 point, float waveFactor, LiquidType type) => s_liquidLevel;
 }
 
 public class ZoneSystem : MonoBehaviour
@@ -234,7 +217,6 @@ public class ZoneSystem : MonoBehaviour
     public float GetGroundHeight(Vector3 p) => WorldGenerator.instance?.GetHeight(p.x, p.z) ?? 0f;
 }
 
-// The flat world: height 0 everywhere, one biome.
 public class WorldGenerator
 {
     public static WorldGenerator instance;

@@ -1,6 +1,4 @@
-// Stand-in for the game (Valheim): starting a world the way the game does (network, databases,
-// managers, terrain, Game.Start, the local player), the game's content, and helpers for the host's
-// part to put things in the world.
+// Stand-in for the game (Valheim): starting a world, the game's content, spawning things.
 using System;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -9,7 +7,7 @@ public static class World
 {
     public enum Mode { Single, Host, Client }
 
-    private static GameObject s_assets;   // the game's prefabs: inactive, built once, kept like assets
+    private static GameObject s_assets;   // the game's prefabs: inactive, built once
     private static ObjectDB s_objectDB;
     private static ZNetScene s_scene;
 
@@ -23,10 +21,10 @@ public static class World
 
         var net = Make<ZNet>("_NetworkManager");
         if (mode == Mode.Host) net.StartHost(port);
-        else if (mode == Mode.Client) net.Connect(port, playerName);
+        else if (mode == Mode.Client) net.Connect(port);
         Localization.Initialize();
 
-        // The main menu fills an empty database from the prefab; the world wakes its own copy.
+        // The main menu's database copies the prefab's; the world wakes its own copy.
         var menu = Make<ObjectDB>("_MenuObjectDB");
         menu.CopyOtherDB(s_objectDB);
         Object.Destroy(menu.gameObject);
@@ -43,8 +41,7 @@ public static class World
         WorldGenerator.instance = new WorldGenerator();
 
         // Flat ground: a collider on the terrain layer whose top is y = 0.
-        var ground = Body("Terrain", Vector3.zero, "terrain", new Vector3(0f, -50f, 0f), new Vector3(100000f, 100f, 100000f));
-        ground.AddComponent<Heightmap>();
+        Body("Terrain", Vector3.zero, "terrain", new Vector3(0f, -50f, 0f), new Vector3(100000f, 100f, 100000f), typeof(Heightmap));
 
         Make<Game>("_Game").m_spawnName = playerName;
         Engine.Step(0f);   // Game.Start, then its first Update spawns the local player
@@ -53,7 +50,6 @@ public static class World
     public static void Stop()
     {
         if (Game.instance) Game.instance.Shutdown();
-        if (ZNet.instance) ZNet.instance.Shutdown();
         WorldGenerator.instance = null;
         Engine.UnloadScene();
     }
@@ -63,12 +59,11 @@ public static class World
         var p = NewPlayer(name, Vector3.zero);
         p.gameObject.AddComponent<PlayerController>();
         Player.m_localPlayer = p;
-        var horn = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab("AirStrike_Horn") : null;
+        var horn = ObjectDB.instance.GetItemPrefab("AirStrike_Horn");
         if (horn) p.m_inventory.Add(horn.GetComponent<ItemDrop>().m_itemData.Clone());
         p.OnSpawned();
     }
 
-    // Another (not local) player.
     public static Player SpawnPlayer(string name, Vector3 pos)
     {
         var p = NewPlayer(name, pos);
@@ -86,7 +81,6 @@ public static class World
         return c;
     }
 
-    // A wooden piece: a 2 m block standing on pos.
     public static WearNTear SpawnPiece(string name, Vector3 pos, float health)
     {
         var piece = Body(name, pos, "piece", Vector3.up, new Vector3(2f, 2f, 2f), typeof(ZNetView)).AddComponent<WearNTear>();
@@ -113,7 +107,7 @@ public static class World
     private static Player NewPlayer(string name, Vector3 pos)
     {
         var p = Body("Player", pos, "character", Vector3.up, new Vector3(1f, 2f, 1f), typeof(ZNetView)).AddComponent<Player>();
-        p.m_name = p.m_playerName = name;
+        p.m_name = name;
         p.m_faction = Character.Faction.Players;
         return p;
     }
@@ -145,27 +139,14 @@ public static class World
         return go;
     }
 
-    private static GameObject Item(string name, string token, ItemDrop.ItemData.ItemType type, Color color)
+    private static GameObject Item(string name, string token)
     {
         var go = Prefab(name, typeof(ZNetView), typeof(ItemDrop));
         var data = go.GetComponent<ItemDrop>().m_itemData;
-        var s = data.m_shared;
-        s.m_name = token;
-        s.m_description = token + "_description";
-        s.m_itemType = type;
-        s.m_maxStackSize = 50;
-        var tex = new Texture2D(8, 8, TextureFormat.RGBA32, false);
-        var pixels = new Color[64];
-        for (int i = 0; i < pixels.Length; i++) pixels[i] = color;
-        tex.SetPixels(pixels);
-        tex.Apply();
-        s.m_icons = new[] { Sprite.Create(tex, new Rect(0, 0, 8, 8), new Vector2(0.5f, 0.5f), 100f) };
+        data.m_shared.m_name = token;
         data.m_dropPrefab = go;
         return go;
     }
-
-    private static Piece.Requirement Needs(GameObject item, int amount)
-        => new Piece.Requirement { m_resItem = item.GetComponent<ItemDrop>(), m_amount = amount };
 
     private static Aoe AddAoe(GameObject go, float radius, HitData.DamageTypes damage, float interval, float ttl, float ttlMax)
     {
@@ -184,25 +165,25 @@ public static class World
         return go;
     }
 
-    private static CinderSpawner Cinders(GameObject go, float interval)
-    {
-        var spawner = go.AddComponent<CinderSpawner>();
-        spawner.m_spawnInterval = interval;
-        return spawner;
-    }
-
     private static void BuildAssets()
     {
         s_assets = new GameObject("_GamePrefabs");
         Object.DontDestroyOnLoad(s_assets);
         s_assets.SetActive(false);
 
-        var copper = Item("Copper", "$item_copper", ItemDrop.ItemData.ItemType.Material, new Color(0.7f, 0.4f, 0.3f));
-        var tin = Item("Tin", "$item_tin", ItemDrop.ItemData.ItemType.Material, new Color(0.6f, 0.6f, 0.65f));
-        var bronze = Item("Bronze", "$item_bronze", ItemDrop.ItemData.ItemType.Material, new Color(0.8f, 0.5f, 0.2f));
-        var core = Item("SurtlingCore", "$item_surtlingcore", ItemDrop.ItemData.ItemType.Material, new Color(0.9f, 0.3f, 0.1f));
-        var antler = Item("HardAntler", "$item_hardantler", ItemDrop.ItemData.ItemType.Trophy, new Color(0.8f, 0.8f, 0.8f));
-        var items = new[] { copper, tin, bronze, core, antler };
+        var bronze = Item("Bronze", "$item_bronze");
+        var core = Item("SurtlingCore", "$item_surtlingcore");
+        var antler = Item("HardAntler", "$item_hardantler");
+        var items = new[] { bronze, core, antler };
+
+        var shared = antler.GetComponent<ItemDrop>().m_itemData.m_shared;
+        shared.m_itemType = ItemDrop.ItemData.ItemType.Trophy;
+        var tex = new Texture2D(8, 8, TextureFormat.RGBA32, false);
+        var pixels = new Color[64];
+        for (int i = 0; i < pixels.Length; i++) pixels[i] = new Color(0.8f, 0.8f, 0.8f);
+        tex.SetPixels(pixels);
+        tex.Apply();
+        shared.m_icons = new[] { Sprite.Create(tex, new Rect(0, 0, 8, 8), new Vector2(0.5f, 0.5f), 100f) };
 
         var forge = Prefab("forge").AddComponent<CraftingStation>();
         forge.m_name = "$piece_forge";
@@ -210,14 +191,8 @@ public static class World
         recipe.name = "Recipe_Bronze";
         recipe.m_item = bronze.GetComponent<ItemDrop>();
         recipe.m_craftingStation = forge;
-        recipe.m_resources = new[] { Needs(copper, 2), Needs(tin, 1) };
 
         var dig = Prefab("digg_UnstableLavaRock").AddComponent<TerrainOp>();
-        var d = dig.m_settings;
-        d.m_raise = d.m_smooth = d.m_paintCleared = true;
-        d.m_raiseRadius = 1.5f;
-        d.m_raiseDelta = -0.5f;
-        d.m_paintRadius = 2f;
 
         s_objectDB = Prefab("_ObjectDB").AddComponent<ObjectDB>();
         s_objectDB.m_items.AddRange(items);
@@ -233,18 +208,16 @@ public static class World
         var fader = Prefab("Fader_DroppedFire_AOE", typeof(ZNetView));
         AddAoe(fader, 2f, new HitData.DamageTypes { m_fire = 8f }, 1f, 8f, 12f);
         Child(fader, "Burning", typeof(ParticleSystem));
-        var light = Child(fader, "Point light", typeof(Light)).GetComponent<Light>();
-        light.color = new Color(1f, 0.6f, 0.3f);
-        light.range = 6f;
+        Child(fader, "Point light", typeof(Light));
 
         var fireball = Timed(Prefab("fx_fireball_staff_explosion", typeof(ParticleSystem), typeof(ZNetView)), 3f);
 
         var fire = Timed(Prefab("Fire", typeof(ZNetView)), 30f);
-        Cinders(fire, 2f);
+        fire.AddComponent<CinderSpawner>().m_spawnInterval = 2f;
         Child(fire, "Particles", typeof(ParticleSystem));
 
         var house = Timed(Prefab("HouseFire", typeof(ZNetView)), 30f);
-        Cinders(house, 1f);
+        house.AddComponent<CinderSpawner>();
 
         var sparks = Timed(Prefab("vfx_HitSparks", typeof(ParticleSystem)), 2f);
         var dust = Timed(Prefab("vfx_SawDust", typeof(ParticleSystem)), 2f);

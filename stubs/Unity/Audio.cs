@@ -4,7 +4,7 @@ using UnityEngine.Audio;
 
 namespace UnityEngine;
 
-public enum AudioType { UNKNOWN = 0, AIFF = 2, MPEG = 13, OGGVORBIS = 14, WAV = 20 }
+public enum AudioType { MPEG = 13, OGGVORBIS = 14, WAV = 20 }
 
 public sealed class AudioClip : Object
 {
@@ -28,13 +28,6 @@ public sealed class AudioClip : Object
         Array.Copy(data, 0, m_data, at, Math.Min(data.Length, m_data.Length - at));
         return true;
     }
-
-    public bool GetData(float[] data, int offsetSamples)
-    {
-        var at = offsetSamples * channels;
-        Array.Copy(m_data, at, data, 0, Math.Min(data.Length, m_data.Length - at));
-        return true;
-    }
 }
 
 // Nothing is heard; it keeps what is set, and plays from Play until Stop or, unless looping, the clip's end
@@ -55,5 +48,5 @@ public sealed class AudioSource : Behaviour
 
     public void Stop() => m_playing = false;
 
-    public bool isPlaying => m_playing && clip && isActiveAndEnabled && (loop || Time.time - m_startedAt < clip.length);
+    public bool isPlaying => m_playing && clip && gameObject.activeInHierarchy && (loop || Time.time - m_startedAt < clip.length);
 }

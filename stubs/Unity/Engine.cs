@@ -33,7 +33,7 @@ public static class Engine
             if (!b.m_started && Runs(b))
             {
                 b.m_started = true;
-                if (Send(b, "Start") is IEnumerator e) b.StartCoroutine(e);
+                Send(b, "Start");
             }
         // One physics step a frame: FixedUpdate runs before Update, as in Unity
         foreach (var b in live) if (b.m_started && Runs(b)) Send(b, "FixedUpdate");
@@ -57,7 +57,7 @@ public static class Engine
         GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.m_comps.Prepend<Object>(g)).ToList();
 
     static List<MonoBehaviour> Behaviours() => Scene().OfType<MonoBehaviour>().ToList();
-    static bool Runs(MonoBehaviour b) => b.m_state == 0 && b.m_awoken && b.enabled && b.m_go.activeInHierarchy;
+    static bool Runs(MonoBehaviour b) => b.m_state == 0 && b.m_awoken && b.m_go.activeInHierarchy;
 
     internal static void QueueDestroy(Object obj, float at) => s_destroy.Add((obj, at));
 
@@ -84,7 +84,7 @@ public static class Engine
         if (c.m_state != 0 || c.m_awoken) return;
         c.m_awoken = true;
         if (c is MonoBehaviour) Send(c, "Awake");
-        else if (c is AudioSource a && a.playOnAwake && a.enabled) a.Play();
+        else if (c is AudioSource a && a.playOnAwake) a.Play();
     }
 
     // Calls a message method (public or not, declared anywhere up the type chain); an exception is logged
@@ -111,11 +111,6 @@ public static class Engine
         c.Tick();       // runs up to its first yield at once
         if (!c.m_done) s_routines.Add(c);
         return c;
-    }
-
-    internal static void StopCoroutines(MonoBehaviour owner)
-    {
-        foreach (var c in s_routines) if (ReferenceEquals(c.m_owner, owner)) c.m_done = true;
     }
 }
 
@@ -173,7 +168,6 @@ public sealed class Coroutine : YieldInstruction
                 case WaitForSeconds w: { var until = Time.time + w.m_seconds; m_ready = () => Time.time >= until; return; }
                 case WaitForSecondsRealtime w: { var until = Time.unscaledTime + w.m_seconds; m_ready = () => Time.unscaledTime >= until; return; }
                 case AsyncOperation op: m_ready = () => op.isDone; return;
-                case Coroutine other: m_ready = () => other.m_done; return;
                 default: return;        // null and anything else: the next frame
             }
         }

@@ -35,11 +35,11 @@ public class GUIStyle
 
 public class GUIStyleState
 {
-    public Color textColor = Color.black;
+    public Color textColor = new(0, 0, 0);
 }
 
-public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+public enum TextAnchor { UpperLeft, MiddleCenter = 4 }
+public enum FontStyle { Normal, Bold }
 
 public static class Screen
 {
@@ -48,14 +48,11 @@ public static class Screen
     public static int height { get; set; } = 1080;
 }
 
-// Unity's key codes (numeric values as in Unity)
+// Unity's key codes a user would type (numeric values as in Unity)
 public enum KeyCode
 {
-    None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
+    None = 0,
     Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
     A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-    UpArrow = 273, DownArrow, RightArrow, LeftArrow,
     F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
-    RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
-    Mouse0 = 323, Mouse1, Mouse2,
 }

@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine (UnityEngine): vectors, quaternions, Mathf, Color, Rect, Bounds, Random, AnimationCurve.
-// Left-handed, Y up, angles in degrees, as Unity defines them.
 using System;
 using System.Globalization;
 
@@ -22,7 +21,6 @@ public struct Vector3
     public static Vector3 up => new(0, 1, 0);
     public static Vector3 down => new(0, -1, 0);
     public static Vector3 forward => new(0, 0, 1);
-    public static Vector3 back => new(0, 0, -1);
     public static Vector3 right => new(1, 0, 0);
     public static Vector3 left => new(-1, 0, 0);
 
@@ -32,9 +30,7 @@ public struct Vector3
 
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
-    public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
-    public static Vector3 operator *(float d, Vector3 a) => a * d;
     public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
     // Unity compares with a tolerance of 1e-5 on the distance
     public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
@@ -90,40 +86,12 @@ public struct Quaternion
     public static Quaternion Euler(float x, float y, float z) =>
         AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
 
-    public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
-
-    public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
+    // With Y up (the only up the plug-in uses) this is a yaw, then a pitch; no roll. Straight up is Euler(-90, 0, 0).
+    public static Quaternion LookRotation(Vector3 forward)
     {
         var f = forward.normalized;
-        if (f == Vector3.zero) return identity;
-        var r = Vector3.Cross(upwards, f);
-        // looking along `upwards`: keep the world's right (straight up gives Euler(-90, 0, 0), as in Unity)
-        if (r.sqrMagnitude < 1e-10f)
-        {
-            r = Mathf.Abs(f.x) < 0.99f ? Vector3.right : Vector3.forward;
-            r -= f * Vector3.Dot(r, f);
-        }
-        r = r.normalized;
-        var u = Vector3.Cross(f, r);
-        // rotation matrix with columns r, u, f to quaternion
-        float m00 = r.x, m11 = u.y, m22 = f.z, tr = m00 + m11 + m22;
-        if (tr > 0f)
-        {
-            var s = MathF.Sqrt(tr + 1f) * 2f;
-            return new Quaternion((u.z - f.y) / s, (f.x - r.z) / s, (r.y - u.x) / s, 0.25f * s);
-        }
-        if (m00 > m11 && m00 > m22)
-        {
-            var s = MathF.Sqrt(1f + m00 - m11 - m22) * 2f;
-            return new Quaternion(0.25f * s, (u.x + r.y) / s, (f.x + r.z) / s, (u.z - f.y) / s);
-        }
-        if (m11 > m22)
-        {
-            var s = MathF.Sqrt(1f + m11 - m00 - m22) * 2f;
-            return new Quaternion((u.x + r.y) / s, 0.25f * s, (f.y + u.z) / s, (f.x - r.z) / s);
-        }
-        var s2 = MathF.Sqrt(1f + m22 - m00 - m11) * 2f;
-        return new Quaternion((f.x + r.z) / s2, (f.y + u.z) / s2, 0.25f * s2, (r.y - u.x) / s2);
+        if (f.sqrMagnitude == 0f) return identity;
+        return Euler(-MathF.Asin(Mathf.Clamp(f.y, -1f, 1f)) * Mathf.Rad2Deg, MathF.Atan2(f.x, f.z) * Mathf.Rad2Deg, 0f);
     }
 }
 
@@ -142,10 +110,7 @@ public static class Mathf
     public static float Abs(float f) => MathF.Abs(f);
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
-    public static float Max(params float[] v) { var m = v.Length > 0 ? v[0] : 0f; foreach (var f in v) m = Max(m, f); return m; }
     public static float Min(float a, float b) => a < b ? a : b;
-    public static int Min(int a, int b) => a < b ? a : b;
-    public static float Min(params float[] v) { var m = v.Length > 0 ? v[0] : 0f; foreach (var f in v) m = Min(m, f); return m; }
     public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
     public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
     public static float Clamp01(float v) => Clamp(v, 0f, 1f);
@@ -172,18 +137,12 @@ public struct Color
     public float r, g, b, a;
     public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public static Color white => new(1, 1, 1);
-    public static Color black => new(0, 0, 0);
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     public static Color Lerp(Color x, Color y, float t)
     {
         t = Mathf.Clamp01(t);
         return new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
     }
-    public static bool operator ==(Color x, Color y) =>
-        (x.r - y.r) * (x.r - y.r) + (x.g - y.g) * (x.g - y.g) + (x.b - y.b) * (x.b - y.b) + (x.a - y.a) * (x.a - y.a) < 9.99999944E-11f;
-    public static bool operator !=(Color x, Color y) => !(x == y);
-    public override bool Equals(object o) => o is Color c && r == c.r && g == c.g && b == c.b && a == c.a;
-    public override int GetHashCode() => HashCode.Combine(r, g, b, a);
 }
 
 public struct Rect
@@ -199,11 +158,6 @@ public struct Bounds
     public Vector3 extents => size * 0.5f;
     public Vector3 min => center - extents;
     public Vector3 max => center + extents;
-    public bool Contains(Vector3 p)
-    {
-        Vector3 lo = min, hi = max;
-        return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z;
-    }
     public Vector3 ClosestPoint(Vector3 p)
     {
         Vector3 lo = min, hi = max;
@@ -224,8 +178,7 @@ public class AnimationCurve
 // One shared generator, as Unity's
 public static class Random
 {
-    static System.Random s_rng = new();
-    public static void InitState(int seed) => s_rng = new System.Random(seed);
+    static readonly System.Random s_rng = new();
     public static float value => s_rng.Next(0, 16777217) / 16777216f;   // 0..1, both ends included
     public static float Range(float min, float max) => min + (max - min) * value;
     public static int Range(int min, int max) => min < max ? s_rng.Next(min, max) : min;

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine.Networking): UnityWebRequest for local audio files, decoded for real
-// (WAV by its RIFF header, OGG through NVorbis, MP3 through NLayer).
+// (WAV, OGG through NVorbis, MP3 through NLayer).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,7 +9,7 @@ namespace UnityEngine.Networking;
 
 public class UnityWebRequest : IDisposable
 {
-    public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+    public enum Result { InProgress, Success, ConnectionError, DataProcessingError }
 
     readonly string m_url;
     readonly AudioType m_type;
@@ -58,8 +58,6 @@ static class AudioDecoder
     internal static AudioClip Load(string path, AudioType type)
     {
         var bytes = File.ReadAllBytes(path);
-        var magic = bytes.Length >= 4 ? Encoding.ASCII.GetString(bytes, 0, 4) : "";
-        if (type == AudioType.UNKNOWN) type = magic == "RIFF" ? AudioType.WAV : magic == "OggS" ? AudioType.OGGVORBIS : AudioType.MPEG;
         float[] data;
         int channels, rate;
         if (type == AudioType.WAV) data = Wav(bytes, out channels, out rate);
@@ -68,12 +66,11 @@ static class AudioDecoder
             using var r = new NVorbis.VorbisReader(new MemoryStream(bytes), true);
             (channels, rate, data) = (r.Channels, r.SampleRate, ReadAll(r.ReadSamples));
         }
-        else if (type == AudioType.MPEG)
+        else
         {
             using var m = new NLayer.MpegFile(new MemoryStream(bytes));
             (channels, rate, data) = (m.Channels, m.SampleRate, ReadAll(m.ReadSamples));
         }
-        else throw new NotSupportedException("Audio type " + type);
         if (channels <= 0 || rate <= 0 || data.Length < channels) throw new InvalidDataException("No audio data in " + path);
         var clip = AudioClip.Create(Path.GetFileNameWithoutExtension(path), data.Length / channels, channels, rate, false);
         clip.SetData(data, 0);

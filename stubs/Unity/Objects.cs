@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine): Object with Unity's null rules, GameObject, Component, Transform,
-// Behaviour, MonoBehaviour, ScriptableObject, and Instantiate's deep copy of a hierarchy.
+// Instantiate's deep copy.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -21,7 +21,6 @@ public class Object
         get => this is Component c ? c.m_go?.m_name : m_name;
         set { if (this is Component c) c.m_go.m_name = value; else m_name = value; }
     }
-    public override string ToString() => $"{name} ({GetType().FullName})";
 
     // A destroyed object equals null, as in Unity
     static bool Alive(Object o) => (object)o != null && o.m_state < 2;
@@ -38,8 +37,7 @@ public class Object
 
     public static void DontDestroyOnLoad(Object target)
     {
-        var go = target as GameObject ?? (target as Component)?.gameObject;
-        if (go && go.transform.m_parent == null) go.m_keep = true;
+        if (target is GameObject go && go.transform.m_parent == null) go.m_keep = true;
     }
 
     public static T[] FindObjectsOfType<T>() where T : Object => Engine.Scene().OfType<T>().ToArray();
@@ -57,7 +55,6 @@ public class Object
             foreach (var c in go.m_comps) c.m_state = 2;
             GameObject.All.Remove(go);
         }
-        else if (o is Transform) { o.m_state = 0; return; }     // Unity refuses to destroy a Transform
         else if (o is Component c)
         {
             CallOnDestroy(c);
@@ -71,19 +68,17 @@ public class Object
         if (c is MonoBehaviour && c.m_awoken) Engine.Send(c, "OnDestroy");
     }
 
-    public static T Instantiate<T>(T original) where T : Object => Clone(original, null, false, null);
+    public static T Instantiate<T>(T original) where T : Object => Clone(original, null, null);
+    // Under a parent the copy keeps its local pose (all the plug-in asks for: worldPositionStays false)
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-        Clone(original, parent, worldPositionStays, null);
+        Clone(original, parent, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
-        Clone(original, null, false, (position, rotation));
+        Clone(original, null, (position, rotation));
 
-    // Copies the whole GameObject hierarchy of `original`: components get deep copies of their fields, and
-    // references into the copied hierarchy are pointed at the copy.
-    static T Clone<T>(T original, Transform parent, bool stays, (Vector3 pos, Quaternion rot)? pose) where T : Object
+    // Copies the whole hierarchy; references into it are pointed at the copy
+    static T Clone<T>(T original, Transform parent, (Vector3 pos, Quaternion rot)? pose) where T : Object
     {
-        if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
-        var src = original as GameObject ?? (original as Component)?.gameObject
-            ?? throw new NotSupportedException("Instantiate of " + original.GetType().Name);
+        var src = original as GameObject ?? (original as Component).gameObject;
         var map = new Dictionary<object, object>(new RefEq());
         MapTree(src, map);
         foreach (var pair in map.ToArray())
@@ -95,11 +90,7 @@ public class Object
         t.m_parent = null;      // the copied field still names the original's parent
         t.Attach(parent);
         if (pose is { } p) t.SetPositionAndRotation(p.pos, p.rot);
-        else if (parent == null || stays)
-        {
-            t.SetPositionAndRotation(src.transform.position, src.transform.rotation);
-            if (parent != null) t.m_scale = Transform.Div(src.transform.lossyScale, parent.lossyScale);
-        }
+        else if (parent == null) t.SetPositionAndRotation(src.transform.position, src.transform.rotation);
         if (root.activeInHierarchy) Engine.AwakeTree(root);
         return original is GameObject ? (T)(Object)root : (T)map[original];
     }
@@ -128,8 +119,7 @@ public class Object
             foreach (var f in t.GetFields(Fields)) f.SetValue(dst, Copy(f.GetValue(src), map));
     }
 
-    // Arrays, List<T>, structs and [Serializable] classes are copied deeply; Unity objects are mapped into the
-    // copy when they belong to it; everything else (strings, delegates, other System types...) is shared.
+    // Arrays, List<T>, structs and [Serializable] classes are copied deeply; everything else is shared
     static object Copy(object v, Dictionary<object, object> map)
     {
         if (v == null) return null;
@@ -141,9 +131,7 @@ public class Object
         {
             var copy = (Array)a.Clone();
             map[v] = copy;
-            var e = t.GetElementType();
-            if (a.Rank == 1 && !e.IsPrimitive && !e.IsEnum)
-                for (var i = 0; i < a.Length; i++) copy.SetValue(Copy(a.GetValue(i), map), i);
+            for (var i = 0; i < a.Length; i++) copy.SetValue(Copy(a.GetValue(i), map), i);
             return copy;
         }
         if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))
@@ -218,9 +206,8 @@ public sealed class GameObject : Object
         foreach (var c in m_comps) if (c is T t) return t;
         return default;
     }
-    public Component GetComponent(Type type) => m_comps.FirstOrDefault(type.IsInstanceOfType);
 
-    public T[] GetComponentsInChildren<T>(bool includeInactive = false)
+    public T[] GetComponentsInChildren<T>(bool includeInactive)
     {
         var list = new List<T>();
         Collect(list, includeInactive);
@@ -231,14 +218,6 @@ public sealed class GameObject : Object
         if (!all && !activeInHierarchy) return;
         list.AddRange(m_comps.OfType<T>());
         foreach (var ch in transform.m_children) ch.gameObject.Collect(list, all);
-    }
-    public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-    public T GetComponentInParent<T>(bool includeInactive = false)
-    {
-        for (var t = transform; t != null; t = t.m_parent)
-            if (includeInactive || t.gameObject.activeInHierarchy)
-                foreach (var c in t.gameObject.m_comps) if (c is T found) return found;
-        return default;
     }
 }
 
@@ -251,23 +230,14 @@ public class Component : Object
     public GameObject gameObject => m_go;
     public Transform transform => m_go.transform;
     public T GetComponent<T>() => m_go.GetComponent<T>();
-    public Component GetComponent(Type type) => m_go.GetComponent(type);
-    public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_go.GetComponentsInChildren<T>(includeInactive);
-    public T GetComponentInChildren<T>(bool includeInactive = false) => m_go.GetComponentInChildren<T>(includeInactive);
-    public T GetComponentInParent<T>(bool includeInactive = false) => m_go.GetComponentInParent<T>(includeInactive);
+    public T[] GetComponentsInChildren<T>(bool includeInactive) => m_go.GetComponentsInChildren<T>(includeInactive);
 }
 
-public class Behaviour : Component
-{
-    bool m_enabled = true;
-    public bool enabled { get => m_enabled; set => m_enabled = value; }
-    public bool isActiveAndEnabled => m_enabled && m_go != null && m_go.activeInHierarchy;
-}
+public class Behaviour : Component { }
 
 public class MonoBehaviour : Behaviour
 {
     public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
-    public void StopAllCoroutines() => Engine.StopCoroutines(this);
 }
 
 public class ScriptableObject : Object
@@ -292,7 +262,6 @@ public class Transform : Component
     internal Transform() { }
 
     public Vector3 localPosition { get => m_pos; set => m_pos = value; }
-    public Quaternion localRotation { get => m_rot; set => m_rot = value; }
     public Vector3 localScale { get => m_scale; set => m_scale = value; }
     public Vector3 position
     {
@@ -306,21 +275,12 @@ public class Transform : Component
     }
     public Vector3 lossyScale => m_parent != null ? Vector3.Scale(m_parent.lossyScale, m_scale) : m_scale;
     public Vector3 right => rotation * Vector3.right;
-    public Vector3 up => rotation * Vector3.up;
     public Vector3 forward => rotation * Vector3.forward;
 
-    public Transform parent { get => m_parent; set => SetParent(value); }
-    public int childCount => m_children.Count;
-    public Transform GetChild(int index) => m_children[index];
+    public Transform parent => m_parent;
 
-    // A direct child by name ("a/b" walks down)
-    public Transform Find(string n)
-    {
-        var t = this;
-        foreach (var part in n.Split('/'))
-            if ((t = t.m_children.FirstOrDefault(c => c.m_go.m_name == part)) == null) return null;
-        return t;
-    }
+    // A direct child by name
+    public Transform Find(string n) => m_children.FirstOrDefault(c => c.m_go.m_name == n);
 
     public Vector3 TransformPoint(Vector3 p)
     {
@@ -330,9 +290,9 @@ public class Transform : Component
     public Vector3 InverseTransformPoint(Vector3 p)
     {
         if (m_parent != null) p = m_parent.InverseTransformPoint(p);
-        return Div(Quaternion.Inverse(m_rot) * (p - m_pos), m_scale);
+        var v = Quaternion.Inverse(m_rot) * (p - m_pos);
+        return new Vector3(v.x / m_scale.x, v.y / m_scale.y, v.z / m_scale.z);
     }
-    internal static Vector3 Div(Vector3 a, Vector3 b) => new(a.x / b.x, a.y / b.y, a.z / b.z);
 
     public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
     {
@@ -340,25 +300,14 @@ public class Transform : Component
         this.rotation = rotation;
     }
 
-    public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
-    {
-        var q = Quaternion.AngleAxis(angle, axis);
-        if (relativeTo == Space.Self) m_rot *= q;
-        else rotation = q * rotation;
-    }
+    // Relative to Space.Self, all the plug-in asks for
+    public void Rotate(Vector3 axis, float angle, Space relativeTo) => m_rot *= Quaternion.AngleAxis(angle, axis);
 
-    public void SetParent(Transform p) => SetParent(p, true);
+    // Keeps the local pose, as with worldPositionStays false (all the plug-in asks for)
     public void SetParent(Transform p, bool worldPositionStays)
     {
-        Vector3 pos = position, scale = lossyScale;
-        var rot = rotation;
         var wasActive = m_go.activeInHierarchy;
         Attach(p);
-        if (worldPositionStays)
-        {
-            SetPositionAndRotation(pos, rot);
-            m_scale = p != null ? Div(scale, p.lossyScale) : scale;
-        }
         if (!wasActive && m_go.activeInHierarchy) Engine.AwakeTree(m_go);
     }
 

@@ -7,12 +7,11 @@ namespace UnityEngine;
 
 public struct LayerMask
 {
-    // Unity's built-in layers, then the game's own from 8 on
+    // The layers the code names: Unity's built-in ones, then the game's own from 8 on
     static readonly string[] s_names =
     {
-        "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI", null, null,
-        "effect", "character", "piece", "terrain", "item", "static_solid", "Default_small", "piece_nonsolid",
-        "character_net", "character_noenv", "vehicle", "hitbox", "viewblock", "WaterVolume",
+        "Default", null, null, null, "Water", null, null, null,
+        null, "character", "piece", "terrain", "item", "static_solid", "Default_small",
     };
 
     public int value;
@@ -31,8 +30,6 @@ public struct LayerMask
 
 public class Collider : Component
 {
-    bool m_enabled = true;
-    public bool enabled { get => m_enabled; set => m_enabled = value; }
     public virtual Bounds bounds => new(transform.position, Vector3.zero);
 }
 
@@ -56,43 +53,35 @@ public struct RaycastHit
     public Vector3 point, normal;
     public float distance;
     public Collider collider;
-    public Transform transform => collider ? collider.transform : null;
 }
 
 public static class Physics
 {
-    public const int DefaultRaycastLayers = ~4;     // all but "Ignore Raycast"
-
-    public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo,
-        float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
+    public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
     {
         hitInfo = Cast(origin, direction, maxDistance, layerMask).FirstOrDefault();
         return hitInfo.collider != null;
     }
 
-    public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-        int layerMask = DefaultRaycastLayers) => Raycast(origin, direction, out _, maxDistance, layerMask);
+    public static bool Linecast(Vector3 start, Vector3 end, int layerMask) => Linecast(start, end, out _, layerMask);
 
-    public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers) =>
-        Linecast(start, end, out _, layerMask);
-
-    public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers) =>
+    public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask) =>
         Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask);
 
-    public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1) =>
+    public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) =>
         Colliders(layerMask).Where(c => (c.bounds.ClosestPoint(position) - position).sqrMagnitude <= radius * radius).ToArray();
 
-    // Enabled colliders on active objects whose layer is in the mask
+    // Colliders on active objects whose layer is in the mask
     static IEnumerable<Collider> Colliders(int mask) =>
         GameObject.All.Where(g => (mask & (1 << g.layer)) != 0 && g.activeInHierarchy)
-            .SelectMany(g => g.m_comps.OfType<Collider>()).Where(c => c.enabled).ToList();
+            .SelectMany(g => g.m_comps.OfType<Collider>()).ToList();
 
     // All hits along the ray, nearest first
     static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float maxDistance, int mask)
     {
         var hits = new List<RaycastHit>();
         var d = direction.normalized;
-        if (d == Vector3.zero) return hits;
+        if (d.sqrMagnitude == 0f) return hits;
         foreach (var c in Colliders(mask))
             if (Slab(c.bounds, origin, d, out var dist, out var n) && dist <= maxDistance)
                 hits.Add(new RaycastHit { point = origin + d * dist, normal = n, distance = dist, collider = c });

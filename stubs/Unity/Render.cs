@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine): textures and sprites that keep their pixels, Graphics.Blit,
-// LineRenderer, ParticleSystem and Light. Nothing is drawn; what is set can be read back.
+// LineRenderer, ParticleSystem and Light.
 using System;
 
 namespace UnityEngine;
@@ -32,7 +32,6 @@ public sealed class Texture2D : Texture
     // An 8-bit texture: each channel is kept within 0..1
     public void SetPixels(Color[] colors)
     {
-        if (colors.Length != m_pixels.Length) throw new ArgumentException("SetPixels: wrong number of pixels");
         for (var i = 0; i < colors.Length; i++)
         {
             var c = colors[i];
@@ -45,14 +44,10 @@ public sealed class Texture2D : Texture
     // Copies a rectangle of RenderTexture.active to (destX, destY)
     public void ReadPixels(Rect source, int destX, int destY)
     {
-        var src = RenderTexture.active ?? throw new InvalidOperationException("ReadPixels without an active RenderTexture");
+        var src = RenderTexture.active;
         for (var y = 0; y < (int)source.height; y++)
             for (var x = 0; x < (int)source.width; x++)
-            {
-                int sx = (int)source.x + x, sy = (int)source.y + y, dx = destX + x, dy = destY + y;
-                if (sx >= 0 && sy >= 0 && sx < src.width && sy < src.height && dx >= 0 && dy >= 0 && dx < width && dy < height)
-                    m_pixels[dy * width + dx] = src.m_pixels[sy * src.width + sx];
-            }
+                m_pixels[(destY + y) * width + destX + x] = src.m_pixels[((int)source.y + y) * src.width + (int)source.x + x];
     }
 }
 
@@ -83,15 +78,14 @@ public static class Graphics
 public sealed class Sprite : Object
 {
     public Texture2D texture { get; private set; }
-    public Rect rect { get; private set; }
-    public Rect textureRect => rect;
+    public Rect textureRect { get; private set; }
     public float pixelsPerUnit { get; private set; }
 
     Sprite() { }
 
     public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) => new()
     {
-        texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit,
+        texture = texture, textureRect = rect, pixelsPerUnit = pixelsPerUnit,
     };
 }
 
@@ -109,10 +103,9 @@ public sealed class LineRenderer : Component
     }
     public void SetPositions(Vector3[] positions) =>
         Array.Copy(positions, m_positions, Math.Min(positions.Length, m_positions.Length));
-    public Vector3 GetPosition(int index) => m_positions[index];
 }
 
-public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
+public enum ParticleSystemScalingMode { Hierarchy, Local }
 
 public sealed class ParticleSystem : Component
 {
@@ -136,5 +129,5 @@ public sealed class ParticleSystem : Component
 public sealed class Light : Behaviour
 {
     public Color color = Color.white;
-    public float range = 10f, intensity = 1f;
+    public float range = 10f;
 }
