@@ -140,15 +140,11 @@ internal static class Program
         }
     }
 
-    private static GameObject Named(string name) =>
-        Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).FirstOrDefault(g => g.name == name);
-
     private static void State()
     {
         Out.WriteLine("labels: " + string.Join(" | ", GUI.Labels.Distinct()));
-        var marker = Named("AirStrike_Marker");
-        var outline = marker ? marker.GetComponentsInChildren<LineRenderer>(true).FirstOrDefault(l => l.name == "outline") : null;
-        Out.WriteLine(outline && marker.activeSelf
+        var outline = Object.FindObjectsOfType<LineRenderer>().FirstOrDefault(l => l.name == "outline");   // active ones only
+        Out.WriteLine(outline
             ? $"marker: shown, colour {outline.startColor}, {outline.positionCount} points"
             : "marker: hidden");
         var recipe = ObjectDB.instance.m_recipes.FirstOrDefault(r => r.name == "Recipe_AirStrike_Horn");
@@ -162,8 +158,7 @@ internal static class Program
         Out.WriteLine($"craters: {TerrainOp.s_applied.Count}, fires: {Object.FindObjectsOfType<CinderSpawner>().Length}, cinders: {CinderSpawner.s_totalSpawned}");
         var aoes = Object.FindObjectsOfType<Aoe>();
         Out.WriteLine($"explosions: {aoes.Count(x => x.name.Contains("Explosion"))}, pools: {aoes.Count(x => x.name.Contains("Napalm"))}");
-        var strike = Named("AirStrikeMusic");
         Out.WriteLine($"game music volume: {MusicMan.instance.GetCurrentVolume():0.##}, strike music: " +
-            (strike && strike.GetComponentsInChildren<AudioSource>(true).Any(s => s.isPlaying) ? "playing" : "off"));
+            (Object.FindObjectsOfType<AudioSource>().Any(s => s.name == "AirStrikeMusic" && s.isPlaying) ? "playing" : "off"));
     }
 }

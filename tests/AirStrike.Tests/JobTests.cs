@@ -66,16 +66,14 @@ public class JobTests : WorldTest
         Look(Target);
         Horn();
         Assert.True(Aim.Active);
-        var marker = Object.FindObjectsOfType<LineRenderer>().First(l => l.name == "outline").transform.parent.gameObject;
-        var outline = marker.GetComponentsInChildren<LineRenderer>(true).First(l => l.name == "outline");
-        Assert.True(marker.activeSelf);
+        var outline = Object.FindObjectsOfType<LineRenderer>().First(l => l.name == "outline");
+        Assert.True(outline.transform.parent.gameObject.activeSelf);
         Assert.Equal(new Color(1f, 0.15f, 0.1f, 0.9f), outline.startColor);
 
-        Set("Horn", "ToggleModeKey", KeyCode.R);
-        ZInput.PressKey(KeyCode.R);
+        ZInput.PressKey(Cfg.ModeKey);
         Run(0.05f);
         Assert.Equal(new Color(1f, 0.55f, 0.05f, 0.9f), outline.startColor);   // napalm
-        ZInput.PressKey(KeyCode.R);
+        ZInput.PressKey(Cfg.ModeKey);
         Run(0.05f);
         Assert.Equal(65, outline.positionCount);                                 // helicopter ring
         Assert.Contains(GUI.Labels, l => l.Contains("Helicopters"));
