@@ -241,6 +241,8 @@ public class JobTests : WorldTest
         Assert.Equal("Air Strike Horn", Localization.instance.Localize("$item_airstrike_horn"));
         var info = MenuInfos().First();
         Assert.Equal("Horn recipe", info.Name);
+        Assert.Equal("no.such.key", ModCommon.Lang.Text("no.such.key"));                 // then the key
+        Assert.Equal("Русский", ModCommon.Lang.Setting("no.such.key", "Русский"));        // then the code's text
         Localization.instance.SetLanguage("Russian");
         Assert.Equal("Рецепт рога", info.Name);
         Assert.EndsWith("While joined to a server, the server's value is used.", MenuInfos().First(i => i.HostControlled).Description);
@@ -256,7 +258,7 @@ public class JobTests : WorldTest
         var infos = MenuInfos();
         Assert.Equal(45, infos.Length);
         Assert.Equal(Enumerable.Range(infos[0].Order, 45), infos.Select(i => i.Order));
-        var key = infos.Single(i => i.Name == "Mode key" || i.RussianName == "Клавиша смены режима");
+        var key = infos.Single(i => i.RussianName == "Клавиша смены режима");
         Assert.False(key.HostControlled);
         Assert.True(infos.Single(i => i.RussianName == "Радиус воронки, м").NeedsRestart);
         Assert.All(infos, i => Assert.False(i.LockedByHost()));

@@ -37,18 +37,6 @@ public class RuleTests : WorldTest
     }
 
     [Fact]
-    public void Lang_FallsBackToEnglishThenKeyAndRussianComesFromCode()
-    {
-        Localization.instance.SetLanguage("German");
-        Assert.Equal("Takes effect after relogging.", ModCommon.Lang.Text("common.relog"));
-        Assert.Equal("no.such.key", ModCommon.Lang.Text("no.such.key"));
-        Assert.Equal("Русский", ModCommon.Lang.Setting("no.such.key", "Русский"));
-        Localization.instance.SetLanguage("Russian");
-        Assert.Equal("Бомбы", ModCommon.Lang.Setting("cfg.section.Bombs", "Бомбы"));
-        Localization.instance.SetLanguage("English");
-    }
-
-    [Fact]
     public void ShouldHit_RocketsHitEnemiesOnlyWardsSparePiecesNotCreatures()
     {
         var enemy = World.SpawnCharacter("Greyling", Target, 1000f, Character.Faction.ForestMonsters);
