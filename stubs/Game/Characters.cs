@@ -1,6 +1,7 @@
 // Stand-in for the game (Valheim): hits, characters, players, pieces, wards, no-build areas, Aoe.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -10,9 +11,6 @@ public class HitData
     public struct DamageTypes
     {
         public float m_blunt, m_pierce, m_chop, m_pickaxe, m_fire;
-
-        // Chop and pickaxe only hurt trees and rocks.
-        public float GetTotal() => m_blunt + m_pierce + m_fire;
 
         public void Modify(float f)
         {
@@ -25,7 +23,8 @@ public class HitData
     public float m_pushForce;
     public bool m_ranged, m_dodgeable, m_blockable;
 
-    public float GetTotalDamage() => m_damage.GetTotal();
+    // Chop and pickaxe only hurt trees and rocks.
+    public float GetTotalDamage() => m_damage.m_blunt + m_damage.m_pierce + m_damage.m_fire;
 }
 
 public class Character : MonoBehaviour
@@ -142,16 +141,8 @@ public class Location : MonoBehaviour
 {
     public float m_exteriorRadius;
 
-    public static bool IsInsideNoBuildLocation(Vector3 point)
-    {
-        foreach (var l in FindObjectsOfType<Location>())
-        {
-            var d = l.transform.position - point;
-            d.y = 0f;
-            if (d.magnitude < l.m_exteriorRadius) return true;
-        }
-        return false;
-    }
+    public static bool IsInsideNoBuildLocation(Vector3 point) => FindObjectsOfType<Location>()
+        .Any(l => Vector3.Scale(l.transform.position - point, new Vector3(1f, 0f, 1f)).magnitude < l.m_exteriorRadius);
 }
 
 public class Projectile : MonoBehaviour
@@ -166,7 +157,6 @@ public class Projectile : MonoBehaviour
     }
 }
 
-// Hits what lies within m_radius every m_hitInterval (once when 0) while m_ttl lasts.
 public class Aoe : MonoBehaviour
 {
     public HitData.DamageTypes m_damage;
@@ -219,7 +209,6 @@ public class Aoe : MonoBehaviour
         }
     }
 
-    // Vanilla: a character when characters are hit, a building piece when props are.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool ShouldHit(Collider collider)
     {

@@ -97,14 +97,14 @@ public class Game : MonoBehaviour
 // A pressed key or a click counts during the next frame only.
 public static class ZInput
 {
-    private static readonly Dictionary<KeyCode, int> s_keys = new();
-    private static readonly Dictionary<int, int> s_buttons = new();
+    private static readonly Dictionary<object, int> s_pressed = new();   // a KeyCode or a mouse button: its frame
 
-    public static void PressKey(KeyCode key) => s_keys[key] = Time.frameCount + 1;
-    public static void Click(int button) => s_buttons[button] = Time.frameCount + 1;
+    public static void PressKey(KeyCode key) => s_pressed[key] = Time.frameCount + 1;
+    public static void Click(int button) => s_pressed[button] = Time.frameCount + 1;
 
-    public static bool GetKeyDown(KeyCode key, bool logWarning) => s_keys.TryGetValue(key, out var f) && f == Time.frameCount;
-    public static bool GetMouseButtonDown(int button) => s_buttons.TryGetValue(button, out var f) && f == Time.frameCount;
+    public static bool GetKeyDown(KeyCode key, bool logWarning) => Pressed(key);
+    public static bool GetMouseButtonDown(int button) => Pressed(button);
+    private static bool Pressed(object input) => s_pressed.TryGetValue(input, out var f) && f == Time.frameCount;
 }
 
 public class InventoryGui : MonoBehaviour

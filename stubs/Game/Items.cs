@@ -82,13 +82,18 @@ public class ObjectDB : MonoBehaviour
         UpdateRegisters();
     }
 
+    // New tables: a copy would share the prefab's.
     private void UpdateRegisters()
     {
-        // New tables: a copy made by Instantiate would share the prefab's.
-        m_itemByHash = new();
-        foreach (var go in m_items) if (go) m_itemByHash[go.name.GetStableHashCode()] = go;
-        m_terrainOpsByHash = new();
-        foreach (var op in m_terrainOps) if (op) m_terrainOpsByHash[op.name.GetStableHashCode()] = op;
+        m_itemByHash = ByName(m_items);
+        m_terrainOpsByHash = ByName(m_terrainOps);
+    }
+
+    internal static Dictionary<int, T> ByName<T>(List<T> objects) where T : UnityEngine.Object
+    {
+        var table = new Dictionary<int, T>();
+        foreach (var o in objects) if (o) table[o.name.GetStableHashCode()] = o;
+        return table;
     }
 
     public GameObject GetItemPrefab(string name) => m_itemByHash.TryGetValue(name.GetStableHashCode(), out var go) ? go : null;
@@ -105,8 +110,7 @@ public class ZNetScene : MonoBehaviour
     public void Awake()
     {
         instance = this;
-        m_namedPrefabs = new();
-        foreach (var go in m_prefabs) if (go) m_namedPrefabs[go.name.GetStableHashCode()] = go;
+        m_namedPrefabs = ObjectDB.ByName(m_prefabs);
     }
 
     public GameObject GetPrefab(string name) => m_namedPrefabs.TryGetValue(name.GetStableHashCode(), out var go) ? go : null;
@@ -171,7 +175,7 @@ public class CinderSpawner : MonoBehaviour
         if ((m_timer += Time.deltaTime) < m_spawnInterval) return;
         m_timer -= m_spawnInterval;
         if (m_maxSpawns > 0 && m_spawned >= m_maxSpawns) return;
-        var biome = WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(transform.position) : Heightmap.Biome.None;
+        var biome = WorldGenerator.instance?.GetBiome(transform.position) ?? Heightmap.Biome.None;
         if (!CanSpawnCinder(transform, ref biome)) return;
         m_spawned++;
         s_totalSpawned++;
@@ -184,7 +188,7 @@ public class CinderSpawner : MonoBehaviour
 
 public class Cinder : MonoBehaviour
 {
-    // Vanilla: a building piece burns, and so does dry terrain; nothing burns under liquid.
+    // Vanilla: a building piece or dry terrain burns.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool CanBurn(Collider collider, Vector3 point, out bool isTerrain)
     {

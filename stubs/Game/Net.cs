@@ -45,7 +45,7 @@ public class ZPackage
     public ZDOID ReadZDOID() => new ZDOID(ReadLong(), m_reader.ReadUInt32());
     public ZPackage ReadPackage() => new ZPackage(m_reader.ReadBytes(ReadInt()));
 
-    // RPC parameters: the plug-in sends strings and packages.
+    // The plug-in sends strings and packages.
     internal void WriteObject(object o)
     {
         if (o is ZPackage p) Write(p);
@@ -211,7 +211,7 @@ public class ZRoutedRpc
         Route(ZNet.instance.GetUID(), targetPeerID, method, args, null);
     }
 
-    // Everybody: handled here and passed on to every other peer; a client's one peer is the host.
+    // A client's one peer is the host.
     internal void Route(long sender, long target, string method, ZPackage args, ZNetPeer from)
     {
         var net = ZNet.instance;

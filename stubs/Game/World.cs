@@ -1,5 +1,6 @@
 // Stand-in for the game (Valheim): starting a world, the game's content, spawning things.
 using System;
+using System.Linq;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -24,20 +25,17 @@ public static class World
         else if (mode == Mode.Client) net.Connect(port);
         Localization.Initialize();
 
-        // The main menu's database copies the prefab's; the world wakes its own copy.
+        // The main menu's database copies the prefab's.
         var menu = Make<ObjectDB>("_MenuObjectDB");
         menu.CopyOtherDB(s_objectDB);
         Object.Destroy(menu.gameObject);
         Object.Instantiate(s_objectDB.gameObject).name = "_ObjectDB";
         Object.Instantiate(s_scene.gameObject).name = "_ZNetScene";
 
-        Make<MusicMan>("_MusicMan");
-        Make<AudioMan>("_AudioMan");
-        Make<MessageHud>("_MessageHud");
+        foreach (var type in new[] { typeof(MusicMan), typeof(AudioMan), typeof(MessageHud), typeof(InventoryGui), typeof(ZoneSystem) })
+            new GameObject("_" + type.Name, type);
         Make<GameCamera>("_GameCamera").transform.SetPositionAndRotation(new Vector3(0f, 2.5f, -4f),
             Quaternion.LookRotation(new Vector3(0f, -0.1f, 1f)));
-        Make<InventoryGui>("_InventoryGui");
-        Make<ZoneSystem>("_ZoneSystem");
         WorldGenerator.instance = new WorldGenerator();
 
         // Flat ground: a collider on the terrain layer whose top is y = 0.
@@ -90,19 +88,13 @@ public static class World
 
     public static PrivateArea SpawnWard(Vector3 pos, float radius)
     {
-        var go = new GameObject("guard_stone", typeof(ZNetView));
-        go.transform.position = pos;
-        var ward = go.AddComponent<PrivateArea>();
+        var ward = Place("guard_stone", pos, typeof(ZNetView)).AddComponent<PrivateArea>();
         ward.m_radius = radius;
         return ward;
     }
 
-    public static void AddNoBuildArea(Vector3 pos, float radius)
-    {
-        var go = new GameObject("Location");
-        go.transform.position = pos;
-        go.AddComponent<Location>().m_exteriorRadius = radius;
-    }
+    public static void AddNoBuildArea(Vector3 pos, float radius) =>
+        Place("Location", pos).AddComponent<Location>().m_exteriorRadius = radius;
 
     private static Player NewPlayer(string name, Vector3 pos)
     {
@@ -112,15 +104,20 @@ public static class World
         return p;
     }
 
+    private static GameObject Place(string name, Vector3 pos, params Type[] components)
+    {
+        var go = new GameObject(name, components);
+        go.transform.position = pos;
+        return go;
+    }
+
     private static GameObject Body(string name, Vector3 pos, string layer, Vector3 center, Vector3 size, params Type[] components)
     {
-        var go = new GameObject(name);
-        go.transform.position = pos;
+        var go = Place(name, pos, components);
         go.layer = LayerMask.NameToLayer(layer);
         var box = go.AddComponent<BoxCollider>();
         box.center = center;
         box.size = size;
-        foreach (var t in components) go.AddComponent(t);
         return go;
     }
 
@@ -159,9 +156,12 @@ public static class World
         return aoe;
     }
 
-    private static GameObject Timed(GameObject go, float seconds)
+    // An effect in ZNetScene that removes itself after `seconds` (0: never)
+    private static GameObject Effect(string name, float seconds, params Type[] components)
     {
-        go.AddComponent<TimedDestruction>().m_timeout = seconds;
+        var go = Prefab(name, components);
+        if (seconds > 0f) go.AddComponent<TimedDestruction>().m_timeout = seconds;
+        s_scene.m_prefabs.Add(go);
         return go;
     }
 
@@ -179,10 +179,7 @@ public static class World
         var shared = antler.GetComponent<ItemDrop>().m_itemData.m_shared;
         shared.m_itemType = ItemDrop.ItemData.ItemType.Trophy;
         var tex = new Texture2D(8, 8, TextureFormat.RGBA32, false);
-        var pixels = new Color[64];
-        for (int i = 0; i < pixels.Length; i++) pixels[i] = new Color(0.8f, 0.8f, 0.8f);
-        tex.SetPixels(pixels);
-        tex.Apply();
+        tex.SetPixels(Enumerable.Repeat(new Color(0.8f, 0.8f, 0.8f), 64).ToArray());
         shared.m_icons = new[] { Sprite.Create(tex, new Rect(0, 0, 8, 8), new Vector2(0.5f, 0.5f), 100f) };
 
         var forge = Prefab("forge").AddComponent<CraftingStation>();
@@ -192,38 +189,33 @@ public static class World
         recipe.m_item = bronze.GetComponent<ItemDrop>();
         recipe.m_craftingStation = forge;
 
-        var dig = Prefab("digg_UnstableLavaRock").AddComponent<TerrainOp>();
-
         s_objectDB = Prefab("_ObjectDB").AddComponent<ObjectDB>();
         s_objectDB.m_items.AddRange(items);
         s_objectDB.m_recipes.Add(recipe);
-        s_objectDB.m_terrainOps.Add(dig);
+        s_objectDB.m_terrainOps.Add(Prefab("digg_UnstableLavaRock").AddComponent<TerrainOp>());
 
-        var siege = Timed(Prefab("siegebomb_explosion", typeof(ZNetView)), 4f);
+        s_scene = Prefab("_ZNetScene").AddComponent<ZNetScene>();
+        s_scene.m_prefabs.AddRange(items);
+
+        var siege = Effect("siegebomb_explosion", 4f, typeof(ZNetView));
         AddAoe(siege, 4f, new HitData.DamageTypes { m_blunt = 120f, m_chop = 200f, m_pickaxe = 200f }, 0f, 0.5f, 0f);
         Child(siege, "fx_siegebomb_explosion", typeof(ParticleSystem), typeof(ZNetView));
 
-        var lava = Timed(Prefab("fx_unstablelavarock_explosion", typeof(ParticleSystem), typeof(ZNetView)), 5f);
+        Effect("fx_unstablelavarock_explosion", 5f, typeof(ParticleSystem), typeof(ZNetView));
 
-        var fader = Prefab("Fader_DroppedFire_AOE", typeof(ZNetView));
+        var fader = Effect("Fader_DroppedFire_AOE", 0f, typeof(ZNetView));
         AddAoe(fader, 2f, new HitData.DamageTypes { m_fire = 8f }, 1f, 8f, 12f);
         Child(fader, "Burning", typeof(ParticleSystem));
         Child(fader, "Point light", typeof(Light));
 
-        var fireball = Timed(Prefab("fx_fireball_staff_explosion", typeof(ParticleSystem), typeof(ZNetView)), 3f);
+        Effect("fx_fireball_staff_explosion", 3f, typeof(ParticleSystem), typeof(ZNetView));
 
-        var fire = Timed(Prefab("Fire", typeof(ZNetView)), 30f);
-        fire.AddComponent<CinderSpawner>().m_spawnInterval = 2f;
+        var fire = Effect("Fire", 30f, typeof(ZNetView), typeof(CinderSpawner));
+        fire.GetComponent<CinderSpawner>().m_spawnInterval = 2f;
         Child(fire, "Particles", typeof(ParticleSystem));
 
-        var house = Timed(Prefab("HouseFire", typeof(ZNetView)), 30f);
-        house.AddComponent<CinderSpawner>();
-
-        var sparks = Timed(Prefab("vfx_HitSparks", typeof(ParticleSystem)), 2f);
-        var dust = Timed(Prefab("vfx_SawDust", typeof(ParticleSystem)), 2f);
-
-        s_scene = Prefab("_ZNetScene").AddComponent<ZNetScene>();
-        s_scene.m_prefabs.AddRange(items);
-        s_scene.m_prefabs.AddRange(new[] { siege, lava, fader, fireball, fire, house, sparks, dust });
+        Effect("HouseFire", 30f, typeof(ZNetView), typeof(CinderSpawner));
+        Effect("vfx_HitSparks", 2f, typeof(ParticleSystem));
+        Effect("vfx_SawDust", 2f, typeof(ParticleSystem));
     }
 }

@@ -30,7 +30,7 @@ public sealed class AudioClip : Object
     }
 }
 
-// Nothing is heard; it keeps what is set, and plays from Play until Stop or, unless looping, the clip's end
+// Plays from Play until Stop or, unless looping, the clip's end
 public sealed class AudioSource : Behaviour
 {
     public AudioClip clip;

@@ -15,7 +15,7 @@ public static class Time
     public static int frameCount { get; internal set; }
 }
 
-// The host drives the world: Step(dt) is one frame, UnloadScene() a scene change
+// Step(dt) is one frame, UnloadScene() a scene change
 public static class Engine
 {
     static readonly List<(Object obj, float at)> s_destroy = new();
@@ -36,8 +36,8 @@ public static class Engine
                 Send(b, "Start");
             }
         // One physics step a frame: FixedUpdate runs before Update, as in Unity
-        foreach (var b in live) if (b.m_started && Runs(b)) Send(b, "FixedUpdate");
-        foreach (var b in live) if (b.m_started && Runs(b)) Send(b, "Update");
+        foreach (var message in new[] { "FixedUpdate", "Update" })
+            foreach (var b in live) if (b.m_started && Runs(b)) Send(b, message);
         foreach (var c in s_routines.ToArray()) c.Tick();
         s_routines.RemoveAll(c => c.m_done);
         GUI.Labels.Clear();
@@ -45,14 +45,13 @@ public static class Engine
         Flush();
     }
 
-    // Destroys every root object not marked DontDestroyOnLoad, as loading a new scene does
+    // Destroys the root objects not marked DontDestroyOnLoad
     public static void UnloadScene()
     {
         foreach (var go in GameObject.All.Where(g => g.transform.m_parent == null && !g.m_keep).ToList()) Object.Kill(go);
         Flush();
     }
 
-    // Live objects of the scene: active GameObjects and their components
     internal static IEnumerable<Object> Scene() =>
         GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.m_comps.Prepend<Object>(g)).ToList();
 
@@ -63,7 +62,7 @@ public static class Engine
 
     static void Flush()
     {
-        // OnDestroy may queue further destroys; they are due at once too
+        // OnDestroy may queue further destroys
         int i;
         while ((i = s_destroy.FindIndex(d => d.at <= Time.time)) >= 0)
         {
@@ -87,8 +86,8 @@ public static class Engine
         else if (c is AudioSource a && a.playOnAwake) a.Play();
     }
 
-    // Calls a message method (public or not, declared anywhere up the type chain); an exception is logged
-    internal static object Send(object target, string message)
+    // Calls a message method, public or not, declared anywhere up the type chain
+    internal static void Send(object target, string message)
     {
         var type = target.GetType();
         if (!s_messages.TryGetValue((type, message), out var m))
@@ -98,9 +97,8 @@ public static class Engine
                     null, Type.EmptyTypes, null);
             s_messages[(type, message)] = m;
         }
-        try { return m?.Invoke(target, null); }
+        try { m?.Invoke(target, null); }
         catch (TargetInvocationException e) { Log(e.InnerException); }
-        return null;
     }
 
     internal static void Log(Exception e) => System.Console.Error.WriteLine(e);
@@ -147,7 +145,7 @@ public sealed class Coroutine : YieldInstruction
         m_stack.Push(routine);
     }
 
-    // Resumes once its wait is over (never twice in the frame it yielded in)
+    // Resumes once its wait is over (not in the frame it yielded in)
     internal void Tick()
     {
         if (m_done) return;
@@ -168,7 +166,7 @@ public sealed class Coroutine : YieldInstruction
                 case WaitForSeconds w: { var until = Time.time + w.m_seconds; m_ready = () => Time.time >= until; return; }
                 case WaitForSecondsRealtime w: { var until = Time.unscaledTime + w.m_seconds; m_ready = () => Time.unscaledTime >= until; return; }
                 case AsyncOperation op: m_ready = () => op.isDone; return;
-                default: return;        // null and anything else: the next frame
+                default: return;        // the next frame
             }
         }
         m_done = true;

@@ -5,7 +5,7 @@ namespace UnityEngine;
 
 public static class GUI
 {
-    // The texts drawn with GUI.Label in the current frame (cleared before each OnGUI pass)
+    // The labels drawn in the current frame
     public static readonly List<string> Labels = new();
     public static GUISkin skin { get; } = new();
     public static void Label(Rect position, string text, GUIStyle style) => Labels.Add(text);
@@ -43,7 +43,6 @@ public enum FontStyle { Normal, Bold }
 
 public static class Screen
 {
-    // 1920 x 1080 unless the host sets another size
     public static int width { get; set; } = 1920;
     public static int height { get; set; } = 1080;
 }

@@ -32,7 +32,7 @@ public struct Vector3
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
     public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
-    // Unity compares with a tolerance of 1e-5 on the distance
+    // With Unity's tolerance
     public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
     public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
     public override bool Equals(object o) => o is Vector3 v && x == v.x && y == v.y && z == v.z;
@@ -86,7 +86,7 @@ public struct Quaternion
     public static Quaternion Euler(float x, float y, float z) =>
         AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
 
-    // With Y up (the only up the plug-in uses) this is a yaw, then a pitch; no roll. Straight up is Euler(-90, 0, 0).
+    // With Y up: a yaw, then a pitch; no roll
     public static Quaternion LookRotation(Vector3 forward)
     {
         var f = forward.normalized;
@@ -119,7 +119,6 @@ public static class Mathf
     public static int RoundToInt(float f) => (int)Math.Round(f);   // halves go to even, as in Unity
     public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0f, length);
 
-    // Shortest difference between two angles, in -180..180
     public static float DeltaAngle(float current, float target)
     {
         var d = Repeat(target - current, 360f);
@@ -165,7 +164,7 @@ public struct Bounds
     }
 }
 
-// A straight curve between two keys, clamped outside them (all the plug-in builds)
+// A straight curve between two keys, clamped outside them
 [Serializable]
 public class AnimationCurve
 {
@@ -175,22 +174,12 @@ public class AnimationCurve
     public float Evaluate(float time) => t1 == t0 ? v0 : Mathf.Lerp(v0, v1, (time - t0) / (t1 - t0));
 }
 
-// One shared generator, as Unity's
 public static class Random
 {
     static readonly System.Random s_rng = new();
     public static float value => s_rng.Next(0, 16777217) / 16777216f;   // 0..1, both ends included
     public static float Range(float min, float max) => min + (max - min) * value;
     public static int Range(int min, int max) => min < max ? s_rng.Next(min, max) : min;
-    public static Vector2 insideUnitCircle
-    {
-        get
-        {
-            while (true)
-            {
-                var v = new Vector2(Range(-1f, 1f), Range(-1f, 1f));
-                if (v.x * v.x + v.y * v.y <= 1f) return v;
-            }
-        }
-    }
+    public static Vector2 insideUnitCircle => Polar(Range(0f, 2f * Mathf.PI), MathF.Sqrt(value));   // uniform over the disc
+    static Vector2 Polar(float angle, float r) => new(MathF.Cos(angle) * r, MathF.Sin(angle) * r);
 }

@@ -19,7 +19,7 @@ public class UnityWebRequest : IDisposable
 
     internal UnityWebRequest(string url, AudioType type) { m_url = url; m_type = type; }
 
-    // Reads and decodes the file at once; the returned operation is done
+    // Reads and decodes the file at once
     public UnityWebRequestAsyncOperation SendWebRequest()
     {
         var path = m_url.StartsWith("file:///") ? m_url.Substring(8) : m_url;
@@ -30,9 +30,8 @@ public class UnityWebRequest : IDisposable
         }
         catch (Exception e)
         {
-            var io = e is IOException || e is UnauthorizedAccessException;
-            result = io ? Result.ConnectionError : Result.DataProcessingError;
-            error = (io ? "Cannot read file: " : "Cannot decode audio: ") + e.Message;
+            result = e is IOException || e is UnauthorizedAccessException ? Result.ConnectionError : Result.DataProcessingError;
+            error = e.Message;
         }
         return new UnityWebRequestAsyncOperation { isDone = true };
     }
@@ -86,7 +85,7 @@ static class AudioDecoder
         return all.ToArray();
     }
 
-    // PCM 8/16/24/32-bit integer or 32/64-bit float, from the "fmt " and "data" chunks
+    // Integer or float PCM, from the "fmt " and "data" chunks
     static float[] Wav(byte[] b, out int channels, out int rate)
     {
         if (b.Length < 12 || Encoding.ASCII.GetString(b, 8, 4) != "WAVE") throw new InvalidDataException("Not a RIFF/WAVE file");

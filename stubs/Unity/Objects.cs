@@ -13,7 +13,7 @@ public enum Space { World, Self }
 
 public class Object
 {
-    internal int m_state;       // 0 alive, 1 being destroyed (OnDestroy running), 2 destroyed
+    internal int m_state;       // 0 alive, 1 being destroyed, 2 destroyed
     internal string m_name = "";
 
     public string name
@@ -31,7 +31,7 @@ public class Object
     public override bool Equals(object o) => o is Object x ? this == x : o == null && !Alive(this);
     public override int GetHashCode() => RuntimeHelpers.GetHashCode(this);
 
-    // Destroy happens at the end of the frame (or later, after t seconds); DestroyImmediate at once
+    // Destroy at the end of the frame (or after t seconds)
     public static void Destroy(Object obj, float t = 0f) { if (obj) Engine.QueueDestroy(obj, Time.time + t); }
     public static void DestroyImmediate(Object obj) { if (obj) Kill(obj); }
 
@@ -48,7 +48,7 @@ public class Object
         o.m_state = 1;
         if (o is GameObject go)
         {
-            // OnDestroy runs while the object is still alive, then the children go
+            // OnDestroy runs while the object is still alive
             foreach (var c in go.m_comps.ToArray()) CallOnDestroy(c);
             foreach (var ch in go.transform.m_children.ToArray()) Kill(ch.gameObject);
             go.transform.m_parent?.m_children.Remove(go.transform);
@@ -69,13 +69,13 @@ public class Object
     }
 
     public static T Instantiate<T>(T original) where T : Object => Clone(original, null, null);
-    // Under a parent the copy keeps its local pose (all the plug-in asks for: worldPositionStays false)
+    // Under a parent the copy keeps its local pose
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
         Clone(original, parent, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
         Clone(original, null, (position, rotation));
 
-    // Copies the whole hierarchy; references into it are pointed at the copy
+    // Copies the hierarchy; references into it point at the copy
     static T Clone<T>(T original, Transform parent, (Vector3 pos, Quaternion rot)? pose) where T : Object
     {
         var src = original as GameObject ?? (original as Component).gameObject;
@@ -112,14 +112,14 @@ public class Object
 
     const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
-    // Every instance field up the type chain until `stop` (for components: Component's own bookkeeping)
+    // Every instance field up the type chain until `stop`
     static void CopyInto(object src, object dst, Type stop, Dictionary<object, object> map)
     {
         for (var t = src.GetType(); t != stop && t != null; t = t.BaseType)
             foreach (var f in t.GetFields(Fields)) f.SetValue(dst, Copy(f.GetValue(src), map));
     }
 
-    // Arrays, List<T>, structs and [Serializable] classes are copied deeply; everything else is shared
+    // Arrays, lists, structs and [Serializable] classes are copied deeply; the rest is shared
     static object Copy(object v, Dictionary<object, object> map)
     {
         if (v == null) return null;
@@ -169,15 +169,12 @@ public sealed class GameObject : Object
     public int layer;
     public Transform transform { get; }
 
-    public GameObject(string name)
+    public GameObject(string name, params Type[] components)
     {
         m_name = name;
         transform = new Transform { m_go = this, m_awoken = true };
         m_comps.Add(transform);
         All.Add(this);
-    }
-    public GameObject(string name, params Type[] components) : this(name)
-    {
         foreach (var t in components) AddComponent(t);
     }
 
@@ -207,23 +204,13 @@ public sealed class GameObject : Object
         return default;
     }
 
-    public T[] GetComponentsInChildren<T>(bool includeInactive)
-    {
-        var list = new List<T>();
-        Collect(list, includeInactive);
-        return list.ToArray();
-    }
-    void Collect<T>(List<T> list, bool all)
-    {
-        if (!all && !activeInHierarchy) return;
-        list.AddRange(m_comps.OfType<T>());
-        foreach (var ch in transform.m_children) ch.gameObject.Collect(list, all);
-    }
+    public T[] GetComponentsInChildren<T>(bool includeInactive) => !includeInactive && !activeInHierarchy ? new T[0] :
+        m_comps.OfType<T>().Concat(transform.m_children.SelectMany(c => c.m_go.GetComponentsInChildren<T>(includeInactive))).ToArray();
 }
 
 public class Component : Object
 {
-    // Engine bookkeeping; Instantiate does not copy these
+    // Engine bookkeeping, not copied by Instantiate
     internal GameObject m_go;
     internal bool m_awoken, m_started;
 
@@ -250,7 +237,6 @@ public class ScriptableObject : Object
     }
 }
 
-// Local position/rotation/scale; world values are the parent's world transform applied to the local ones
 public class Transform : Component
 {
     internal Transform m_parent;
@@ -279,7 +265,6 @@ public class Transform : Component
 
     public Transform parent => m_parent;
 
-    // A direct child by name
     public Transform Find(string n) => m_children.FirstOrDefault(c => c.m_go.m_name == n);
 
     public Vector3 TransformPoint(Vector3 p)
@@ -300,10 +285,10 @@ public class Transform : Component
         this.rotation = rotation;
     }
 
-    // Relative to Space.Self, all the plug-in asks for
+    // Relative to Space.Self
     public void Rotate(Vector3 axis, float angle, Space relativeTo) => m_rot *= Quaternion.AngleAxis(angle, axis);
 
-    // Keeps the local pose, as with worldPositionStays false (all the plug-in asks for)
+    // Keeps the local pose, as with worldPositionStays false
     public void SetParent(Transform p, bool worldPositionStays)
     {
         var wasActive = m_go.activeInHierarchy;

@@ -7,7 +7,7 @@ namespace UnityEngine;
 
 public struct LayerMask
 {
-    // The layers the code names: Unity's built-in ones, then the game's own from 8 on
+    // Unity's built-in layers, then the game's from 8 on
     static readonly string[] s_names =
     {
         "Default", null, null, null, "Water", null, null, null,
@@ -33,7 +33,7 @@ public class Collider : Component
     public virtual Bounds bounds => new(transform.position, Vector3.zero);
 }
 
-// Its world box is transform.position + center, size scaled by lossyScale; rotation is ignored
+// An axis-aligned box: rotation is ignored
 public class BoxCollider : Collider
 {
     public Vector3 center;
@@ -50,16 +50,24 @@ public class BoxCollider : Collider
 
 public struct RaycastHit
 {
-    public Vector3 point, normal;
-    public float distance;
+    public Vector3 point;
     public Collider collider;
 }
 
 public static class Physics
 {
+    // The nearest hit along the ray
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
     {
-        hitInfo = Cast(origin, direction, maxDistance, layerMask).FirstOrDefault();
+        hitInfo = default;
+        var d = direction.normalized;
+        if (d.sqrMagnitude == 0f) return false;
+        foreach (var c in Colliders(layerMask))
+            if (Slab(c.bounds, origin, d, out var dist) && dist <= maxDistance)
+            {
+                maxDistance = dist;
+                hitInfo = new RaycastHit { point = origin + d * dist, collider = c };
+            }
         return hitInfo.collider != null;
     }
 
@@ -76,48 +84,26 @@ public static class Physics
         GameObject.All.Where(g => (mask & (1 << g.layer)) != 0 && g.activeInHierarchy)
             .SelectMany(g => g.m_comps.OfType<Collider>()).ToList();
 
-    // All hits along the ray, nearest first
-    static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float maxDistance, int mask)
-    {
-        var hits = new List<RaycastHit>();
-        var d = direction.normalized;
-        if (d.sqrMagnitude == 0f) return hits;
-        foreach (var c in Colliders(mask))
-            if (Slab(c.bounds, origin, d, out var dist, out var n) && dist <= maxDistance)
-                hits.Add(new RaycastHit { point = origin + d * dist, normal = n, distance = dist, collider = c });
-        hits.Sort((a, b) => a.distance.CompareTo(b.distance));
-        return hits;
-    }
-
-    static float Axis(Vector3 v, int i) => i == 0 ? v.x : i == 1 ? v.y : v.z;
-
     // Ray against an axis-aligned box; a ray starting inside the box does not hit it, as in Unity
-    static bool Slab(Bounds b, Vector3 o, Vector3 d, out float t, out Vector3 normal)
+    static bool Slab(Bounds b, Vector3 o, Vector3 d, out float t)
     {
         float near = float.NegativeInfinity, far = float.PositiveInfinity;
-        Vector3 lo = b.min, hi = b.max;
+        float[] origin = { o.x, o.y, o.z }, dir = { d.x, d.y, d.z };
+        float[] lo = { b.min.x, b.min.y, b.min.z }, hi = { b.max.x, b.max.y, b.max.z };
         t = 0f;
-        normal = default;
         for (var i = 0; i < 3; i++)
         {
-            float oi = Axis(o, i), di = Axis(d, i), l = Axis(lo, i), h = Axis(hi, i);
-            if (Math.Abs(di) < 1e-9f)
+            if (Math.Abs(dir[i]) < 1e-9f)
             {
-                if (oi < l || oi > h) return false;
+                if (origin[i] < lo[i] || origin[i] > hi[i]) return false;
                 continue;
             }
-            float t1 = (l - oi) / di, t2 = (h - oi) / di, sign = -1f;
-            if (t1 > t2) { (t1, t2) = (t2, t1); sign = 1f; }
-            if (t1 > near)
-            {
-                near = t1;
-                normal = new Vector3(i == 0 ? sign : 0f, i == 1 ? sign : 0f, i == 2 ? sign : 0f);
-            }
-            far = Math.Min(far, t2);
+            float t1 = (lo[i] - origin[i]) / dir[i], t2 = (hi[i] - origin[i]) / dir[i];
+            near = Math.Max(near, Math.Min(t1, t2));
+            far = Math.Min(far, Math.Max(t1, t2));
             if (near > far) return false;
         }
-        if (near < 0f) return false;
         t = near;
-        return true;
+        return near >= 0f;
     }
 }

@@ -29,7 +29,7 @@ public sealed class Texture2D : Texture
 
     public Color[] GetPixels() => (Color[])m_pixels.Clone();
 
-    // An 8-bit texture: each channel is kept within 0..1
+    // Each channel is kept within 0..1
     public void SetPixels(Color[] colors)
     {
         for (var i = 0; i < colors.Length; i++)
@@ -65,7 +65,7 @@ public sealed class RenderTexture : Texture
 
 public static class Graphics
 {
-    // Copies the source's pixels, scaled to the destination's size (nearest pixel)
+    // Scaled to the destination's size (nearest pixel)
     public static void Blit(Texture source, RenderTexture dest)
     {
         for (var y = 0; y < dest.height; y++)
@@ -113,7 +113,7 @@ public sealed class ParticleSystem : Component
 
     public MainModule main => new(this);
 
-    // A view on the system: setting a property writes through to it
+    // Writes through to the system
     public struct MainModule
     {
         readonly ParticleSystem m_system;
