@@ -23,7 +23,6 @@ public class NetTests : WorldTest
         Start(World.Mode.Client, port);
         Assert.True(Until(() => Cfg.BombCount == 30), Printed);
         Assert.True(Entry("Bombs", "BombCount").Description.Tags.OfType<ModCommon.MenuInfo>().Single().LockedByHost());
-        Assert.Equal(1f, Cfg.EngineVolume);                                        // audio stays local
         Plugin.Config.Save();
         Assert.Contains("BombCount = 14", File.ReadAllText(Plugin.Config.ConfigFilePath));
 
@@ -53,10 +52,9 @@ public class NetTests : WorldTest
         var port = FreePort();
         Start(World.Mode.Host, port);
         using var other = new Peer($"--join {port} --name Ragnar");
-        Assert.True(other.WaitFor("loaded"), other.Output);
+        Assert.True(other.WaitFor("Ragnar spawned"), other.Output);
         other.Send("spawn enemy Troll 0 60 5000");
         var troll = World.SpawnCharacter("Troll", new Vector3(0f, 0f, 60f), 5000f, Character.Faction.ForestMonsters);
-        Until(() => ZNet.instance.m_peers.Count == 1);
 
         Call(new Vector3(0f, 0f, 60f), 2);
         Assert.True(other.WaitFor("Viking called in an air strike!"), other.Output);

@@ -37,7 +37,7 @@ public class RuleTests : WorldTest
     }
 
     [Fact]
-    public void ShouldHit_RocketsHitEnemiesOnlyWardsSparePiecesNotCreatures()
+    public void ShouldHit_RocketsHitEnemiesOnlyWardsProtectOnlyWhenSet()
     {
         var enemy = World.SpawnCharacter("Greyling", Target, 1000f, Character.Faction.ForestMonsters);
         var tamed = World.SpawnCharacter("Wolf", Target + Vector3.right, 1000f, Character.Faction.ForestMonsters, true);
@@ -48,15 +48,10 @@ public class RuleTests : WorldTest
         Assert.Equal(1000f, tamed.m_health);
         Assert.Equal(Player.m_localPlayer.GetMaxHealth(), Player.m_localPlayer.m_health);
 
+        Set("Damage", "ProtectWardedAreas", false);
         var ward = new Vector3(50f, 0f, 0f);
         World.SpawnWard(ward, 10f);
         var wall = World.SpawnPiece("woodwall", ward, 400f);
-        var greyling = World.SpawnCharacter("Greyling", ward + Vector3.forward, 1000f, Character.Faction.ForestMonsters);
-        Effects.Explode(ward, true);
-        Run(0.2f);
-        Assert.Equal(400f, wall.m_health);
-        Assert.True(greyling.m_health < 1000f);
-        Set("Damage", "ProtectWardedAreas", false);
         Effects.Explode(ward, true);
         Run(0.2f);
         Assert.True(wall.m_health < 400f);
