@@ -7,7 +7,6 @@ namespace BepInEx.Bootstrap;
 
 public static class Chainloader
 {
-    // Adds the assembly's plug-in to a DontDestroyOnLoad object.
     public static BaseUnityPlugin Load(Assembly assembly)
     {
         var manager = new GameObject("BepInEx_Manager");

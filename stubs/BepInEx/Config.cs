@@ -153,7 +153,6 @@ public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
         FormattableString.Invariant($"# Acceptable value range: From {MinValue} to {MaxValue}");
 }
 
-// Culture-invariant; bool as "true"/"false", enums by name.
 public static class TomlTypeConverter
 {
     public static string ConvertToString(object value, Type valueType) =>

@@ -147,7 +147,6 @@ public class Location : MonoBehaviour
 
 public class Projectile : MonoBehaviour
 {
-    // The object a collider belongs to: its nearest ancestor with a ZNetView.
     public static GameObject FindHitObject(Collider collider)
     {
         if (!collider) return null;

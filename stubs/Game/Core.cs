@@ -75,7 +75,7 @@ public class Localization
 public class Game : MonoBehaviour
 {
     public static Game instance;
-    internal string m_spawnName;   // the local player to spawn, once started
+    internal string m_spawnName;
 
     private void Awake() => instance = this;
 

@@ -123,7 +123,7 @@ public class TerrainModifier : MonoBehaviour
     public enum PaintType { Dirt }
 }
 
-// The ground collider stays flat; each applied op is recorded in s_applied.
+// The ground stays flat; applied ops are only recorded.
 public class TerrainOp : MonoBehaviour
 {
     public static readonly List<(Vector3 position, float radius, float depth)> s_applied = new();
@@ -165,7 +165,7 @@ public class CinderSpawner : MonoBehaviour
 {
     public static int s_totalSpawned;
     public float m_spawnInterval = 1f;
-    public int m_spawned, m_maxSpawns;   // m_maxSpawns 0: no limit
+    public int m_spawned, m_maxSpawns;
     private float m_timer;
 
     public void Setup(int maxSpawns, GameObject fuel) => m_maxSpawns = maxSpawns;

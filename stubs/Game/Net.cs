@@ -45,7 +45,6 @@ public class ZPackage
     public ZDOID ReadZDOID() => new ZDOID(ReadLong(), m_reader.ReadUInt32());
     public ZPackage ReadPackage() => new ZPackage(m_reader.ReadBytes(ReadInt()));
 
-    // The plug-in sends strings and packages.
     internal void WriteObject(object o)
     {
         if (o is ZPackage p) Write(p);
@@ -55,7 +54,6 @@ public class ZPackage
     internal object ReadObject(Type t) => t == typeof(ZPackage) ? ReadPackage() : (object)ReadString();
 }
 
-// One TCP connection. A reader thread queues whole packets for the main thread.
 public class ZNetPeer
 {
     public long m_uid;
@@ -134,7 +132,6 @@ public class ZNet : MonoBehaviour
         }) { IsBackground = true }.Start();
     }
 
-    // The client sends its uid and takes the host's uid and time.
     internal void Connect(int port)
     {
         m_isServer = false;
@@ -153,7 +150,7 @@ public class ZNet : MonoBehaviour
         System.Console.WriteLine("[Net] joined host " + host.m_uid + " on 127.0.0.1:" + port);
     }
 
-    // A new client's first packet is its uid, then come RPCs.
+    // A new client's first packet is its uid.
     private void Update()
     {
         while (m_queue.TryDequeue(out var item))
@@ -200,7 +197,6 @@ public class ZRoutedRpc
     public void Register<T>(string name, Action<long, T> handler)
         => m_functions[name] = (sender, args) => handler(sender, (T)args.ReadObject(typeof(T)));
 
-    // Without a target the call goes to the server.
     public void InvokeRoutedRPC(string method, params object[] parameters)
         => InvokeRoutedRPC(ZNet.instance.GetServerUID(), method, parameters);
 

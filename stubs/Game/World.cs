@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): starting a world, the game's content, spawning things.
+// Stand-in for the game (Valheim): starting a world, its content, spawning.
 using System;
 using System.Linq;
 using UnityEngine;
@@ -8,7 +8,7 @@ public static class World
 {
     public enum Mode { Single, Host, Client }
 
-    private static GameObject s_assets;   // the game's prefabs: inactive, built once
+    private static GameObject s_assets;
     private static ObjectDB s_objectDB;
     private static ZNetScene s_scene;
 
@@ -38,7 +38,7 @@ public static class World
             Quaternion.LookRotation(new Vector3(0f, -0.1f, 1f)));
         WorldGenerator.instance = new WorldGenerator();
 
-        // Flat ground: a collider on the terrain layer whose top is y = 0.
+        // Flat ground, its top at y = 0.
         Body("Terrain", Vector3.zero, "terrain", new Vector3(0f, -50f, 0f), new Vector3(100000f, 100f, 100000f), typeof(Heightmap));
 
         Make<Game>("_Game").m_spawnName = playerName;
@@ -124,8 +124,6 @@ public static class World
     private static T Make<T>(string name) where T : Component => new GameObject(name).AddComponent<T>();
 
 
-    // ---- the game's content ----
-
     private static GameObject Prefab(string name, params Type[] components) => Child(s_assets, name, components);
 
     private static GameObject Child(GameObject parent, string name, params Type[] components)
@@ -156,7 +154,6 @@ public static class World
         return aoe;
     }
 
-    // An effect in ZNetScene that removes itself after `seconds` (0: never)
     private static GameObject Effect(string name, float seconds, params Type[] components)
     {
         var go = Prefab(name, components);

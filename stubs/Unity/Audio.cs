@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): AudioClip (kept samples), AudioSource (play state over Time.time), AudioType.
+// Stand-in for the Unity engine (UnityEngine): AudioClip, AudioSource, AudioType.
 using System;
 using UnityEngine.Audio;
 
@@ -30,7 +30,6 @@ public sealed class AudioClip : Object
     }
 }
 
-// Plays from Play until Stop or, unless looping, the clip's end
 public sealed class AudioSource : Behaviour
 {
     public AudioClip clip;

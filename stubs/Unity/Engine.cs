@@ -45,7 +45,6 @@ public static class Engine
         Flush();
     }
 
-    // Destroys the root objects not marked DontDestroyOnLoad
     public static void UnloadScene()
     {
         foreach (var go in GameObject.All.Where(g => g.transform.m_parent == null && !g.m_keep).ToList()) Object.Kill(go);
@@ -86,7 +85,6 @@ public static class Engine
         else if (c is AudioSource a && a.playOnAwake) a.Play();
     }
 
-    // Calls a message method, public or not, declared anywhere up the type chain
     internal static void Send(object target, string message)
     {
         var type = target.GetType();
@@ -145,7 +143,7 @@ public sealed class Coroutine : YieldInstruction
         m_stack.Push(routine);
     }
 
-    // Resumes once its wait is over (not in the frame it yielded in)
+    // Never resumes in the frame it yielded in
     internal void Tick()
     {
         if (m_done) return;

@@ -47,7 +47,7 @@ public static class Screen
     public static int height { get; set; } = 1080;
 }
 
-// Unity's key codes a user would type (numeric values as in Unity)
+// Numeric values as in Unity
 public enum KeyCode
 {
     None = 0,

@@ -164,7 +164,6 @@ public struct Bounds
     }
 }
 
-// A straight curve between two keys, clamped outside them
 [Serializable]
 public class AnimationCurve
 {

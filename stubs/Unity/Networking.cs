@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine.Networking): UnityWebRequest for local audio files, decoded for real
-// (WAV, OGG through NVorbis, MP3 through NLayer).
+// Stand-in for the Unity engine (UnityEngine.Networking): UnityWebRequest decoding local WAV, OGG and MP3 files.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,7 +8,7 @@ namespace UnityEngine.Networking;
 
 public class UnityWebRequest : IDisposable
 {
-    public enum Result { InProgress, Success, ConnectionError, DataProcessingError }
+    public enum Result { Success, ConnectionError, DataProcessingError }
 
     readonly string m_url;
     readonly AudioType m_type;
@@ -19,7 +18,6 @@ public class UnityWebRequest : IDisposable
 
     internal UnityWebRequest(string url, AudioType type) { m_url = url; m_type = type; }
 
-    // Reads and decodes the file at once
     public UnityWebRequestAsyncOperation SendWebRequest()
     {
         var path = m_url.StartsWith("file:///") ? m_url.Substring(8) : m_url;
@@ -85,7 +83,7 @@ static class AudioDecoder
         return all.ToArray();
     }
 
-    // Integer or float PCM, from the "fmt " and "data" chunks
+    // 16-bit PCM or 32-bit float
     static float[] Wav(byte[] b, out int channels, out int rate)
     {
         if (b.Length < 12 || Encoding.ASCII.GetString(b, 8, 4) != "WAVE") throw new InvalidDataException("Not a RIFF/WAVE file");
@@ -98,25 +96,14 @@ static class AudioDecoder
             p += 8;
             if (size < 0 || size > b.Length - p) size = b.Length - p;
             if (id == "fmt " && size >= 16)
-            {
                 (format, channels, rate, bits) = (BitConverter.ToUInt16(b, p), BitConverter.ToUInt16(b, p + 2), BitConverter.ToInt32(b, p + 4), BitConverter.ToUInt16(b, p + 14));
-                if (format == 0xFFFE && size >= 26) format = BitConverter.ToUInt16(b, p + 24);   // WAVE_FORMAT_EXTENSIBLE
-            }
             else if (id == "data" && channels > 0)
             {
-                var step = Math.Max(1, bits / 8);
-                var s = new float[size / step];
-                for (int i = 0, q = p; i < s.Length; i++, q += step)
-                    s[i] = (format, bits) switch
-                    {
-                        (3, 32) => BitConverter.ToSingle(b, q),
-                        (3, 64) => (float)BitConverter.ToDouble(b, q),
-                        (1, 8) => (b[q] - 128) / 128f,
-                        (1, 16) => BitConverter.ToInt16(b, q) / 32768f,
-                        (1, 24) => (b[q] | b[q + 1] << 8 | (sbyte)b[q + 2] << 16) / 8388608f,
-                        (1, 32) => BitConverter.ToInt32(b, q) / 2147483648f,
-                        _ => throw new NotSupportedException($"WAV format {format} with {bits} bits"),
-                    };
+                var isFloat = (format, bits) == (3, 32);
+                if (!isFloat && (format, bits) != (1, 16)) throw new NotSupportedException($"WAV format {format} with {bits} bits");
+                var s = new float[size / (bits / 8)];
+                for (var i = 0; i < s.Length; i++)
+                    s[i] = isFloat ? BitConverter.ToSingle(b, p + 4 * i) : BitConverter.ToInt16(b, p + 2 * i) / 32768f;
                 return s;
             }
             p += size + (size & 1);

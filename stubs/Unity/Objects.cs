@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): Object with Unity's null rules, GameObject, Component, Transform,
-// Instantiate's deep copy.
+// Stand-in for the Unity engine (UnityEngine): Object, GameObject, Component, Transform, Instantiate.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -112,7 +111,6 @@ public class Object
 
     const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
-    // Every instance field up the type chain until `stop`
     static void CopyInto(object src, object dst, Type stop, Dictionary<object, object> map)
     {
         for (var t = src.GetType(); t != stop && t != null; t = t.BaseType)

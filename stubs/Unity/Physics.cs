@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): layers, colliders (axis-aligned boxes) and physics queries with real geometry.
+// Stand-in for the Unity engine (UnityEngine): layers, box colliders and physics queries.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -56,7 +56,6 @@ public struct RaycastHit
 
 public static class Physics
 {
-    // The nearest hit along the ray
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
     {
         hitInfo = default;
@@ -79,12 +78,11 @@ public static class Physics
     public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) =>
         Colliders(layerMask).Where(c => (c.bounds.ClosestPoint(position) - position).sqrMagnitude <= radius * radius).ToArray();
 
-    // Colliders on active objects whose layer is in the mask
     static IEnumerable<Collider> Colliders(int mask) =>
         GameObject.All.Where(g => (mask & (1 << g.layer)) != 0 && g.activeInHierarchy)
             .SelectMany(g => g.m_comps.OfType<Collider>()).ToList();
 
-    // Ray against an axis-aligned box; a ray starting inside the box does not hit it, as in Unity
+    // A ray starting inside the box does not hit it, as in Unity
     static bool Slab(Bounds b, Vector3 o, Vector3 d, out float t)
     {
         float near = float.NegativeInfinity, far = float.PositiveInfinity;

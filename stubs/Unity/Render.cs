@@ -1,5 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): textures and sprites that keep their pixels, Graphics.Blit,
-// LineRenderer, ParticleSystem and Light.
+// Stand-in for the Unity engine (UnityEngine): textures, sprites, Graphics.Blit, LineRenderer, ParticleSystem, Light.
 using System;
 
 namespace UnityEngine;
@@ -29,7 +28,6 @@ public sealed class Texture2D : Texture
 
     public Color[] GetPixels() => (Color[])m_pixels.Clone();
 
-    // Each channel is kept within 0..1
     public void SetPixels(Color[] colors)
     {
         for (var i = 0; i < colors.Length; i++)
@@ -41,7 +39,6 @@ public sealed class Texture2D : Texture
 
     public void Apply() { }
 
-    // Copies a rectangle of RenderTexture.active to (destX, destY)
     public void ReadPixels(Rect source, int destX, int destY)
     {
         var src = RenderTexture.active;
@@ -113,7 +110,6 @@ public sealed class ParticleSystem : Component
 
     public MainModule main => new(this);
 
-    // Writes through to the system
     public struct MainModule
     {
         readonly ParticleSystem m_system;
