@@ -68,7 +68,7 @@ internal static class Program
         if (a.Length == 0) return;
         switch (a[0])
         {
-            case "spawn": // spawn enemy|animal|tamed|player NAME X Z [HP]
+            case "spawn":
                 var hp = a.Length > 5 ? F(a[5]) : 100f;
                 if (a[1] == "player") World.SpawnPlayer(a[2], At(a, 3));
                 else World.SpawnCharacter(a[2], At(a, 3), hp,
@@ -80,7 +80,7 @@ internal static class Program
             case "nobuild": World.AddNoBuildArea(At(a, 1), F(a[3])); break;
             case "liquid": Floating.s_liquidLevel = a[1] == "off" ? -10000f : F(a[1]); break;
             case "move": Player.m_localPlayer.transform.position = At(a, 1); break;
-            case "look": // look X Z: the camera stands above the player and looks at the ground point
+            case "look":
                 var cam = GameCamera.instance.transform;
                 cam.position = Player.m_localPlayer.transform.position + Vector3.up * 2f;
                 cam.rotation = Quaternion.LookRotation(At(a, 1) - cam.position);

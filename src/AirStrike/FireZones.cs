@@ -34,7 +34,6 @@ internal static class FireZones
         });
     }
 
-    /// <summary>True inside a zone that hasn't expired; expired zones are dropped.</summary>
     public static bool Contains(Vector3 point)
     {
         s_zones.RemoveAll(z => Time.time > z.Until);

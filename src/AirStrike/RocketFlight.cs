@@ -2,10 +2,7 @@ using UnityEngine;
 
 namespace AirStrike;
 
-/// <summary>
-/// Flies the rocket model from the pod to its target at rocket speed, nose along the path, reports
-/// the impact point once on arrival and then removes the model.
-/// </summary>
+/// <summary>Flies the rocket model nose first to its target, reports the impact once, then is removed.</summary>
 internal class RocketFlight : MonoBehaviour
 {
     private const float Speed = 150f;       // m/s

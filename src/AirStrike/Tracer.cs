@@ -2,10 +2,7 @@ using UnityEngine;
 
 namespace AirStrike;
 
-/// <summary>
-/// A short bright streak that flies from the barrel to its end point at bullet speed, reports its
-/// arrival once and then removes its object.
-/// </summary>
+/// <summary>A bullet's streak: flies to its end point, reports the arrival once, then is removed.</summary>
 internal class Tracer : MonoBehaviour
 {
     private const float Speed = 800f;       // m/s

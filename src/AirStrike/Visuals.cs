@@ -21,7 +21,6 @@ internal static class Visuals
         }
     }
 
-    /// <summary>A child line in world space; the caller sets its points and colours.</summary>
     public static LineRenderer NewLine(Transform parent, string name)
     {
         var go = new GameObject(name);
@@ -45,7 +44,6 @@ internal static class Visuals
         return go;
     }
 
-    /// <summary>A 3D sound on the object, through the game's sound-effects mixer, playing.</summary>
     public static void NewSource(GameObject go, AudioClip clip, float volume, float minDistance, float maxDistance, bool loop)
     {
         var src = go.AddComponent<AudioSource>();
@@ -59,7 +57,6 @@ internal static class Visuals
         src.Play();
     }
 
-    /// <summary>A one-shot sound at a point of a moving model, removed when the clip ends.</summary>
     public static void PlayOn(Transform parent, Vector3 localPoint, AudioClip clip, float volume, float minDistance, float maxDistance)
     {
         var go = new GameObject("airstrike_sfx");
@@ -69,7 +66,6 @@ internal static class Visuals
         Object.Destroy(go, clip.length);
     }
 
-    /// <summary>A local copy of the game's effect prefab at the point, removed after a few seconds.</summary>
     public static void LocalEffect(string prefabName, Vector3 point, float scale)
     {
         var prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(prefabName) : null;

@@ -2,9 +2,6 @@ using UnityEngine;
 
 namespace AirStrike;
 
-/// <summary>
-/// Areas protected by an active ward (the game's PrivateArea).
-/// </summary>
 internal static class Wards
 {
     /// <summary>

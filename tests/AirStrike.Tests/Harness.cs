@@ -62,6 +62,18 @@ public abstract class WorldTest : IDisposable
         for (var t = 0f; t < seconds; t += 1f / 30f) Engine.Step(1f / 30f);
     }
 
+    /// <summary>Waits in real time, running this process's game meanwhile, until done is true.</summary>
+    internal static bool Until(Func<bool> done, float seconds = 20f)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!done() && clock.Elapsed.TotalSeconds < seconds)
+        {
+            if (Player.m_localPlayer) Engine.Step(1f / 30f);
+            Thread.Sleep(30);
+        }
+        return done();
+    }
+
     protected static void Look(Vector3 point)
     {
         var cam = GameCamera.instance.transform;
@@ -107,14 +119,12 @@ public sealed class Peer : IDisposable
     {
         var info = new ProcessStartInfo("dotnet", $"\"{Dll}\" {args}")
         {
-            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+            RedirectStandardInput = true, RedirectStandardOutput = true,
             WorkingDirectory = workDir ?? Directory.CreateTempSubdirectory("airstrike").FullName,
         };
         m_process = Process.Start(info);
         m_process.OutputDataReceived += (_, e) => { lock (m_out) m_out.AppendLine(e.Data); };
-        m_process.ErrorDataReceived += (_, e) => { lock (m_out) m_out.AppendLine(e.Data); };
         m_process.BeginOutputReadLine();
-        m_process.BeginErrorReadLine();
     }
 
     public string Output { get { lock (m_out) return m_out.ToString(); } }
@@ -122,17 +132,7 @@ public sealed class Peer : IDisposable
     public void Send(string line) => m_process.StandardInput.WriteLine(line);
 
     /// <summary>Waits (running this process's game meanwhile) until the peer has printed the text.</summary>
-    public bool WaitFor(string text, float seconds = 20f)
-    {
-        var clock = Stopwatch.StartNew();
-        while (clock.Elapsed.TotalSeconds < seconds)
-        {
-            if (Output.Contains(text)) return true;
-            if (Player.m_localPlayer) Engine.Step(1f / 30f);
-            Thread.Sleep(30);
-        }
-        return false;
-    }
+    public bool WaitFor(string text, float seconds = 20f) => WorldTest.Until(() => Output.Contains(text), seconds);
 
     public void Dispose()
     {

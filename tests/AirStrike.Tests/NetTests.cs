@@ -36,16 +36,6 @@ public class NetTests : WorldTest
         Assert.Equal(14, Cfg.BombCount);
     }
 
-    private static bool Until(System.Func<bool> done)
-    {
-        for (var i = 0; i < 300 && !done(); i++)
-        {
-            Engine.Step(1f / 30f);
-            System.Threading.Thread.Sleep(20);
-        }
-        return done();
-    }
-
     [Fact]
     public void StrikeSeenByOthers_CalledByMessageAndDamageOnlyOnTheCaller()
     {
