@@ -155,7 +155,8 @@ internal static class Program
             Out.WriteLine($"creature {c.m_name}: {c.m_health:0.#} hp at {c.transform.position}");
         foreach (var w in Object.FindObjectsOfType<WearNTear>())
             Out.WriteLine($"piece {w.name}: {w.m_health:0.#} hp");
-        Out.WriteLine($"craters: {TerrainOp.s_applied.Count}, fires: {Object.FindObjectsOfType<CinderSpawner>().Length}, cinders: {CinderSpawner.s_totalSpawned}");
+        Out.WriteLine($"craters: {TerrainOp.s_applied.Count}, fires: {Object.FindObjectsOfType<CinderSpawner>().Length}, cinders: {CinderSpawner.s_totalSpawned}, " +
+            $"camera shakes: {GameCamera.instance.m_shakes}");
         var aoes = Object.FindObjectsOfType<Aoe>();
         Out.WriteLine($"explosions: {aoes.Count(x => x.name.Contains("Explosion"))}, pools: {aoes.Count(x => x.name.Contains("Napalm"))}");
         Out.WriteLine($"game music volume: {MusicMan.instance.GetCurrentVolume():0.##}, strike music: " +

@@ -10,6 +10,7 @@ namespace AirStrike;
 internal static class Visuals
 {
     private static AudioMixerGroup s_sfxMixer;
+    private static Material s_lineMaterial;
 
     /// <summary>The game's sound-effects mixer group, found once.</summary>
     public static AudioMixerGroup SfxMixer
@@ -28,6 +29,9 @@ internal static class Visuals
         var line = go.AddComponent<LineRenderer>();
         line.useWorldSpace = true;
         line.startWidth = line.endWidth = 0.25f;
+        // A shader that draws the vertex colours, so startColor and endColor show
+        if (!s_lineMaterial) s_lineMaterial = new Material(Shader.Find("Sprites/Default"));
+        line.material = s_lineMaterial;
         return line;
     }
 

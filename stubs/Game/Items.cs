@@ -9,7 +9,7 @@ public class ItemDrop : MonoBehaviour
     [Serializable]
     public class ItemData
     {
-        public enum ItemType { Material, Trophy, Misc }
+        public enum ItemType { Trophy = 1, Misc }
 
         [Serializable]
         public class SharedData
@@ -32,10 +32,7 @@ public class ItemDrop : MonoBehaviour
     public ItemData m_itemData = new();
 }
 
-public class CraftingStation : MonoBehaviour
-{
-    public string m_name = "";
-}
+public class CraftingStation : MonoBehaviour { }
 
 public class Piece : MonoBehaviour
 {

@@ -180,7 +180,6 @@ public static class World
         shared.m_icons = new[] { Sprite.Create(tex, new Rect(0, 0, 8, 8), new Vector2(0.5f, 0.5f), 100f) };
 
         var forge = Prefab("forge").AddComponent<CraftingStation>();
-        forge.m_name = "$piece_forge";
         var recipe = ScriptableObject.CreateInstance<Recipe>();
         recipe.name = "Recipe_Bronze";
         recipe.m_item = bronze.GetComponent<ItemDrop>();

@@ -38,13 +38,13 @@ public class GUIStyleState
     public Color textColor = new(0, 0, 0);
 }
 
-public enum TextAnchor { UpperLeft, MiddleCenter = 4 }
+public enum TextAnchor { MiddleCenter = 4 }
 public enum FontStyle { Normal, Bold }
 
 public static class Screen
 {
-    public static int width { get; set; } = 1920;
-    public static int height { get; set; } = 1080;
+    public static int width { get; } = 1920;
+    public static int height { get; } = 1080;
 }
 
 // Numeric values as in Unity

@@ -8,7 +8,7 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine;
 
-public enum Space { World, Self }
+public enum Space { Self = 1 }
 
 public class Object
 {

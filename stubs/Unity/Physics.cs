@@ -14,10 +14,6 @@ public struct LayerMask
         null, "character", "piece", "terrain", "item", "static_solid", "Default_small",
     };
 
-    public int value;
-    public static implicit operator int(LayerMask mask) => mask.value;
-    public static implicit operator LayerMask(int value) => new() { value = value };
-
     public static int NameToLayer(string layerName) => layerName == null ? -1 : Array.IndexOf(s_names, layerName);
     public static int GetMask(params string[] layerNames)
     {

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): textures, sprites, Graphics.Blit, LineRenderer, ParticleSystem, Light.
+// Stand-in for the Unity engine (UnityEngine): textures, sprites, Graphics.Blit, shaders, materials, LineRenderer, ParticleSystem, Light.
 using System;
 
 namespace UnityEngine;
@@ -86,8 +86,19 @@ public sealed class Sprite : Object
     };
 }
 
+public sealed class Shader : Object
+{
+    public static Shader Find(string name) => new() { name = name };
+}
+
+public sealed class Material : Object
+{
+    public Material(Shader shader) { }
+}
+
 public sealed class LineRenderer : Component
 {
+    public Material material;
     Vector3[] m_positions = { Vector3.zero, Vector3.forward };
     public bool useWorldSpace = true;
     public Color startColor = Color.white, endColor = Color.white;

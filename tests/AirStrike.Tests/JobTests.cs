@@ -6,7 +6,7 @@ using Xunit;
 
 namespace AirStrike.Tests;
 
-/// <summary>One test a job of ../shared/JOBS.md, through the plug-in as the host joins it.</summary>
+/// <summary>One test a job the plug-in offers a player, a host or a settings menu, through the plug-in as the host joins it.</summary>
 public class JobTests : WorldTest
 {
     private static readonly Vector3 Target = new Vector3(0f, 0f, 60f);
@@ -66,6 +66,7 @@ public class JobTests : WorldTest
         Look(Target);
         Horn();
         Assert.True(Aim.Active);
+        Assert.Contains(Object.FindObjectsOfType<AudioSource>(), s => s.clip == Sounds.Horn);
         var outline = Object.FindObjectsOfType<LineRenderer>().First(l => l.name == "outline");
         Assert.True(outline.transform.parent.gameObject.activeSelf);
         Assert.Equal(new Color(1f, 0.15f, 0.1f, 0.9f), outline.startColor);
@@ -107,6 +108,8 @@ public class JobTests : WorldTest
 
         Call(Target, 1);                                                         // napalm shares the bombers' clock
         Assert.Contains("Not ready yet: 5:00", MessageHud.instance.m_lastMessage);
+        var outline = Object.FindObjectsOfType<LineRenderer>().First(l => l.name == "outline");
+        Assert.Equal(new Color(0.65f, 0.65f, 0.65f, 0.9f), outline.startColor);            // grey on cooldown
         Assert.True(Aim.Active);
         ZInput.PressKey(Cfg.ModeKey);
         Run(0.05f);
@@ -136,6 +139,9 @@ public class JobTests : WorldTest
     {
         var enemy = World.SpawnCharacter("Greyling", Target, 1000f, Character.Faction.ForestMonsters);
         var wall = World.SpawnPiece("woodwall", Target + new Vector3(2f, 0f, 0f), 400f);
+        for (var i = 0; i < 8; i++) World.SpawnPiece("woodwall", Target + new Vector3(-4f, 0f, i - 4f), 400f);
+        Set("Napalm", "CanisterCount", 1);                                      // one canister on the spot: six pieces at most
+        Set("Napalm", "StripLength", 5f);
         Call(Target, 1);
         Run(Cfg.Arrival + 8f);
         Assert.Equal(3 * Cfg.CanisterCount, Object.FindObjectsOfType<Aoe>().Count(a => a.name.StartsWith(Prefabs.NapalmName)));
@@ -143,7 +149,7 @@ public class JobTests : WorldTest
         Assert.True(wall.m_health < 400f);
         Assert.True(FireZones.Contains(Target + new Vector3(Cfg.NapalmWidth / 2f + 20f, 0f, 0f)));
         var spawners = Object.FindObjectsOfType<CinderSpawner>();
-        Assert.InRange(spawners.Count(s => s.name.StartsWith("HouseFire")), 1, 6);
+        Assert.Equal(6, spawners.Count(s => s.name.StartsWith("HouseFire")));
         Run(5f);
         Assert.True(CinderSpawner.s_totalSpawned > 0);                                  // vanilla would refuse here
     }
@@ -201,6 +207,9 @@ public class JobTests : WorldTest
             World.Start();                                                       // sounds load again on game start
             Run(0.1f);
             Assert.Same(Sounds.RotorRecording, Sounds.Rotor);
+            StrikeRunner.Begin(StrikeData.FromConfig(new Vector3(0f, 0f, Cfg.HearRadius + 10f), Vector3.forward, StrikeMode.Bombs, "Ragnar"), false);
+            Run(1f);
+            Assert.False(Sounds.MusicPlaying);                                   // beyond MusicRadius: not heard
             Call(Target);
             Run(1f);
             Assert.True(Sounds.MusicPlaying);

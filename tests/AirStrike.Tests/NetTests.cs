@@ -44,6 +44,8 @@ public class NetTests : WorldTest
         using var other = new Peer($"--join {port} --name Ragnar");
         Assert.True(other.WaitFor("Ragnar spawned"), other.Output);
         other.Send("spawn enemy Troll 0 60 5000");
+        other.Send("move 0 40");
+        other.Send("look 0 60");                                                 // its camera within a rocket's shake range
         var troll = World.SpawnCharacter("Troll", new Vector3(0f, 0f, 60f), 5000f, Character.Faction.ForestMonsters);
 
         Call(new Vector3(0f, 0f, 60f), 2);
@@ -52,6 +54,7 @@ public class NetTests : WorldTest
         Assert.True(troll.m_health < 5000f);
         other.Send("state");
         Assert.True(other.WaitFor("creature Troll: 5000 hp"), other.Output);
+        Assert.Matches("camera shakes: [1-9]", other.Output);                   // the helicopters' fire played there too
     }
 
     public override void Dispose()
