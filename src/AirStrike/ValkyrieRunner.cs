@@ -138,11 +138,11 @@ class ValkyrieRunner : MonoBehaviour
 
     static float Ground(Vector3 p)
     {
-        // Without a world generator there is no height to read, so clearance is measured from the
-        // point's own height.
+        // Without a world generator there is no height to read, so no clearance is kept and the
+        // path holds its set altitudes.
         if (WorldGenerator.instance == null)
         {
-            return p.y;
+            return float.NegativeInfinity;
         }
         return WorldGenerator.instance.GetHeight(p.x, p.z);
     }

@@ -114,8 +114,9 @@ public class RuleTests : WorldTest
     }
 
     [Fact]
-    public void Helicopters_SameSeedSamePaths()
+    public void Helicopters_SameSeedSamePathsHeldAtTheirAltitudeWithoutTerrain()
     {
+        WorldGenerator.instance = null;                                          // no terrain height to keep clear of
         var data = StrikeData.FromConfig(Target, new Vector3(0.6f, 0f, 0.8f), StrikeMode.Valkyries, "Viking");
         StrikeRunner.Begin(data, false);
         StrikeRunner.Begin(data, false);
@@ -124,5 +125,6 @@ public class RuleTests : WorldTest
         Assert.Equal(2 * data.Count, helis.Length);
         var positions = helis.Select(h => h.position.ToString()).ToList();
         Assert.Equal(data.Count, positions.Distinct().Count());
+        Assert.All(helis, h => Assert.InRange(h.position.y, Target.y, Target.y + Cfg.HeliAltitude + 12f));
     }
 }
