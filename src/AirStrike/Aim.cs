@@ -52,8 +52,7 @@ internal static class Aim
 
     private static void Show(string text)
     {
-        if ((object)MessageHud.instance != null)
-            MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, text, 0, null, false, true);
+        MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, text, 0, null, false, true);
     }
 
     // Each mode group keeps its own clock on the player
@@ -204,9 +203,9 @@ internal static class Aim
         }
         else
         {
-            var bombers = s_mode == StrikeMode.Napalm;              // otherwise the bombs
-            half = (bombers ? Cfg.NapalmLength : Cfg.BombLength) / 2f;
-            var width = (bombers ? Cfg.NapalmWidth : Cfg.BombWidth) / 2f;
+            var napalm = s_mode == StrikeMode.Napalm;               // otherwise the bombs
+            half = (napalm ? Cfg.NapalmLength : Cfg.BombLength) / 2f;
+            var width = (napalm ? Cfg.NapalmWidth : Cfg.BombWidth) / 2f;
             var n1 = s_target - s_dir * half - sideways * width;
             var n2 = s_target + s_dir * half - sideways * width;
             var n3 = s_target + s_dir * half + sideways * width;
@@ -218,16 +217,16 @@ internal static class Aim
         s_outline.positionCount = s_points.Count;
         s_outline.SetPositions(s_points.ToArray());
         // direction arrow along the strike's path, its head at the far end
-        var from = s_target + s_dir * half * 0.6f;
+        var tip = s_target + s_dir * half * 0.6f;
         var size = Mathf.Min(4f, half * 0.3f);
         s_points.Clear();
-        AddEdge(s_target - s_dir * half * 0.6f, from);
+        AddEdge(s_target - s_dir * half * 0.6f, tip);
         // AddEdge leaves out the tip, so it is added here.
-        s_points.Add(OnGround(from));
-        s_points.Add(OnGround(from - s_dir * size - sideways * size * 0.7f));
+        s_points.Add(OnGround(tip));
+        s_points.Add(OnGround(tip - s_dir * size - sideways * size * 0.7f));
         // The tip is repeated so that one line can draw both barbs.
-        s_points.Add(OnGround(from));
-        s_points.Add(OnGround(from - s_dir * size + sideways * size * 0.7f));
+        s_points.Add(OnGround(tip));
+        s_points.Add(OnGround(tip - s_dir * size + sideways * size * 0.7f));
         s_arrow.positionCount = s_points.Count;
         s_arrow.SetPositions(s_points.ToArray());
         var color = CooldownLeft(p, s_mode) > 0f ? CooldownColor : ModeColor(s_mode);

@@ -25,10 +25,9 @@ internal static class Sounds
   private static AudioClip? s_horn;
   private static MusicPlayer? s_player;
 
-  // Optional audio files in the given folder: good_morning, fortunate_son, valkyries and rotor, as .ogg, .wav or .mp3.
   public static bool MusicPlaying => s_player && s_player.Playing;
 
-
+  // Optional audio files in the given folder: good_morning, fortunate_son, valkyries and rotor, as .ogg, .wav or .mp3.
   public static IEnumerator Load(string dir)
   {
     if (!Directory.Exists(dir))

@@ -147,7 +147,7 @@ internal class StrikeRunner : MonoBehaviour
 
   private void Init(StrikeData data, bool authority)
   {
-    if (s_impactMask == 0) s_impactMask = LayerMask.GetMask(new[] { "terrain", "piece" });
+    if (s_impactMask == 0) s_impactMask = LayerMask.GetMask("terrain", "piece");
     m_data = data;
     m_authority = authority;
     m_side = Vector3.Cross(Vector3.up, data.Dir).normalized;

@@ -162,22 +162,22 @@ class ValkyrieRunner : MonoBehaviour
         float transitAlt = groundAlt + 12f;
 
         // Helicopters come in staggered to both sides of the lead
-        int per = (index + 1) / 2;
+        int pair = (index + 1) / 2;
         // Index 0 flies centred. Odd indices go left and even ones right, 16 m per pair, and each
-        // pair sits 14 m further back. Index 3 gives per 2, side -32 and lead 28.
-        float side = index == 0 ? 0f : (index % 2 == 1 ? -1f : 1f) * 16f * per;
-        float lead = 14f * per;
+        // pair sits 14 m further back. Index 3 gives pair 2, side -32 and lead 28.
+        float side = index == 0 ? 0f : (index % 2 == 1 ? -1f : 1f) * 16f * pair;
+        float lead = 14f * pair;
 
         // Starting Speed*Arrival back from the target means the lead reaches it around Arrival at
         // full speed.
         Vector3 pos = target - dir * (d.Speed * d.Arrival + lead) + right * side;
-        pos.y = Mathf.Max(transitAlt, Ground(pos) + 22f);
+        pos.y = Mathf.Max(transitAlt, Ground(pos) + GroundClearance);
         float yaw = Mathf.Atan2(dir.x, dir.z) * Mathf.Rad2Deg;
         float speed = d.Speed;
 
         // This angle points from the target back along the approach, so the first orbit slot lies
         // on the near side of the circle. The other slots are spread 2π/count apart.
-        float bad = Mathf.Atan2(-dir.z, -dir.x);
+        float approachAngle = Mathf.Atan2(-dir.z, -dir.x);
 
         // Two extra samples let Place read i+1 right up to m_end. For example, m_end 60 gives 1202
         // samples.
@@ -197,7 +197,7 @@ class ValkyrieRunner : MonoBehaviour
                 float o = Mathf.Max(t, d.Arrival - 2f) + 1.2f;
                 // With omega = OrbitSpeed/R the aim point moves at 20 m/s along the circle. R 40
                 // gives 0.5 rad/s.
-                float angle = bad + index * 2f * Mathf.PI / count + omega * (o - d.Arrival);
+                float angle = approachAngle + index * 2f * Mathf.PI / count + omega * (o - d.Arrival);
                 aim = target + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * R;
             }
             else
@@ -555,7 +555,7 @@ class ValkyrieRunner : MonoBehaviour
             to = block.point;
         }
 
-        Visuals.PlayOn(m, pod, Sounds.Rocket, Cfg.EngineVolume, OrbitSpeed, 500f);
+        Visuals.PlayOn(m, pod, Sounds.Rocket, Cfg.EngineVolume, 20f, 500f);
 
         GameObject go = Visuals.NewRocket();
         // Every machine shakes the camera at the impact point. Only the authority makes the blast
